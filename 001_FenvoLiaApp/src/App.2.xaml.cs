@@ -1,0 +1,33 @@
+namespace FenvoLia.App;
+
+/// <summary>
+/// This is what the pet stage must provide to show, hide and move the pet; PetLeaving runs its
+/// callback once the pet has gone.
+/// </summary>
+internal interface IPetStageHost
+{
+    bool Shown { get; }
+
+    bool Moving { get; }
+
+    void PetLeaving(Action after);
+
+    void PetIncoming();
+
+    void PetGone();
+
+    void PetEnsureHere();
+}
+
+/// <summary>调试用会员形态覆盖。</summary>
+internal enum DebugMembershipOverride
+{
+    /// <summary>不覆盖。</summary>
+    FollowServer = 0,
+
+    /// <summary>仅界面按高级版。</summary>
+    ForcePro = 1,
+
+    /// <summary>仅界面按标准版（免费机能）。</summary>
+    ForceFree = 2,
+}

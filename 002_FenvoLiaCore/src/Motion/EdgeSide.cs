@@ -1,0 +1,10 @@
+namespace FenvoLia.Core.Motion;
+
+public enum EdgeSide
+{
+    /// <summary>
+    /// Screen edge the pet is on.
+    /// </summary>
+    Left,
+    Right
+}

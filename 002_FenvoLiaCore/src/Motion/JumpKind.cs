@@ -1,0 +1,12 @@
+namespace FenvoLia.Core.Motion;
+
+public enum JumpKind
+{
+    /// <summary>
+    /// Jump types by size and direction.
+    /// </summary>
+    StepDown,
+    Small,
+    Big,
+    Down
+}

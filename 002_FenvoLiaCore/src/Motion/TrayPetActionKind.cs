@@ -1,0 +1,11 @@
+namespace FenvoLia.Core.Motion;
+
+public enum TrayPetActionKind
+{
+    /// <summary>
+    /// Actions available from the tray menu.
+    /// </summary>
+    CallHere,
+    HideTemporarily,
+    ShowAgain
+}

@@ -1,0 +1,10 @@
+namespace FenvoLia.Core.Reminders;
+
+public enum Nudge
+{
+    /// <summary>
+    /// Reminder kinds.
+    /// </summary>
+    Stretch,
+    Bedtime
+}
