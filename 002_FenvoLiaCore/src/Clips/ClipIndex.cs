@@ -98,7 +98,7 @@ public sealed class ClipIndex
                 or "loco.walkR" or "loco.trotR" or "tr.turnR2L"
                 or "walk" or "standidle" or "tr.sitToStandR"
                 or "w1" or "wl" or "w2" or "run"
-                => facingRight ? MotionHub.Walk : MotionHub.WalkLeft,
+                => facingRight ? MotionHub.StandR : MotionHub.StandL,
             _ => MotionHub.Sit,
         };
 
@@ -165,7 +165,7 @@ public sealed class ClipIndex
     /// </summary>
     public double SitDownEndShiftPx(bool walkedRight)
     {
-        var from = walkedRight ? MotionHub.Walk : MotionHub.WalkLeft;
+        var from = walkedRight ? MotionHub.StandR : MotionHub.StandL;
         var steps = PlanHubTransitionSteps(from, MotionHub.Sit);
         var shift = 0d;
         foreach (var step in steps)

@@ -362,10 +362,12 @@ namespace FenvoLia.Core.Desk
         }
     }
 
+#if false // repeats Desk/DesktopIconStyle.cs, which is built
     public enum DesktopIconStyle
     {
         Paw,
         Near,
         ActivePet,
     }
+#endif
 }

@@ -18,7 +18,7 @@ public sealed record FishSpendResult(
     FishSpendOutcomeKind Kind,
     FishSpendResponse? Response = null,
     int? NewPrice = null,
-    string? ErrorCode = null);
+    string? Detail = null);
 
 /// <summary>Keeps idempotency request ids stable while the same purchase is retried.</summary>
 public sealed class FishSpendRequestTracker

@@ -71,6 +71,30 @@ public sealed class MochiIdentity : IRequestSigner
     private void SignInto(ReadOnlySpan<byte> message, Span<byte> signature)
         => _sign.Sign(Ed25519.Algorithm.Ed25519, null, message, signature);
 
+    /// <summary>Request signature header: <c>Mochi v1 {Id} {ms} {sig}</c> over <see cref="SigningPayload"/>.</summary>
+    public string Authorization(string method, string pathAndQuery, long ms, ReadOnlySpan<byte> body)
+    {
+        var payload = SigningPayload(method, pathAndQuery, ms, body);
+        Span<byte> sig = stackalloc byte[Ed25519.SignatureSize];
+        SignInto(payload, sig);
+        return $"Mochi v1 {Id} {ms} {B64Url.Encode(sig)}";
+    }
+
+    /// <summary>The signed bytes: prefix, upper-cased method, path, ms and b64url(sha256(body)), newline-separated.</summary>
+    public static byte[] SigningPayload(string method, string pathAndQuery, long ms, ReadOnlySpan<byte> body)
+    {
+        Span<byte> hash = stackalloc byte[32];
+        SHA256.HashData(body, hash);
+        Span<char> hashChars = stackalloc char[44];
+        var hashLen = B64Url.EncodeToSpan(hash, hashChars);
+        var msChars = ms.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        var max = Encoding.UTF8.GetByteCount(SigningPrefix) + Encoding.UTF8.GetByteCount(method.ToUpperInvariant())
+                  + Encoding.UTF8.GetByteCount(pathAndQuery) + msChars.Length + hashLen + 3;
+        var buffer = new byte[max];
+        var n = WriteSigningPayload(method, pathAndQuery, msChars, hashChars[..hashLen], buffer);
+        return buffer[..n];
+    }
+
     /// <summary>
     /// The destination must be large enough for the prefix, method, path, ms and hash plus three
     /// newlines, or the indexed writes throw. Returns the byte count written.

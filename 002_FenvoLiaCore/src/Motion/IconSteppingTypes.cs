@@ -41,5 +41,5 @@ public readonly record struct IconPushSample(
     double AngleDeg,
     double NeighborOffsetX,
     double NeighborAngleDeg,
-    bool Finished,
-    bool InReturnPhase);
+    bool EndOfSequence,
+    bool IsReturning);

@@ -1,6 +1,7 @@
 namespace FenvoLia.Core.Motion;
 
 /// <summary>Outcome of a posture direction reversal decision.</summary>
+#if false // repeats Motion/PostureReversalKind.cs, which is built
 public enum PostureReversalKind
 {
     /// <summary>No posture change.</summary>
@@ -15,6 +16,7 @@ public enum PostureReversalKind
     /// <summary>Recover to perch pose (dozing end).</summary>
     RecoverToPerch,
 }
+#endif
 
 /// <summary>
 /// TargetFrame and Rate default to 0 and 1.0 for kinds that do not seek.

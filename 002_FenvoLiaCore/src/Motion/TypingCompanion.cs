@@ -1252,7 +1252,7 @@ public sealed class TypingCompanion
 
     private TypingEvent EventOf(Paw act) => act switch
     {
-        Paw.Strike => (_strikeWasRight = !_strikeWasRight) ? TypingEvent.StrikeR : TypingEvent.StrikeL,
+        Paw.Strike => (_strikeWasRight = !_strikeWasRight) ? TypingEvent.StrikeRight : TypingEvent.StrikeLeft,
         Paw.Tap => TypingEvent.TapKey,
         Paw.Press => TypingEvent.MousePress,
         Paw.PushL => TypingEvent.PushLeft,

@@ -1,7 +1,9 @@
 namespace FenvoLia.Core.Motion;
 
 /// <summary>Whether to draw the two-layer typing tail.</summary>
+#if false // repeats Motion/TypingSemantics.cs, which is built
 public enum TypingLayerVisibilityMode { Hidden, Layered, TransitionWithLiveTail, SingleFrame, TailFadeOnly }
+#endif
 
 /// <summary>Pure visibility decision.</summary>
 public readonly record struct TypingLayerVisibilityState(

@@ -90,7 +90,8 @@ public enum TypingHeadMode
     HalfLidBlink = 6,
     HalfLidExit = 7,
     Reversing = 8,
-    Rejoining = 9
+    Rejoining = 9,
+    Unavailable = 10
 }
 
 /// <summary>

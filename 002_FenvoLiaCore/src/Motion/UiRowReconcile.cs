@@ -3,6 +3,7 @@ namespace FenvoLia.Core.Motion;
 /// <summary>
 /// Outcome kinds for reconciling the pet with a UI surface row.
 /// </summary>
+#if false // repeats Motion/UiRowSemantics.cs, which is built
 public enum UiRowReconcileKind
 {
     Standing,
@@ -12,16 +13,19 @@ public enum UiRowReconcileKind
     Clamp,
     Jump,
 }
+#endif
 
 /// <summary>
 /// What the pet does next on a UI surface row.
 /// </summary>
+#if false // repeats Motion/UiRowSemantics.cs, which is built
 public enum UiRowNextActionKind
 {
     Hold,
     Descend,
     Jump,
 }
+#endif
 
 public readonly record struct UiRowReconcileResult(
     UiRowReconcileKind Kind,

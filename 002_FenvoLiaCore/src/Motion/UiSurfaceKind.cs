@@ -13,5 +13,6 @@ public enum UiSurfaceKind
     MediaFrame,
     InputBox,
     TaskbarButton,
-    DesktopIcon
+    DesktopIcon,
+    WindowTitleStrip
 }

@@ -45,7 +45,7 @@ public sealed class WebPlayScheduler
             // weighting.
             if (!IsReady(applauseKind, now, config, isDevBoost)) continue;
             var applaudedPlan = WebElementTargetPicker.Plan(applauseKind, snapshot, config, VariantPicker, rng,
-                consumeVariant: false);
+                isManualTrigger: false);
             if (applaudedPlan == null) continue;
             // Recording sets both the global and the per-kind timestamp, so one play also delays
             // every kind that honours the global cooldown.
@@ -66,7 +66,7 @@ public sealed class WebPlayScheduler
             // Each candidate plans on a cloned picker so variant state only advances for the plan
             // actually chosen, copied back below.
             var picker = VariantPicker.Clone();
-            var plan = WebElementTargetPicker.Plan(kind, snapshot, config, picker, rng, consumeVariant: false);
+            var plan = WebElementTargetPicker.Plan(kind, snapshot, config, picker, rng, isManualTrigger: false);
             if (plan == null) continue;
             ready.Add((plan, picker, config.WeightFor(kind) * weightMultiplier));
         }

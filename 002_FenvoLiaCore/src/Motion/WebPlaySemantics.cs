@@ -105,5 +105,6 @@ public enum WebPlayInterruptReason
     UserWandOrCall,
     TargetGoneOrScrolled,
     FullscreenOrMeeting,
-    SelectionCleared
+    SelectionCleared,
+    UserInteraction
 }

@@ -56,7 +56,7 @@ public static class WebTextLineMerger
                 {
                     cursor = new WebElementRect(
                         Math.Min(cursor.Left, candidate.Left), Math.Min(cursor.Top, candidate.Top),
-                        Math.Max(cursor.Right, candidate.Right), Math.Max(cursor.Bottom, candidate.Bottom));
+                        Math.Max(cursor.Right, candidate.Right), Math.Max(cursor.Bottom, candidate.Bottom), cursor.Kind);
                 }
                 else
                 {

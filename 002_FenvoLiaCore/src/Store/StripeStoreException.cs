@@ -13,4 +13,13 @@ public sealed class StripeStoreException : Exception
     public HttpStatusCode? StatusCode { get; }
     public string? ServerCode { get; }
     public string? UserMessage { get; }
+
+    public StripeStoreException(StripeStoreErrorKind kind, HttpStatusCode? statusCode, string? serverCode, string? userMessage, Exception? inner = null)
+        : base(userMessage ?? serverCode ?? kind.ToString(), inner)
+    {
+        Kind = kind;
+        StatusCode = statusCode;
+        ServerCode = serverCode;
+        UserMessage = userMessage;
+    }
 }

@@ -25,3 +25,38 @@ public sealed record StripeRestoreVerifyResponse(
 public sealed record StripeMergeResponse(
     [property: JsonPropertyName("merged")] int Merged = 0,
     [property: JsonPropertyName("entitlement")] StripeEntitlementResponse? Entitlement = null);
+
+public sealed record StripeCatalogPriceEntry(
+    [property: JsonPropertyName("priceId")] string? PriceId = null);
+
+/// <summary>An offer on the store shelf; <c>Badge</c> is null for offers without one.</summary>
+public sealed record StripeProductOffer(
+    string ProductId,
+    StripeProductKind Kind,
+    string Title,
+    string PriceLabel,
+    string Subtitle,
+    string? Badge = null);
+
+public sealed record StripeCheckoutSession(string SessionId, Uri Url);
+
+public sealed record StripeEntitlementResponse(
+    [property: JsonPropertyName("pro")] StripeProEntitlement? Pro = null,
+    [property: JsonPropertyName("items")] IReadOnlyList<string>? Items = null)
+{
+    public IReadOnlyList<string> SafeItems => Items ?? Array.Empty<string>();
+}
+
+/// <summary>The Pro entitlement: a product and its end; no end means lifetime.</summary>
+public sealed record StripeProEntitlement(
+    [property: JsonPropertyName("product")] string Product = "",
+    [property: JsonPropertyName("expiresAtMs")] long? ExpiresAtMs = null)
+{
+    [JsonIgnore]
+    public bool IsLifetime => ExpiresAtMs is null;
+
+    [JsonIgnore]
+    public DateTimeOffset? Expires => ExpiresAtMs is { } ms ? DateTimeOffset.FromUnixTimeMilliseconds(ms) : null;
+
+    public bool IsActiveAt(long nowMs) => IsLifetime || ExpiresAtMs > nowMs;
+}
