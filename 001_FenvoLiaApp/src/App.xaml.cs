@@ -1315,7 +1315,7 @@ public partial class App : Application
             return new FishSpendResult(FishSpendOutcomeKind.Unavailable, null, null, "uninitialized");
         var result = await _fish.SpendFishAsync(itemId);
         // AlreadyOwned also re-applies, so an item owned elsewhere shows up locally.
-        if (result.Kind is FishSpendOutcomeKind.Spent or FishSpendOutcomeKind.AlreadyOwned)
+        if (result.Kind is FishSpendOutcomeKind.Succeeded or FishSpendOutcomeKind.AlreadyOwned)
         {
             ApplyFurnitureAndWandPreferences();
             ApplyActiveSkinToStage();
@@ -1346,7 +1346,7 @@ public partial class App : Application
         TrackPaywallEvent("tap_buy", productId);
         EnsureFishSignerAttached();
         if (_fish == null || !_fish.HasSigner)
-            throw new StripeStoreException(StripeStoreErrorKind.NotReady, null, "uninitialized",
+            throw new StripeStoreException(StripeStoreErrorKind.Uninitialized, null, "uninitialized",
                 FenvoLia.Core.L10n.WinL10n.Get("store.errNotReady"), null);
         var session = await _fish.CreateStripeCheckoutAsync(productId);
         // The time is stamped only after a session was created. A failed checkout therefore does

@@ -208,7 +208,7 @@ internal sealed class FishCoordinator : IDisposable
         // does not change which client this spend uses.
         var client = _client;
         if (client == null)
-            return new FishSpendResult(FishSpendOutcomeKind.Retry, null, null, "uninitialized");
+            return new FishSpendResult(FishSpendOutcomeKind.Offline, null, null, "uninitialized");
 
         var entered = false;
         try
@@ -228,7 +228,7 @@ internal sealed class FishCoordinator : IDisposable
                 catch (Exception ex)
                 {
                     ProbeLog.Write("fish spend standalone register failed: " + ex.Message);
-                    return new FishSpendResult(FishSpendOutcomeKind.Retry, null, null, "register_failed");
+                    return new FishSpendResult(FishSpendOutcomeKind.Offline, null, null, "register_failed");
                 }
             }
 
@@ -245,15 +245,15 @@ internal sealed class FishCoordinator : IDisposable
             if (FishCatalog == null)
             {
                 return summaryStatus == SummaryFetchStatus.Disabled
-                    ? new FishSpendResult(FishSpendOutcomeKind.StillUnavailable, null, null, "disabled")
-                    : new FishSpendResult(FishSpendOutcomeKind.Retry, null, null, "catalog_fetch_failed");
+                    ? new FishSpendResult(FishSpendOutcomeKind.Unavailable, null, null, "disabled")
+                    : new FishSpendResult(FishSpendOutcomeKind.Offline, null, null, "catalog_fetch_failed");
             }
 
             var item = GetCatalogItem(itemId);
             if (item == null)
-                return new FishSpendResult(FishSpendOutcomeKind.StillUnavailable, null, null, "item_unavailable");
+                return new FishSpendResult(FishSpendOutcomeKind.Unavailable, null, null, "item_unavailable");
 
-            // The request id is keyed by item id and price. A spend repeated after a Retry can
+            // The request id is keyed by item id and price. A spend repeated after Offline can
             // reuse it while the tracker still holds it.
             var requestId = _spendTracker.GetOrCreate(item.Id, item.Price);
             var result = await client.SpendAsync(item.Id, item.Price, requestId, ct);
@@ -263,7 +263,7 @@ internal sealed class FishCoordinator : IDisposable
             var nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             switch (result.Kind)
             {
-                case FishSpendOutcomeKind.Success:
+                case FishSpendOutcomeKind.Succeeded:
                 {
                     if (result.Response != null)
                     {
@@ -273,9 +273,9 @@ internal sealed class FishCoordinator : IDisposable
                     await FetchSummaryLockedAsync();
                     break;
                 }
-                // Retry and Disposed skip the summary fetch. Every other non-success outcome
+                // Offline and Disposed skip the summary fetch. Every other non-success outcome
                 // refetches so the balance and catalog reflect the server's view.
-                case FishSpendOutcomeKind.Retry:
+                case FishSpendOutcomeKind.Offline:
                 case FishSpendOutcomeKind.Disposed:
                     break;
                 default:
@@ -287,7 +287,7 @@ internal sealed class FishCoordinator : IDisposable
         }
         catch (OperationCanceledException)
         {
-            return new FishSpendResult(FishSpendOutcomeKind.Retry, null, null, "cancelled");
+            return new FishSpendResult(FishSpendOutcomeKind.Offline, null, null, "cancelled");
         }
         catch (ObjectDisposedException)
         {
@@ -348,7 +348,7 @@ internal sealed class FishCoordinator : IDisposable
             priceId = fallbackId;
         // Neither the remote map nor the fallback produced a usable price id.
         if (string.IsNullOrWhiteSpace(priceId))
-            throw new StripeStoreException(StripeStoreErrorKind.PriceNotConfigured, null, "price_not_configured", WinL10n.Get("store.errUnavailableItem"));
+            throw new StripeStoreException(StripeStoreErrorKind.InvalidRequest, null, "price_not_configured", WinL10n.Get("store.errUnavailableItem"));
         var session = await client.CheckoutAsync(priceId, ct);
         return session;
     }
@@ -421,7 +421,7 @@ internal sealed class FishCoordinator : IDisposable
         var pending = _outbox.Load(ts);
         var fact = FishFact.CreateWindowsIdleBreak(endedAt);
         // A rejected enqueue returns 0 and raises no change event.
-        if (!_outbox.Enqueue(fact, ts, idleBreakBonus: 22, forestAction: 8)) return 0;
+        if (!_outbox.Enqueue(fact, ts, sleepStartHour: 22, sleepEndHour: 8)) return 0;
         ProbeLog.Write("fish enqueue idleBreak id=" + fact.Id);
         var preview = _cache.EstimateFactAward(pending, fact, ts, tzOffsetMin, ResolveProOverride());
         Changed?.Invoke();
@@ -599,7 +599,7 @@ internal sealed class FishCoordinator : IDisposable
         catch (RelayException rex) when (rex.Status == System.Net.HttpStatusCode.ServiceUnavailable
             && string.Equals(rex.Code, "disabled", StringComparison.OrdinalIgnoreCase))
         {
-            // Clearing the catalog makes SpendFishAsync answer StillUnavailable instead of
+            // Clearing the catalog makes SpendFishAsync answer Unavailable instead of
             // spending against a stale list.
             _fishCatalog = null;
             ProbeLog.Write("fish summary disabled: " + rex.Message);

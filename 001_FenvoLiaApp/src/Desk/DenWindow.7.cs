@@ -42,7 +42,7 @@ internal sealed partial class DenWindow : Window
 
     /// <summary>
     /// Redeems the locked item through the RedeemWithFishRequested handler and turns each outcome
-    /// into a feedback message. Only Success and AlreadyOwned clear the selection and equip the
+    /// into a feedback message. Only Succeeded and AlreadyOwned clear the selection and equip the
     /// item; every other outcome keeps it so the user can retry.
     /// </summary>
     private async Task RedeemLockedSelectionAsync(LockedSelection sel)
@@ -66,7 +66,7 @@ internal sealed partial class DenWindow : Window
             FishSpendResult result = await RedeemWithFishRequested(sel.ItemId);
             switch (result.Kind)
             {
-                case FishSpendOutcomeKind.Success:
+                case FishSpendOutcomeKind.Succeeded:
                     // Prefers the amount the response reports and falls back to the listed price,
                     // then to 0. For example, a null response for an item listed at 40 reports 40
                     // spent.

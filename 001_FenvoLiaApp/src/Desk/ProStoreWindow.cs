@@ -996,7 +996,7 @@ internal sealed class ProStoreWindow : Window
       var result = await _redeemWithFish(offer.ProductId);
       switch (result.Kind)
       {
-        case FishSpendOutcomeKind.Success:
+        case FishSpendOutcomeKind.Succeeded:
           // The server's spent amount is preferred. If it is absent, the advertised catalog price
           // is used, then zero.
           int spent = result.Response?.Spent ?? FishCatalogDefaults.FindAvailableServerItem(offer.ProductId, _snap.FishCatalog)?.Price ?? 0;
@@ -1014,19 +1014,19 @@ internal sealed class ProStoreWindow : Window
           _statusMessage = WinL10n.Format("fish.errPriceChanged", result.NewPrice ?? 0);
           _statusIsPositive = false;
           break;
-        case FishSpendOutcomeKind.InsufficientBalance:
+        case FishSpendOutcomeKind.Insufficient:
           _statusMessage = WinL10n.Get("fish.errInsufficient");
           _statusIsPositive = false;
           break;
-        case FishSpendOutcomeKind.PaidBalanceBlocked:
+        case FishSpendOutcomeKind.Paused:
           _statusMessage = WinL10n.Get("fish.errPaused");
           _statusIsPositive = false;
           break;
-        case FishSpendOutcomeKind.ItemUnavailable:
+        case FishSpendOutcomeKind.Unavailable:
           _statusMessage = WinL10n.Get("fish.errUnavailable");
           _statusIsPositive = false;
           break;
-        case FishSpendOutcomeKind.NetworkError:
+        case FishSpendOutcomeKind.Offline:
           _statusMessage = WinL10n.Get("fish.errOffline");
           _statusIsPositive = false;
           break;

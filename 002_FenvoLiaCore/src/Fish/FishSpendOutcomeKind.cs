@@ -14,5 +14,7 @@ public enum FishSpendOutcomeKind
     Paused,
     Unavailable,
     Offline,
-    Failed
+    Failed,
+    /// <summary>The spend was not tried because the app's fish service was shutting down.</summary>
+    Disposed
 }

@@ -11,7 +11,9 @@ public enum StripeStoreErrorKind
     Unavailable,
     InvalidResponse,
     InvalidRequest,
-    ServerError
+    ServerError,
+    /// <summary>No signed store client yet (not attached to the relay), so nothing was sent.</summary>
+    Uninitialized
 }
 
 public enum StripeEnvironment
