@@ -79,10 +79,10 @@ internal static class Screens
             var work = s.WorkingArea;
             var bounds = s.Bounds;
             monitors.Add(new ScreenMonitor(
-                Left: work.Left / k,
-                Right: work.Right / k,
+                WorkLeft: work.Left / k,
+                WorkRight: work.Right / k,
                 WorkBottom: work.Bottom / k,
-                BoundsBottom: bounds.Bottom / k,
+                FullBottom: bounds.Bottom / k,
                 CanCoverTaskbar: canCoverTaskbar));
         }
         return monitors.Count > 0
@@ -90,10 +90,10 @@ internal static class Screens
             :
             [
                 new ScreenMonitor(
-                    Left: SystemParameters.WorkArea.Left,
-                    Right: SystemParameters.WorkArea.Right,
+                    WorkLeft: SystemParameters.WorkArea.Left,
+                    WorkRight: SystemParameters.WorkArea.Right,
                     WorkBottom: SystemParameters.WorkArea.Bottom,
-                    BoundsBottom: SystemParameters.PrimaryScreenHeight,
+                    FullBottom: SystemParameters.PrimaryScreenHeight,
                     CanCoverTaskbar: canCoverTaskbar),
             ];
     }
