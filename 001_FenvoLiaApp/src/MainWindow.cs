@@ -11,6 +11,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
 using FenvoLia.App.Platform;
+using FenvoLia.App.Player;
 using FenvoLia.Core.Clips;
 using FenvoLia.Core.Motion;
 using System.Windows.Media.Animation;

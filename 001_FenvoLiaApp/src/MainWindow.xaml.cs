@@ -16,6 +16,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using FenvoLia.App;
 using FenvoLia.App.Platform;
+using FenvoLia.App.Player;
 using FenvoLia.Core.Clips;
 using FenvoLia.Core.Motion;
 

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using FenvoLia.App.Player;
-using FenvoLia.App.Rendering;
 using FenvoLia.Core.Clips;
 using Vortice.MediaFoundation;
 
