@@ -288,7 +288,7 @@ public sealed class MetricsClient
             }
             if (batch.Count == 0) return 0;
             // The payload carries no event ids. Ids only match acknowledgements locally.
-            var body = new { anonId, events = batch.Select(e => new { event_ = e.Event, ts = e.Ts, props = e.Props }).ToArray() };
+            var body = new { anonId, events = batch.Select(e => new { @event = e.Event, ts = e.Ts, props = e.Props }).ToArray() };
             var url = new Uri(_baseUrl, "/v1/m");
             using var req = new HttpRequestMessage(HttpMethod.Post, url)
             {
