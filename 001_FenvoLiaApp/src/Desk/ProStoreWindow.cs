@@ -10,7 +10,6 @@ using FenvoLia.App.Platform;
 using FenvoLia.Core.Desk;
 using FenvoLia.Core.Fish;
 using FenvoLia.Core.L10n;
-using FenvoLia.Core.Pairing;
 using FenvoLia.Core.Store;
 
 namespace FenvoLia.App.Desk;
@@ -266,7 +265,7 @@ internal sealed class ProStoreWindow : Window
     {
       if (_snap.StripePro?.IsLifetime == true)
         statusText = WinL10n.Get("store.subLifetime");
-      else if (_snap.StripePro?.Expires is { } exp)
+      else if (_snap.StripePro?.ExpiresAtMs is { } exp)
       {
         // Expires is Unix time in milliseconds and is shown as a local date.
         var dt = DateTimeOffset.FromUnixTimeMilliseconds(exp).ToLocalTime();
@@ -292,8 +291,7 @@ internal sealed class ProStoreWindow : Window
       var line = FishPriceUi.BuildBalancePill(
         fd.Paused ? WinL10n.Format("tray.fishPaused", fd.TodayAwarded)
           : _snap.IsPro ? WinL10n.Format("store.fishBalancePillPro", fd.Balance, fd.TodayAwarded, fd.TodayCap)
-          : WinL10n.Format("store.fishBalancePill", fd.Balance, fd.TodayAwarded, fd.TodayCap),
-        addTopMargin: false);
+          : WinL10n.Format("store.fishBalancePill", fd.Balance, fd.TodayAwarded, fd.TodayCap));
       line.Margin = new Thickness(0, 0, 0, 12);
       line.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
       _root.Children.Add(line);
@@ -302,10 +300,10 @@ internal sealed class ProStoreWindow : Window
     // A null offer list is treated as empty, which shows the "sales closed" card to non-Pro users.
     var visibleOffers = _snap.VisibleOffers ?? Array.Empty<StripeProductOffer>();
     var proOffers = visibleOffers
-      .Where(o => o.Kind is StripeProductKind.ProDurationMonthly or StripeProductKind.ProDurationYearly)
+      .Where(o => o.Kind is StripeProductKind.Subscription or StripeProductKind.Lifetime)
       .ToList();
     var companionOffers = visibleOffers
-      .Where(o => o.Kind == StripeProductKind.Companion)
+      .Where(o => o.Kind == StripeProductKind.Item)
       .ToList();
 
     // ---- restore / provider-error guidance ----
@@ -539,7 +537,7 @@ internal sealed class ProStoreWindow : Window
     row.Children.Add(badge);
     string description;
     if (_snap.StripePro?.IsLifetime == true) description = WinL10n.Get("store.proLifetimeLabel");
-    else if (_snap.StripePro?.Expires is { } exp)
+    else if (_snap.StripePro?.ExpiresAtMs is { } exp)
     {
       var dt = DateTimeOffset.FromUnixTimeMilliseconds(exp).ToLocalTime();
       description = WinL10n.Format("store.proExpiresLabel", $"{dt:yyyy-MM-dd}");
@@ -1092,7 +1090,7 @@ internal sealed class ProStoreWindow : Window
       _statusIsPositive = false;
       // Only a pairing-repair error swaps the banner button to the pair action; every other store
       // error shows the text alone.
-      _statusNeedsRepair = ex.Kind == StripeStoreErrorKind.PairingRepairNeeded;
+      _statusNeedsRepair = ex.Kind == StripeStoreErrorKind.AuthRequired;
       _checkoutOpened = false;
     }
     catch (Exception ex)
