@@ -265,7 +265,7 @@ internal sealed class ProStoreWindow : Window
     {
       if (_snap.StripePro?.IsLifetime == true)
         statusText = WinL10n.Get("store.subLifetime");
-      else if (_snap.StripePro?.ExpiresAtMs is { } exp)
+      else if (_snap.StripePro?.Expires is { } exp)
       {
         // Expires is Unix time in milliseconds and is shown as a local date.
         var dt = DateTimeOffset.FromUnixTimeMilliseconds(exp).ToLocalTime();
@@ -537,7 +537,7 @@ internal sealed class ProStoreWindow : Window
     row.Children.Add(badge);
     string description;
     if (_snap.StripePro?.IsLifetime == true) description = WinL10n.Get("store.proLifetimeLabel");
-    else if (_snap.StripePro?.ExpiresAtMs is { } exp)
+    else if (_snap.StripePro?.Expires is { } exp)
     {
       var dt = DateTimeOffset.FromUnixTimeMilliseconds(exp).ToLocalTime();
       description = WinL10n.Format("store.proExpiresLabel", $"{dt:yyyy-MM-dd}");

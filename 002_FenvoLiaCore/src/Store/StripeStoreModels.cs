@@ -47,16 +47,13 @@ public sealed record StripeEntitlementResponse(
     public IReadOnlyList<string> SafeItems => Items ?? Array.Empty<string>();
 }
 
-/// <summary>The Pro entitlement: a product and its end; no end means lifetime.</summary>
+/// <summary>The Pro entitlement: a product and its end (Unix ms); no end means lifetime.</summary>
 public sealed record StripeProEntitlement(
     [property: JsonPropertyName("product")] string Product = "",
-    [property: JsonPropertyName("expiresAtMs")] long? ExpiresAtMs = null)
+    [property: JsonPropertyName("expiresAtMs")] long? Expires = null)
 {
     [JsonIgnore]
-    public bool IsLifetime => ExpiresAtMs is null;
+    public bool IsLifetime => Expires is null;
 
-    [JsonIgnore]
-    public DateTimeOffset? Expires => ExpiresAtMs is { } ms ? DateTimeOffset.FromUnixTimeMilliseconds(ms) : null;
-
-    public bool IsActiveAt(long nowMs) => IsLifetime || ExpiresAtMs > nowMs;
+    public bool IsActiveAt(long nowMs) => IsLifetime || Expires > nowMs;
 }
