@@ -46,9 +46,9 @@ internal sealed class FestivalOverlay : IDisposable
         _season = season;
         _phase = phase;
 
-        // Seasons below the fog-freezing phase count as inactive, so the overlay stops here but
+        // Seasons below the ambient-decor phase count as inactive, so the overlay stops here but
         // keeps the new season and phase; IsActive then reads false because the timer is null.
-        if (season == FestivalSeason.None || phase < FestivalWarmupPhase.FogFreezing)
+        if (season == FestivalSeason.None || phase < FestivalWarmupPhase.AmbientDecor)
         {
             Stop();
             return;
@@ -93,7 +93,7 @@ internal sealed class FestivalOverlay : IDisposable
         _sim.ImpulseOrnament(140);
         // Every active season gets the ornament impulse, but only winter also sprays snow clumps
         // from the shake origin.
-        if (_season == FestivalSeason.Winter)
+        if (_season == FestivalSeason.Christmas)
             _sim.SpawnSnowClumps(originX, originY, 16, 90);
     }
 
@@ -172,7 +172,7 @@ internal sealed class FestivalOverlay : IDisposable
 
         // The floor sits 6 DIP above the window's bottom edge, which keeps settled flakes in view.
         double floor = _win.Height - 6;
-        bool fogPass = _season == FestivalSeason.SpringFestival;
+        bool fogPass = _season == FestivalSeason.ChineseNewYear;
 
         _sim.Step(dt, _win.Width, _win.Height, floor, fogPass);
 
@@ -181,7 +181,7 @@ internal sealed class FestivalOverlay : IDisposable
         _canvas.Children.Clear();
 
         double fog = _sim.FlurryIntensity;
-        bool paintSnow = _season == FestivalSeason.Winter;
+        bool paintSnow = _season == FestivalSeason.Christmas;
 
         foreach (var flake in _sim.Flakes)
         {
