@@ -246,8 +246,8 @@ public partial class App : Application
         _furniture = new Furniture(_stage, () => Screens.Scale(_stage), AppStore.Dir);
         _furniture.StyleChanged += () => _desk?.OnFurnitureChanged();
         _furniture.Moved += (kind, dx) => _desk?.OnFurnitureMoved(kind, dx);
-        _furniture.BallClicked += () => _sound?.Play(SoundCueKind.BallCountdown);
-        _furniture.BallBrushed += () => _sound?.Play(SoundCueKind.BallCountdown);
+        _furniture.BallClicked += () => _sound?.Play(SoundCueKind.Ball);
+        _furniture.BallBrushed += () => _sound?.Play(SoundCueKind.Ball);
         _furniture.TreeCardSnapshotProvider = () =>
         {
             var petOnWin = IsPetOnPc();
@@ -375,6 +375,7 @@ public partial class App : Application
             if (!welcome) _desk.PetEnsureHere();
         }
         RefreshAllUi();
+        StartFestivalOverlay();
         // ApplicationIdle lets startup finish rendering the stage and tray before the onboarding
         // window opens.
         if (welcome) Dispatcher.InvokeAsync(() => ShowOnboarding(false), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
@@ -985,7 +986,7 @@ public partial class App : Application
                 RefreshAllUi();
             };
             _denWindow.SoundSettingsChanged += (_, _) => RefreshAllUi();
-            _denWindow.SoundPreviewRequested += () => _sound?.Play(SoundCueKind.Preview, true);
+            _denWindow.SoundPreviewRequested += () => _sound?.Play(SoundCueKind.Pat, true);
             _denWindow.CheckUpdatesRequested += () => _ = _updater?.CheckForUpdatesAsync(true);
             _denWindow.ApplyUpdateRequested += () => _updater?.ApplyAndRestart();
             _denWindow.PrimaryUpdateRequested += TriggerPrimaryUpdate;
@@ -1035,40 +1036,40 @@ public partial class App : Application
         var resolvedSkin = SkinClipResolver.Resolve(activeSkin, assetsPath, _avatarPacks, _skinPacks);
         var avatarSkin = resolvedSkin.EffectiveSkinId;
         return new DenSnapshot(
-            Paired: _controller is not null,
-            IsPetOnPc: isPetOnPc,
-            StatusText: status,
-            AwayPlace: awayPlace,
+            IsPaired: _controller is not null,
+            IsOnPc: isPetOnPc,
+            PlaceLabel: status,
+            AwayPlaceLabel: awayPlace,
             ActiveSkinId: activeSkin,
             IsPro: _fish?.IsPro ?? false,
             FollowYouEnabled: _controller?.FollowYouEnabled ?? false,
             PassThroughMode: _prefs.PassThroughMode,
-            MetricsOptedIn: _metrics?.IsEnabled ?? true,
-            PetHidden: IsUserHidden,
-            IsPaused: pausedNow,
-            NextReminder: BuildNextReminderText(now),
-            TodayCounts: tally,
+            MetricsEnabled: _metrics?.IsEnabled ?? true,
+            IsHidden: IsUserHidden,
+            RemindersPaused: pausedNow,
+            NextReminderLine: BuildNextReminderText(now),
+            Today: tally,
             Fish: fish,
-            PairedDevicesSummary: pairedSummary,
-            AppVersion: "win " + (appVersion),
-            SedentarySeconds: sedMinutes,
-            SedentaryThresholdMinutes: sedThreshold,
-            SnackGoal: 12,
+            DeviceSummary: pairedSummary,
+            BuildStamp: "win " + (appVersion),
+            SedentaryMinutes: sedMinutes,
+            SedentaryThreshold: sedThreshold,
+            StandGoal: 12,
             OwnedItems: _fish?.OwnedItems,
             TodayWaterMl: waterMl,
             DrinkGoalMl: planner?.DrinkGoalMl ?? 2000,
             SedentaryEnabled: planner?.SedentaryEnabled ?? true,
             SleepStartMinute: planner?.SleepStartMinute ?? 1380,
             SleepEndMinute: planner?.SleepEndMinute ?? 300,
-            AvatarPacks: _avatarPacks?.LoadInstalled(),
-            AvatarSkinId: avatarSkin,
-            LaunchAtLogin: AutoStart.IsEnabled(),
-            Update: _updater?.Status,
-            AwaitingStretchArrival: _desk?.IsAwaitingStretchArrival == true,
+            CustomAvatars: _avatarPacks?.LoadInstalled(),
+            StageEffectiveSkinId: avatarSkin,
+            AutoStartEnabled: AutoStart.IsEnabled(),
+            UpdateStatus: _updater?.Status,
+            IsAwaitingStretchArrival: _desk?.IsAwaitingStretchArrival == true,
             FishCatalog: _fish?.FishCatalog,
-            FreeNearCapHintShown: ShouldShowFreeNearCapHint(fish),
+            ShowFreeNearCapHint: ShouldShowFreeNearCapHint(fish),
             FestivalEvents: _fish?.FestivalEvents,
-            ManualWandPlaying: _playground?.ManualWandActive == true);
+            IsManualWandActive: _playground?.ManualWandActive == true);
     }
 
     private bool ShouldShowFreeNearCapHint(FishDisplayState fish)
@@ -1523,6 +1524,7 @@ public partial class App : Application
         _drinkKey?.Dispose(); _drinkKey = null;
         _passThroughKey?.Dispose(); _passThroughKey = null;
         _playground?.Dispose();
+        StopFestivalOverlay();
         // Stop is not awaited here. OnExit stops the controller again with a bounded wait.
         _ = _controller?.StopAsync();
         _furniture?.DismissTreeCard();
@@ -1554,6 +1556,7 @@ public partial class App : Application
         _drinkKey?.Dispose(); _drinkKey = null;
         _passThroughKey?.Dispose(); _passThroughKey = null;
         _playground?.Dispose();
+        StopFestivalOverlay();
         if (_controller != null)
         {
             var c = _controller;
