@@ -26,7 +26,7 @@ internal sealed record DenSnapshot(
     bool IsHidden,
     bool RemindersPaused,
     string NextReminderLine,
-    (int Steps, int Cups, int AffirmationIndex) Today,
+    (int Stands, int Stretches, int Water) Today,
     FishDisplayState Fish,
     string DeviceSummary,
     string BuildStamp,

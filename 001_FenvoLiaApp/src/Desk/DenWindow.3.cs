@@ -3,8 +3,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using FenvoLia.App.Platform;
 using FenvoLia.Core;
-using FenvoLia.Core.Cloud;
 using FenvoLia.Core.Desk;
 using FenvoLia.Core.Fish;
 using FenvoLia.Core.L10n;
@@ -291,9 +291,9 @@ internal sealed partial class DenWindow : Window
                         OnInk,
                         () =>
                         {
-                            // Fire-and-forget: PerformRedeemAsync owns busy state and feedback,
+                            // Fire-and-forget: RedeemLockedSelectionAsync owns busy state and feedback,
                             // and this closure ignores the returned task.
-                            _ = PerformRedeemAsync(sel);
+                            _ = RedeemLockedSelectionAsync(sel);
                         },
                         36).Item1;
                     redeemButton.IsEnabled = interactive;

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using FenvoLia.App;
+using FenvoLia.App.Platform;
 using FenvoLia.Core.Avatar;
 using FenvoLia.Core.Desk;
 using FenvoLia.Core.L10n;
@@ -446,7 +447,7 @@ internal sealed partial class DenWindow : Window
     private UIElement BuildLilyShelfCard(DenResponsiveMetrics m)
     {
         var stage = _prefs.ParsedLilyEasterEggStage;
-        // Both confiscated stages (InitedFish and InitedLily) dim the art and replace the one-fish
+        // Both confiscated stages (ConfiscatedFirst and ConfiscatedSecond) dim the art and replace the one-fish
         // price pill with the confiscated pill.
         var inited = LilyEasterEggPolicy.IsConfiscated(stage);
         var petName = CurrentPetDisplayName();
@@ -455,9 +456,9 @@ internal sealed partial class DenWindow : Window
         // Any stage not listed, including later stages, falls to the "claimed" subtitle.
         var sub = stage switch
         {
-            LilyEasterEggStage.InitialLilyOffer => WinL10n.Format("den.lilySubPrice", 1),
-            LilyEasterEggStage.InitedFish or LilyEasterEggStage.InitedLily => WinL10n.Format("den.lilySubConfiscated", petName),
-            LilyEasterEggStage.LilyClaimed => WinL10n.Get("den.lilySubOfferGrass"),
+            LilyEasterEggStage.Initial => WinL10n.Format("den.lilySubPrice", 1),
+            LilyEasterEggStage.ConfiscatedFirst or LilyEasterEggStage.ConfiscatedSecond => WinL10n.Format("den.lilySubConfiscated", petName),
+            LilyEasterEggStage.OfferCatGrass => WinL10n.Get("den.lilySubOfferGrass"),
             _ => WinL10n.Get("den.lilySubClaimed")
         };
 

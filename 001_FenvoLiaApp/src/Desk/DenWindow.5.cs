@@ -7,18 +7,10 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using FenvoLia.App.CareNudge;
 using FenvoLia.App.Platform;
-using FenvoLia.App.StickyNotes;
-using FenvoLia.App.Tasks;
-using FenvoLia.Core.Alarms;
-using FenvoLia.Core.Care;
 using FenvoLia.Core.Desk;
 using FenvoLia.Core.L10n;
-using FenvoLia.Core.Notes;
-using FenvoLia.Core.Notes.Tasks;
-using FenvoLia.Core.Notes.Tasks.Reminders;
-using FenvoLia.Core.Paths;
+using FenvoLia.Core.Settings;
 
 namespace FenvoLia.App.Desk;
 
@@ -89,7 +81,7 @@ internal sealed partial class DenWindow
             leftBtns.VerticalAlignment = VerticalAlignment.Center;
             var download = PillButton(
                 WinL10n.Get("update.actionDownload"), Cocoa, OnInk,
-                () => PrimaryUpdateRequested?.Invoke(), 32).button;
+                () => PrimaryUpdateRequested?.Invoke(), 32).Button;
             download.Margin = new Thickness(0, 0, 10, 0);
             leftBtns.Children.Add(download);
             var changelogText = Text(WinL10n.Get("update.actionChangelog"), 12, FontWeights.Bold, Ink);
@@ -157,7 +149,7 @@ internal sealed partial class DenWindow
             var card = new DockPanel();
             var restart = PillButton(
                 WinL10n.Get("update.actionRestart"), Cocoa, OnInk,
-                () => ApplyUpdateRequested?.Invoke(), 34).button;
+                () => ApplyUpdateRequested?.Invoke(), 34).Button;
             restart.Margin = new Thickness(10, 0, 0, 0);
             DockPanel.SetDock(restart, Dock.Right);
             card.Children.Add(restart);
@@ -196,7 +188,7 @@ internal sealed partial class DenWindow
             PillFill,
             Ink,
             () => CheckUpdatesRequested?.Invoke(),
-            32).button;
+            32).Button;
         // The button is disabled while a check is running so another check cannot be started; it
         // is dimmed to show this.
         check.IsEnabled = !checking;
@@ -291,7 +283,7 @@ internal sealed partial class DenWindow
         var titleTb = CreateSettingsHeaderTitle();
         // Inline and Stacked use the regular tab bar, the other modes the compact one. Only the
         // bar the mode needs is built here, and the other argument is passed as null.
-        var usesRegularTabs = mode is SettingsStickyHeaderMode.Inline or SettingsStickyHeaderMode.Stacked;
+        var usesRegularTabs = mode is SettingsStickyHeaderMode.SingleRowRegular or SettingsStickyHeaderMode.TwoRowRegular;
         var tabBar = BuildSettingsTabBar(compact: !usesRegularTabs);
         ApplySettingsStickyHeader(mode, titleTb, usesRegularTabs ? tabBar : null, usesRegularTabs ? null : tabBar);
     }
@@ -303,9 +295,9 @@ internal sealed partial class DenWindow
         Border? compactTabBar)
     {
         _settingsHeaderMode = mode;
-        var useCompactTabs = mode is SettingsStickyHeaderMode.Compact
-            or SettingsStickyHeaderMode.Wrapped
-            or SettingsStickyHeaderMode.Scrolled;
+        var useCompactTabs = mode is SettingsStickyHeaderMode.SingleRowCompact
+            or SettingsStickyHeaderMode.TwoRowCompact
+            or SettingsStickyHeaderMode.TwoRowCompactScrollable;
         var activeTabBar = useCompactTabs
             ? compactTabBar
             : regularTabBar;
@@ -317,7 +309,7 @@ internal sealed partial class DenWindow
         }
 
         UIElement header;
-        if (mode is SettingsStickyHeaderMode.Inline or SettingsStickyHeaderMode.Compact)
+        if (mode is SettingsStickyHeaderMode.SingleRowRegular or SettingsStickyHeaderMode.SingleRowCompact)
         {
             var inlineGrid = new Grid();
             inlineGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -351,7 +343,7 @@ internal sealed partial class DenWindow
             activeTabBar.HorizontalAlignment = HorizontalAlignment.Left;
             // Scrolled mode wraps the bar in a horizontal scroll viewer because even compact tabs
             // do not fit the width.
-            if (mode == SettingsStickyHeaderMode.Scrolled)
+            if (mode == SettingsStickyHeaderMode.TwoRowCompactScrollable)
             {
                 wrappedHeader.Children.Add(new ScrollViewer
                 {

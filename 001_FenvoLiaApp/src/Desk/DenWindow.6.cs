@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using FenvoLia.Core.L10n;
+using FenvoLia.App.Platform;
 
 namespace FenvoLia.App.Desk
 {

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
+using FenvoLia.App.Platform;
 using FenvoLia.Core.Desk;
 using FenvoLia.Core.Fish;
 using FenvoLia.Core.L10n;

@@ -10,11 +10,12 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using FenvoLia.App.Win;
+using FenvoLia.App.Platform;
 using FenvoLia.Core.Desk;
 using FenvoLia.Core.Fish;
 using FenvoLia.Core.L10n;
 using FenvoLia.Core.Reminders;
+using FenvoLia.Core.Settings;
 using FenvoLia.Core.Store;
 using WpfButton = System.Windows.Controls.Button;
 using WpfBrush = System.Windows.Media.Brush;
@@ -27,7 +28,6 @@ using WpfStackPanel = System.Windows.Controls.StackPanel;
 using WpfTextBlock = System.Windows.Controls.TextBlock;
 using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfToolTip = System.Windows.Controls.ToolTip;
-using VDescriptions = FenvoLia.Core.VirtualPet.VirtualPetDescriptions;
 using WpfGrid = System.Windows.Controls.Grid;
 using WpfBorder = System.Windows.Controls.Border;
 using WpfMouseButtonEventHandler = System.Windows.Input.MouseButtonEventHandler;
@@ -332,7 +332,7 @@ internal sealed partial class DenWindow : Window
         _stageFishPill.MouseLeave += (_, _) => AnimatePillScale(pillScale, 1.0);
         _stageFishPill.MouseLeftButtonDown += (_, _) =>
         {
-            _previewLine = WinL10n.Get("den.toast.fish # = 🐟");
+            _previewLine = WinL10n.Get("den.toast.fish");
             RebuildAll();
         };
         FishPriceUi.AttachHowToEarnToolTip(_stageFishPill);

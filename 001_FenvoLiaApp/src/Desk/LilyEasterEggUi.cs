@@ -13,6 +13,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Threading;
 using System.Threading.Tasks;
+using FenvoLia.App.Platform;
 using FenvoLia.Core;
 using FenvoLia.Core.Desk;
 using FenvoLia.Core.L10n;
@@ -65,7 +66,7 @@ namespace FenvoLia.App.Desk
             // No tilt once claimed or when system animation is off. The check runs only at attach
             // time, so a later change to the motion setting only stops new swings through the
             // check in AnimateAngle.
-            if (stage == LilyEasterEggStage.MochiQuestClaimed || ReduceMotion)
+            if (stage == LilyEasterEggStage.Claimed || ReduceMotion)
                 return;
 
             var rotate = new RotateTransform(0);
@@ -608,9 +609,9 @@ namespace FenvoLia.App.Desk
 
                 _bodyText.Text = _visualStage switch
                 {
-                    FenvoLia.Core.Desk.LilyEasterEggStage.MochiQuestInitial => WinL10n.Format("den.lilyBodyInitial", 1),
-                    FenvoLia.Core.Desk.LilyEasterEggStage.MochiQuestOfferLily or FenvoLia.Core.Desk.LilyEasterEggStage.MochiQuestNotForSale => WinL10n.Format("den.lilyBodyFirst", _petName),
-                    FenvoLia.Core.Desk.LilyEasterEggStage.MochiQuestOfferCatGrass => WinL10n.Format("den.lilyBodySecond", _visitorName),
+                    FenvoLia.Core.Desk.LilyEasterEggStage.Initial => WinL10n.Format("den.lilyBodyInitial", 1),
+                    FenvoLia.Core.Desk.LilyEasterEggStage.ConfiscatedFirst or FenvoLia.Core.Desk.LilyEasterEggStage.ConfiscatedSecond => WinL10n.Format("den.lilyBodyFirst", _petName),
+                    FenvoLia.Core.Desk.LilyEasterEggStage.OfferCatGrass => WinL10n.Format("den.lilyBodySecond", _visitorName),
                     _ => WinL10n.Get("den.lilyBodyClaimed")
                 };
                 _safetyNoteText.Visibility = showsGrass ? Visibility.Visible : Visibility.Collapsed;
@@ -625,7 +626,7 @@ namespace FenvoLia.App.Desk
 
             private UIElement BuildActionControl()
             {
-                if (_visualStage == FenvoLia.Core.Desk.LilyEasterEggStage.MochiQuestClaimed)
+                if (_visualStage == FenvoLia.Core.Desk.LilyEasterEggStage.Claimed)
                 {
                     if (!_catGrassPlaced && _canPlaceCatGrass)
                     {
@@ -650,8 +651,8 @@ namespace FenvoLia.App.Desk
 
                 string title = _visualStage switch
                 {
-                    FenvoLia.Core.Desk.LilyEasterEggStage.MochiQuestInitial => WinL10n.Format("den.lilyBtnRedeem", 1),
-                    FenvoLia.Core.Desk.LilyEasterEggStage.MochiQuestOfferLily or FenvoLia.Core.Desk.LilyEasterEggStage.MochiQuestNotForSale => WinL10n.Get("den.lilyBtnNotForSale"),
+                    FenvoLia.Core.Desk.LilyEasterEggStage.Initial => WinL10n.Format("den.lilyBtnRedeem", 1),
+                    FenvoLia.Core.Desk.LilyEasterEggStage.ConfiscatedFirst or FenvoLia.Core.Desk.LilyEasterEggStage.ConfiscatedSecond => WinL10n.Get("den.lilyBtnNotForSale"),
                     _ => WinL10n.Get("den.lilyBtnSwapCatGrass")
                 };
                 var btn = MakePillButton(title, HandlePrimaryAction);
@@ -666,10 +667,10 @@ namespace FenvoLia.App.Desk
                 if (_disposed || !_cardBorder.IsVisible) return;
                 switch (_visualStage)
                 {
-                    case FenvoLia.Core.Desk.LilyEasterEggStage.MochiQuestInitial: _ = RunBeat1Async(); break;
-                    case FenvoLia.Core.Desk.LilyEasterEggStage.MochiQuestOfferLily:
-                    case FenvoLia.Core.Desk.LilyEasterEggStage.MochiQuestNotForSale: HandleNotForSaleTap(); break;
-                    case FenvoLia.Core.Desk.LilyEasterEggStage.MochiQuestOfferCatGrass: _ = RunBeat3ClaimAsync(); break;
+                    case FenvoLia.Core.Desk.LilyEasterEggStage.Initial: _ = RunBeat1Async(); break;
+                    case FenvoLia.Core.Desk.LilyEasterEggStage.ConfiscatedFirst:
+                    case FenvoLia.Core.Desk.LilyEasterEggStage.ConfiscatedSecond: HandleNotForSaleTap(); break;
+                    case FenvoLia.Core.Desk.LilyEasterEggStage.OfferCatGrass: _ = RunBeat3ClaimAsync(); break;
                 }
             }
 
@@ -948,7 +949,7 @@ namespace FenvoLia.App.Desk
                 {
                     // With reduced motion the stage swaps at once with no vase exit or grass
                     // pop-in.
-                    _visualStage = FenvoLia.Core.Desk.LilyEasterEggStage.MochiQuestOfferCatGrass;
+                    _visualStage = FenvoLia.Core.Desk.LilyEasterEggStage.OfferCatGrass;
                     _isTransitioningToBeat3 = false;
                     SyncStaticUi();
                     return;
@@ -963,7 +964,7 @@ namespace FenvoLia.App.Desk
                 // fades its last frames.
                 if (!await DelayAsync(210, gen, ct)) return;
 
-                _visualStage = FenvoLia.Core.Desk.LilyEasterEggStage.MochiQuestOfferCatGrass;
+                _visualStage = FenvoLia.Core.Desk.LilyEasterEggStage.OfferCatGrass;
                 _isTransitioningToBeat3 = false;
                 SyncStaticUi();
 
@@ -1004,7 +1005,7 @@ namespace FenvoLia.App.Desk
                 // The claim callback's result decides whether the grass already counts as placed,
                 // which in turn hides or shows the place button.
                 _catGrassPlaced = _onClaimCatGrass();
-                _visualStage = FenvoLia.Core.Desk.LilyEasterEggStage.MochiQuestClaimed;
+                _visualStage = FenvoLia.Core.Desk.LilyEasterEggStage.Claimed;
                 SyncStaticUi();
 
                 // Green stays for the hop animation, or for 600 ms with reduced motion, then
