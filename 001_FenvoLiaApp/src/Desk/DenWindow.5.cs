@@ -281,7 +281,7 @@ internal sealed partial class DenWindow
         }
 
         var titleTb = CreateSettingsHeaderTitle();
-        // Inline and Stacked use the regular tab bar, the other modes the compact one. Only the
+        // The two regular modes use the regular tab bar, the other modes the compact one. Only the
         // bar the mode needs is built here, and the other argument is passed as null.
         var usesRegularTabs = mode is SettingsStickyHeaderMode.SingleRowRegular or SettingsStickyHeaderMode.TwoRowRegular;
         var tabBar = BuildSettingsTabBar(compact: !usesRegularTabs);
