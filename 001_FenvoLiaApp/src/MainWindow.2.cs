@@ -4,15 +4,8 @@ using System.Text.Json;
 using System.Collections.Generic;
 using FenvoLia.App.Desk;
 using FenvoLia.App.Platform;
-using FenvoLia.Core.Ai;
-using FenvoLia.Core.Batch;
-using FenvoLia.Core.Anim;
-using FenvoLia.Core.Characters;
-using FenvoLia.Core.Work;
 using FenvoLia.Core.Clips;
 using FenvoLia.Core.Motion;
-using FenvoLia.Core.Pet;
-using FenvoLia.Core.Persona;
 using FenvoLia.Core.Storage;
 using System.Windows;
 using System.Windows.Controls;
@@ -442,7 +435,7 @@ public partial class MainWindow
         // runs with reversal disabled.
         if (allowSitReversal && !IsIdleLoop && !IsWalking && !InAir && !IsInterrupting && !sitting
             && InterruptPlanner.IsInterruptibleAmbientClip(id)
-            && InterruptToExit(InterruptLevel.Brief, () => WalkToCore(targetX, done, sitAtEnd, standFirst,
+            && InterruptToExit(InterruptLevel.System, () => WalkToCore(targetX, done, sitAtEnd, standFirst,
                 endFacingRight, targetY, allowSitReversal: false)))
         {
             return;
@@ -588,7 +581,7 @@ public partial class MainWindow
     {
         if (allowInterruptExit && !midAir && !fastHop && !IsIdleLoop && !IsWalking && !InAir && !IsInterrupting
             && InterruptPlanner.IsInterruptibleAmbientClip(ActiveClipId)
-            && InterruptToExit(InterruptLevel.Brief, () => JumpToCore(x, y, done, settle, midAir, gaveUp,
+            && InterruptToExit(InterruptLevel.System, () => JumpToCore(x, y, done, settle, midAir, gaveUp,
                 toWindow, fastHop, preferSmallHop, allowInterruptExit: false, onTouchdown)))
         {
             return;
@@ -598,6 +591,7 @@ public partial class MainWindow
         StopMotion();
         _pendingTransitionEndShiftDip = priorEndShift;
         x = ClampSafeFootX(x);
+        _airTo = new Point(x, y); _airDone = done; _airTouchdown = onTouchdown;
         double effectiveFootX = ClampSafeFootX(FootX + _pendingTransitionEndShiftDip);
         // A leap too small to be meaningful is skipped, but both callbacks still fire so callers
         // continue.
@@ -651,11 +645,11 @@ public partial class MainWindow
                 guidedUpReady = false;
                 guidedDownReady = false;
             }
-            else if (guidedUpReady && !fastHop && candidate.StartHub == "H-crouch" && hubNow != FenvoLia.Core.Motion.MotionHub.H_Crouch)
+            else if (guidedUpReady && !fastHop && candidate.StartHub == "H-crouch" && hubNow != FenvoLia.Core.Motion.MotionHub.Crouch)
             {
                 // A v5 up-jump that starts from a crouch needs a hub path to the crouch first. If
                 // there is none, it falls back.
-                hubCrouchSteps = Clips.PlanJumpCrouchSteps(hubNow, FacingRight, wantRight, alreadyCrouched: false);
+                hubCrouchSteps = Clips.PlanJumpCrouchSteps(hubNow, FacingRight, wantRight);
                 if (hubCrouchSteps.Count == 0)
                 {
                     ProbeLog.Write($"jump: v5 crouch path missing from {hubNow} -> fallback v4");
@@ -666,7 +660,7 @@ public partial class MainWindow
 
         // The j1 and j2 clips are only used when no guided clip covers that direction and the jump
         // is neither flat nor mid-air.
-        bool withLand = !midAir && !isFlatHop && !guidedUpReady && plan.Kind == JumpKind.Medium && HasClip("j1");
+        bool withLand = !midAir && !isFlatHop && !guidedUpReady && plan.Kind == JumpKind.Small && HasClip("j1");
         bool withApex = !midAir && !isFlatHop && !guidedDownReady && plan.Kind == JumpKind.Big && HasClip("j2");
         var guidedSourceClip = guidedUpReady ? up : guidedDownReady ? down : null;
         // The j3s settle clip only follows guided clips that do not already end sitting.
@@ -692,7 +686,7 @@ public partial class MainWindow
                 void LaunchV5Jump() => PlayGuidedJump(up, true, v5Rate);
                 if (!fastHop && hubCrouchSteps.Count > 0)
                 {
-                    PlayHubStepsChain(hubCrouchSteps, 0, LaunchV5Jump);
+                    PlayHubStepsChain(hubCrouchSteps, 0, LaunchV5Jump, InterruptLevel.None, null, true);
                 }
                 else
                 {

@@ -8,10 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using FenvoLia.App.Desk;
-using FenvoLia.App.Media;
 using FenvoLia.App.Platform;
-using FenvoLia.App.Stage;
-using FenvoLia.Core.Stage;
 using FenvoLia.Core.Clips;
 using FenvoLia.Core.Motion;
 using WinForms = System.Windows.Forms;
@@ -52,7 +49,7 @@ public partial class MainWindow
                 null,
                 false,
                 null,
-                InterruptLevel.Immediate,
+                InterruptLevel.Physical,
                 true,
                 null,
                 false
@@ -72,8 +69,8 @@ public partial class MainWindow
                     from: 45,
                     to: held,
                     done: () => { },
-                    speed: 2.2,
-                    level: InterruptLevel.Immediate
+                    rate: 2.2,
+                    level: InterruptLevel.Physical
                 );
             }
             else
@@ -83,7 +80,7 @@ public partial class MainWindow
                     from: held,
                     to: held,
                     done: () => { },
-                    level: InterruptLevel.Immediate
+                    level: InterruptLevel.Physical
                 );
             }
         }
@@ -95,7 +92,7 @@ public partial class MainWindow
                 from: held,
                 to: held,
                 done: () => { },
-                level: InterruptLevel.Immediate
+                level: InterruptLevel.Physical
             );
         }
         else if (HasClip("j02"))
@@ -105,14 +102,14 @@ public partial class MainWindow
                 from: 70,
                 to: 70,
                 done: () => { },
-                level: InterruptLevel.Immediate
+                level: InterruptLevel.Physical
             );
         }
         else
         {
             // As a last fallback, the final frame of the sit-to-stand clip is held as the air
             // pose.
-            HoldLastFrameOf(ResolveV5ClipId("tr.sitToStandR", "sittostand"), InterruptLevel.Immediate);
+            HoldLastFrameOf(ResolveV5ClipId("tr.sitToStandR", "sittostand"), InterruptLevel.Physical);
         }
         _air = true;
         _airFall = true;
@@ -129,7 +126,7 @@ public partial class MainWindow
         StageVisualChanged?.Invoke();
     }
 
-    private void HoldLastFrameOf(string id, InterruptLevel level = InterruptLevel.LowClip)
+    private void HoldLastFrameOf(string id, InterruptLevel level = InterruptLevel.None)
     {
         ClipInfo? clip = Clips[id];
         if (clip == null) return;
@@ -353,7 +350,7 @@ public partial class MainWindow
                         g.Target.Y,
                         FootX,
                         FootY,
-                        CanvasAnchorOffsetDip: (g.Start.Y - g.Target.Y) / PetSizeDip,
+                        DyBodies: (g.Start.Y - g.Target.Y) / PetSizeDip,
                         py,
                         FacingRight,
                         Array.Empty<DebugPoint>()
@@ -513,7 +510,7 @@ public partial class MainWindow
                         _airTo.Y,
                         FootX,
                         FootY,
-                        CanvasAnchorOffsetDip: (_airFrom.Y - _airTo.Y) / PetSizeDip,
+                        DyBodies: (_airFrom.Y - _airTo.Y) / PetSizeDip,
                         t,
                         FacingRight,
                         _airArcPoints
@@ -928,7 +925,7 @@ public partial class MainWindow
                     from: dip,
                     to: dip,
                     done: () => { },
-                    level: InterruptLevel.Immediate
+                    level: InterruptLevel.Physical
                 );
             }
             else if (HasClip("j06"))
@@ -936,10 +933,10 @@ public partial class MainWindow
                 // No hold frame: hold the clip's last frame.
                 InterruptAndPlay(
                     "j06",
-                    level: InterruptLevel.Immediate,
+                    level: InterruptLevel.Physical,
                     done: () => { }
                 );
-                HoldLastFrameOf("j06", InterruptLevel.Immediate);
+                HoldLastFrameOf("j06", InterruptLevel.Physical);
             }
         }
 

@@ -51,9 +51,9 @@ public partial class MainWindow
                     _sideFacingHoldStartSec = null;
                     FenvoLia.App.Platform.ProbeLog.Write($"idle: side-facing hold > {FenvoLia.Core.Motion.MotionParams.IdleSitReturnSeconds:0.0}s ({_clip.Id}) -> PlaySitDown");
                     PlaySitDown(
-                        onDone: null,
-                        facingRight: FacingRight,
-                        skipFootEase: null,
+                        done: null,
+                        walkedRight: FacingRight,
+                        endFacingRight: null,
                         rate: 1.85,
                         level: FenvoLia.Core.Motion.InterruptLevel.None,
                         true,
@@ -541,7 +541,7 @@ public partial class MainWindow
     /// <summary>タイピング用レイヤを外す。keepTailForFade なら tail だけフェード用に残す。</summary>
     public void HideTypingLayers(bool keepTailForFade = false)
         => ApplyTypingLayerVisibility(TypingLayerVisibilityEvent.ReleaseTyping(
-            releaseTail: !keepTailForFade,
+            immediate: !keepTailForFade,
             keepTailForFade: keepTailForFade));
 
     public void UpdateTypingTailFade(string keysClipId, int tailFrame, double opacity)
@@ -573,8 +573,8 @@ public partial class MainWindow
             // The scale is reset to identity so a transform left over from an earlier layout does
             // not stretch the layer.
             img.RenderTransform = new ScaleTransform(1.0, 1.0);
-            img.Width = r.W * sx;
-            img.Height = r.H * sy;
+            img.Width = r.Width * sx;
+            img.Height = r.Height * sy;
             System.Windows.Controls.Canvas.SetLeft(img, baseLeft + r.X * sx);
             System.Windows.Controls.Canvas.SetTop(img, baseTop + r.Y * sy);
         }

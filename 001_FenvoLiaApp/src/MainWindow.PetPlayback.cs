@@ -60,7 +60,7 @@ public partial class MainWindow
             var routeLevel = _interruptingLevel;
             if (routeLevel is { } activeLevel)
             {
-                if (level != InterruptLevel.MoveIntent)
+                if (level != InterruptLevel.Physical)
                 {
                     if (!InterruptPlanner.Outranks(level, activeLevel))
                     {
@@ -82,7 +82,7 @@ public partial class MainWindow
                 }
             }
 
-            if (level == InterruptLevel.MoveIntent)
+            if (level == InterruptLevel.Physical)
             {
                 // A move intent discards every queued commit callback, so callbacks from the
                 // motion being replaced never fire afterwards.
@@ -149,9 +149,9 @@ public partial class MainWindow
                 false,
                 fromFrame,
                 level,
-                _interruptingLevel is null || level == InterruptLevel.MoveIntent,
+                _interruptingLevel is null || level == InterruptLevel.Physical,
                 false,
-                preservePendingCallbacks && level != InterruptLevel.MoveIntent);
+                preservePendingCallbacks && level != InterruptLevel.Physical);
             // These fields are set after PlaySpriteSegment, which may reset sprite state. They
             // must stay in this order so that a repeated request is seen as the same slice.
             _segFrom = fromFrame;
@@ -198,13 +198,13 @@ public partial class MainWindow
             id,
             done,
             rate,
-            releaseFinalHold: done is null,
-            fromFrame: fromFrame,
-            toFrame: toFrame,
+            loop: done is null,
+            from: fromFrame,
+            to: toFrame,
             onFirstFrame: onFirstFrame,
-            overrideFacingRight: facingRight,
+            facingRight: facingRight,
             level: level,
-            resolvedHubLoopFrom: resolvedHubEnter,
+            loopWindowFrom: resolvedHubEnter,
             preservePendingCallbacks: preservePendingCallbacks);
     }
 
@@ -220,7 +220,7 @@ public partial class MainWindow
             var stillFrame = SegmentCache.GetStillFrame(id, from);
             if (stillFrame is not null)
             {
-                if (level == InterruptLevel.MoveIntent)
+                if (level == InterruptLevel.Physical)
                 {
                     _commitDispatcher.DiscardAll();
                 }
@@ -246,7 +246,7 @@ public partial class MainWindow
                     level,
                     true,
                     false,
-                    preservePendingCallbacks && level != InterruptLevel.MoveIntent);
+                    preservePendingCallbacks && level != InterruptLevel.Physical);
                 if (flipped)
                 {
                     LayoutClip();
@@ -269,11 +269,11 @@ public partial class MainWindow
             id,
             done,
             rate,
-            releaseFinalHold: done is null && from == 0 && to == int.MaxValue,
-            fromFrame: from,
-            toFrame: to,
+            loop: done is null && from == 0 && to == int.MaxValue,
+            from: from,
+            to: to,
             onFirstFrame: onFirstFrame,
-            overrideFacingRight: facingRight,
+            facingRight: facingRight,
             level: level,
             preservePendingCallbacks: preservePendingCallbacks);
     }
@@ -338,12 +338,12 @@ public partial class MainWindow
             step.ClipId,
             () => PlayHubStepsChain(steps, index + 1, done, level, finalFacingRight, false),
             step.Rate,
-            releaseFinalHold: false,
-            fromFrame: step.FromFrame,
-            toFrame: step.ToFrame,
-            overrideFacingRight: effectiveFacing,
+            loop: false,
+            from: step.FromFrame,
+            to: step.ToFrame,
+            facingRight: effectiveFacing,
             level: level,
-            clearPendingInterrupt: index == 0 && clearInterrupt);
+            clearInterrupt: index == 0 && clearInterrupt);
     }
 
     /// <summary>Arm decay on the first natural-direction tr.* stream-end tick.</summary>
@@ -415,7 +415,7 @@ public partial class MainWindow
         // v5: tr.* bridges on one canonical stream lead into the walk hub.
         if (MotionLibrarySwitch.IsV5 && Clips.V5AvailableIds.Count > 0)
         {
-            var target = walkRight ? MotionHub.WalkR : MotionHub.WalkL;
+            var target = walkRight ? MotionHub.StandR : MotionHub.StandL;
             var from = CurrentMotionHub;
             if (from == target)
             {
@@ -463,10 +463,10 @@ public partial class MainWindow
             return;
         }
 
-        PlayClip(p.ClipId, done, p.Rate, releaseFinalHold: false,
-                 fromFrame: p.FromFrame, toFrame: p.ToFrame,
-                 overrideFacingRight: p.FacingRight, level: level,
-                 clearPendingInterrupt: true);
+        PlayClip(p.ClipId, done, p.Rate, loop: false,
+                 from: p.FromFrame, to: p.ToFrame,
+                 facingRight: p.FacingRight, level: level,
+                 clearInterrupt: true);
     }
 
     /// <summary>
@@ -496,9 +496,9 @@ public partial class MainWindow
             pb.CurrentFrame,
             activeStart,
             activeEnd,
-            releaseIsSnap: true,
+            canReversePlayback: true,
             isPhysical: isPhysical);
-        if (decision.Kind == PostureReversalKind.Stay)
+        if (decision.Kind == PostureReversalKind.Immediate)
         {
             // Nothing to reverse: report whether the pose is at its source end.
             var atSource = isPhysical || pb.CurrentFrame <= activeStart + 1.5;
@@ -509,8 +509,8 @@ public partial class MainWindow
         // The generation bump invalidates callbacks from earlier interrupts; RewindDone and
         // FwdDone receive gen so they can detect being superseded.
         var gen = ++_interruptGen;
-        _interruptingLevel = InterruptLevel.Base;
-        if (decision.Kind == PostureReversalKind.Rewind
+        _interruptingLevel = InterruptLevel.Ambient;
+        if (decision.Kind == PostureReversalKind.ReverseToOrigin
             && TryRewindToFrame(decision.TargetFrame, decision.Rate,
                 () => RewindDone(onSettled, pb, activeStart, gen)))
         {
@@ -535,15 +535,15 @@ public partial class MainWindow
         if (MotionLibrarySwitch.IsV5 && Clips.V5AvailableIds.Count > 0)
         {
             var from = CurrentMotionHub;
-            // An explicit walkedRight wins. Otherwise a walk or climb hub in use is kept, and any
+            // An explicit walkedRight wins. Otherwise a walk hub in use is kept, and any
             // other hub falls back to the walk hub for the current facing.
             var walkHub = walkedRight is { } walkRight
-                ? (walkRight ? MotionHub.WalkR : MotionHub.WalkL)
-                : from is MotionHub.WalkR or MotionHub.WalkL or MotionHub.ClimbR or MotionHub.ClimbL
+                ? (walkRight ? MotionHub.StandR : MotionHub.StandL)
+                : from is MotionHub.StandR or MotionHub.StandL
                     ? from
                     : facing
-                        ? MotionHub.WalkR
-                        : MotionHub.WalkL;
+                        ? MotionHub.StandR
+                        : MotionHub.StandL;
 
             if (PlayHubTransition(
                 MotionHub.Sit,
@@ -602,11 +602,11 @@ public partial class MainWindow
 
                      done?.Invoke();
                  },
-                 p.Rate, releaseFinalHold: false,
-                 fromFrame: p.FromFrame, toFrame: p.ToFrame,
-                 overrideFacingRight: p.FacingRight,
+                 p.Rate, loop: false,
+                 from: p.FromFrame, to: p.ToFrame,
+                 facingRight: p.FacingRight,
                  level: level,
-                 clearPendingInterrupt: clearInterrupt);
+                 clearInterrupt: clearInterrupt);
     }
 
     /// <summary>
@@ -625,17 +625,17 @@ public partial class MainWindow
         }
 
         // MoveIntent stops whatever is playing and starts the clip at once.
-        if (level == InterruptLevel.MoveIntent)
+        if (level == InterruptLevel.Physical)
         {
             StopMotion();
-            PlayClip(clipId, done, rate, releaseFinalHold: done is null && from == 0 && to == int.MaxValue,
-                     fromFrame: from, toFrame: to, overrideFacingRight: facingRight,
+            PlayClip(clipId, done, rate, loop: done is null && from == 0 && to == int.MaxValue,
+                     from: from, to: to, facingRight: facingRight,
                      onFirstFrame: onFirstFrame, level: level);
             return true;
         }
 
         // The `level != MoveIntent` test always holds here, since move intents returned above.
-        if (InAir && level != InterruptLevel.MoveIntent)
+        if (InAir && level != InterruptLevel.Physical)
         {
             // Airborne: defer the clip until landing. Unleveled requests are
             // dropped, and a queued request is only replaced by one that
@@ -670,10 +670,10 @@ public partial class MainWindow
             clipId,
             done,
             rate,
-            releaseFinalHold: done is null && from == 0 && to == int.MaxValue,
-            fromFrame: from,
-            toFrame: to,
-            overrideFacingRight: facingRight,
+            loop: done is null && from == 0 && to == int.MaxValue,
+            from: from,
+            to: to,
+            facingRight: facingRight,
             onFirstFrame: onFirstFrame,
             level: level));
     }
@@ -683,7 +683,7 @@ public partial class MainWindow
     /// allowed right now.</summary>
     public bool InterruptToExit(InterruptLevel level, Action onExit)
     {
-        if (level == InterruptLevel.MoveIntent)
+        if (level == InterruptLevel.Physical)
         {
             StopMotion();
             onExit();
@@ -771,7 +771,7 @@ public partial class MainWindow
 
         var gen = ++_interruptGen;
         _interruptingLevel = level;
-        if (decision.Action == InterruptAction.RewindStream)
+        if (decision.Action == InterruptAction.Rewind)
         {
             var rew = decision.TargetFrame ?? pb.FromFrame;
             if (TryRewindToFrame(rew, decision.Rate, () => GotoExitDone(gen, onExit)))
@@ -819,10 +819,10 @@ public partial class MainWindow
             clipId,
             done,
             rate,
-            releaseFinalHold: done is null && from == 0 && to == int.MaxValue,
-            fromFrame: from,
-            toFrame: to,
-            overrideFacingRight: facingRight,
+            loop: done is null && from == 0 && to == int.MaxValue,
+            from: from,
+            to: to,
+            facingRight: facingRight,
             onFirstFrame: onFirstFrame,
             level: level);
         return true;

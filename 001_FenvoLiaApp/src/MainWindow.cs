@@ -23,12 +23,12 @@ public partial class MainWindow
     // ---- in-memory clip playback ----
     void PlaySpriteSegment(ClipInfo clip, string segmentName, int from, int to, SegmentCache.Segment cached,
         bool reverse, Action? done, double rate, bool hidePropsOnCommit, bool scrub, int? initialFrame,
-        InterruptLevel level = InterruptLevel.Env, bool clearInterrupt = true, bool flushDeferredCallbacks = true,
+        InterruptLevel level = InterruptLevel.Ambient, bool clearInterrupt = true, bool flushDeferredCallbacks = true,
         bool preservePendingCallbacks = false)
     {
         // Damage-level plays drop every staged and queued callback before anything else, so older
         // plans can't fire after the hit.
-        if (level == InterruptLevel.Damage)
+        if (level == InterruptLevel.Physical)
             _commitDispatcher.DiscardAll();
 
         // An empty segment has nothing to show; done fires at once and the current playback is
@@ -86,7 +86,7 @@ public partial class MainWindow
 
         bool shifted;
         // Damage discards any pending end-of-transition window shift instead of applying it.
-        if (level == InterruptLevel.Damage)
+        if (level == InterruptLevel.Physical)
         {
             _pendingTransitionEndShiftDip = 0;
             shifted = false;
@@ -168,7 +168,7 @@ public partial class MainWindow
         PlaySpriteSegment(c, segment, seg.From, seg.To, cached, false, null, r,
             hidePropsOnCommit: false, scrub: false,
             initialFrame: seg.From + relStart,
-            level: InterruptLevel.Env, clearInterrupt: true, flushDeferredCallbacks: false,
+            level: InterruptLevel.Ambient, clearInterrupt: true, flushDeferredCallbacks: false,
             preservePendingCallbacks: false);
         // PlaySpriteSegment resets the loop flags and the frame position, so continuous looping
         // and the fractional phase have to be restored after the call, not passed in.
@@ -223,7 +223,7 @@ public partial class MainWindow
         PlaySpriteSegment(c, segment, seg.From, seg.To, cached, false, done, Math.Clamp(rate, 0, 2.5),
             hidePropsOnCommit: false, scrub: false,
             initialFrame: seg.From + phase,
-            level: InterruptLevel.Env, clearInterrupt: true, flushDeferredCallbacks: false,
+            level: InterruptLevel.Ambient, clearInterrupt: true, flushDeferredCallbacks: false,
             preservePendingCallbacks: false);
         _spriteStepBudget = Math.Max(1, advanceFrames);
         _spriteFinished = false;
@@ -305,7 +305,7 @@ public partial class MainWindow
         PlaySpriteSegment(c, segment, seg.From, seg.To, cached, false, null, 0,
             hidePropsOnCommit: false, scrub: true,
             initialFrame: abs,
-            level: InterruptLevel.Env, clearInterrupt: true, flushDeferredCallbacks: false,
+            level: InterruptLevel.Ambient, clearInterrupt: true, flushDeferredCallbacks: false,
             preservePendingCallbacks: false);
         if (isLoopSegment)
         {
@@ -547,17 +547,17 @@ public partial class MainWindow
     void PlayClip(string id, Action? done, double rate, bool loop, int from = 0, int to = int.MaxValue,
         SegmentCache.Segment? cached = null, bool reverse = false, string? segmentName = null,
         bool? facingRight = null, bool hidePropsOnCommit = false, Action? onFirstFrame = null,
-        InterruptLevel level = InterruptLevel.Env, bool clearInterrupt = true, int? loopWindowFrom = null,
+        InterruptLevel level = InterruptLevel.Ambient, bool clearInterrupt = true, int? loopWindowFrom = null,
         bool preservePendingCallbacks = false)
     {
-        if (level == InterruptLevel.Damage)
+        if (level == InterruptLevel.Physical)
             _commitDispatcher.DiscardAll();
 
         ClipInfo? clip = ResolveClipWithSameSkinFallback(id);
         if (clip == null)
         {
             ProbeLog.Write("clip missing " + id + " skin=" + _currentSkinId);
-            if (!preservePendingCallbacks && level != InterruptLevel.Damage)
+            if (!preservePendingCallbacks && level != InterruptLevel.Physical)
                 _commitDispatcher.DiscardStaged();
             _commitDispatcher.EnqueuePostTick(onFirstFrame);
             _commitDispatcher.EnqueuePostTick(done);
@@ -577,7 +577,7 @@ public partial class MainWindow
             if (faceChanged)
                 FacingRight = facingRight!.Value;
             // Under damage the shift is cleared and the expression always yields false.
-            bool shifted = level == InterruptLevel.Damage
+            bool shifted = level == InterruptLevel.Physical
                 ? (_pendingTransitionEndShiftDip = 0) != 0
                 : ConsumePendingTransitionEndShift();
             _rate = rate;
@@ -603,7 +603,7 @@ public partial class MainWindow
         {
             ProbeLog.Write("mf error " + id + " " + (mf.Error ?? "no size"));
             mf.DisposeAsync();
-            if (!preservePendingCallbacks && level != InterruptLevel.Damage)
+            if (!preservePendingCallbacks && level != InterruptLevel.Physical)
                 _commitDispatcher.DiscardStaged();
             _commitDispatcher.EnqueuePostTick(onFirstFrame);
             _commitDispatcher.EnqueuePostTick(done);
@@ -702,7 +702,7 @@ public partial class MainWindow
         _rate = p.Rate;
         _lastFrame = _mf.ShownFrame;
         if (p.FacingRight is bool fr) FacingRight = fr;
-        if (p.Level == InterruptLevel.Damage)
+        if (p.Level == InterruptLevel.Physical)
             _pendingTransitionEndShiftDip = 0;
         else
             ConsumePendingTransitionEndShift();

@@ -188,7 +188,7 @@ namespace FenvoLia.App {
         public double ClampSafeFootX(double x) {
             // Outside app mode, and while the pet is crossing a screen edge, the x is passed
             // through unchanged so the crossing is not pulled back.
-            if (!_appMode || IsInEdgeTransit) return x;
+            if (!_appMode || IsInEdgeTransit || Blocked) return x;
             var screens = Desk.Screens.Scale(this);
             var spans = Desk.Screens.WorkAreas(screens).Select(r => new ScreenSpan(r.Left, r.Right, r.Bottom)).ToList();
             // With no work areas reported there is nothing to clamp against, so the input is
@@ -201,7 +201,7 @@ namespace FenvoLia.App {
         public bool ClampToSafeWorkArea() {
             // Skipped while dragging or airborne because those paths own FootX; clamping
             // mid-flight would fight the jump arc.
-            if (!_appMode || !_petVisible || IsInEdgeTransit || Dragging || InAir) return false;
+            if (!_appMode || !_petVisible || IsInEdgeTransit || Blocked || Dragging || InAir) return false;
             var screens = Desk.Screens.Scale(this);
             var spans = Desk.Screens.WorkAreas(screens).Select(r => new ScreenSpan(r.Left, r.Right, r.Bottom)).ToList();
             if (spans.Count == 0) return false;
@@ -245,7 +245,7 @@ namespace FenvoLia.App {
         /// </summary>
         public bool Busy => IsWalking || _air || _guided != null || _clipDone != null
                             || _pending?.Done != null || _waitDone != null
-                            || (CurrentPlayLevel == InterruptLevel.Blend && !IsIdleLoop);
+                            || (CurrentPlayLevel == InterruptLevel.Ambient && !IsIdleLoop);
         public InterruptLevel CurrentPlayLevel => _pending?.Level ?? _playLevel;
         public InterruptLevel EffectivePlayLevel =>
             InterruptPlanner.EffectiveLevel(CurrentPlayLevel, _interruptingLevel);
@@ -340,7 +340,7 @@ namespace FenvoLia.App {
                 // Only the first clip takes the requested facing; later ones keep whatever facing
                 // the chain left.
                 bool? facing = i == 0 ? facingRight : null;
-                PlayClip(clipIds[i], () => Dispatcher.BeginInvoke(() => Play(i + 1)), right: facing);
+                PlayClip(clipIds[i], () => Dispatcher.BeginInvoke(() => Play(i + 1)), 1.0, false, facingRight: facing);
             }
             Play(0);
         }

@@ -507,21 +507,21 @@ internal sealed class DeskCompanion : IPetStageHost
         }
         // When typing holds the pet, the typing controller owns the exit. It calls BeginPetLeaving
         // when it is ready, and meanwhile CalledAway blocks other input.
-        if (GracefulInterruptTyping?.Invoke("called-away", L5, () => BeginPetLeaving(after)) ?? false)
+        if (GracefulInterruptTyping?.Invoke("called-away", InterruptLevel.System, () => BeginPetLeaving(after)) ?? false)
         {
             _transit = Transit.CalledAway;
             _leaveAfter = after; if (_controller?.LeavingOnStage == true) _hold.Start();
             return;
         }
-        // A busy, grounded pet whose current clip allows an L5 interrupt gets an exit transition
+        // A busy, grounded pet whose current clip allows an InterruptLevel.System interrupt gets an exit transition
         // first. If InterruptToExit declines, the code falls through to the plain leave below.
-        if (_stage.Busy && !_stage.InAir && !_stage.IsWalking && InterruptPlanner.CanInterrupt(_stage.EffectivePlayLevel, L5, _stage.IsIdleLoop))
+        if (_stage.Busy && !_stage.InAir && !_stage.IsWalking && InterruptPlanner.CanInterrupt(_stage.EffectivePlayLevel, InterruptLevel.System, _stage.IsIdleLoop))
         {
             // Reset runs before the epoch is captured, so the exit callback belongs to this leave
             // only. A later pick or reset makes it a no-op.
             Reset("called-away"); _transit = Transit.CalledAway; _leaveAfter = after; if (_controller?.LeavingOnStage == true) _hold.Start();
             int epoch = Epoch;
-            if (_stage.InterruptToExit(L5, () => { if (Epoch == epoch) BeginPetLeaving(after); }))
+            if (_stage.InterruptToExit(InterruptLevel.System, () => { if (Epoch == epoch) BeginPetLeaving(after); }))
                 return;
         }
         Reset("called-away");
@@ -1105,7 +1105,7 @@ internal sealed class DeskCompanion : IPetStageHost
             {
                 if (phone) { SendAway("remind"); return; }
                 GoHome(() => { _runningNudge = false; _sequence = false; });
-            }, 1, null, null, L5);
+            }, 1, null, null, InterruptLevel.System);
         }, toward: true));
     }
 
@@ -1119,9 +1119,9 @@ internal sealed class DeskCompanion : IPetStageHost
         FenvoLia.App.Platform.ProbeLog.Write($"nudge bedtime phone={phone}");
         Say(phone ? WinL10n.Get("desk.bedtimePhone", null) : WinL10n.Get("desk.bedtimeDesk", null));
         int epoch = Epoch;
-        // L5 with interruptibleUntilFrame at its maximum keeps the yawn cancellable to the end. A
+        // InterruptLevel.System with interruptibleUntilFrame at its maximum keeps the yawn cancellable to the end. A
         // refused interrupt unwinds the nudge flags so input is not blocked.
-        if (!_stage.InterruptAndPlay(_stage.ResolveV5ClipId("act.yawn", "yawn"), L5, () =>
+        if (!_stage.InterruptAndPlay(_stage.ResolveV5ClipId("act.yawn", "yawn"), InterruptLevel.System, () =>
         {
             if (Epoch != epoch) return;
             if (phone) GoToFloorThen(() => SendAway("bedtime"), towardRight: Edge().Side == EdgeSide.Right);
@@ -1188,16 +1188,16 @@ internal sealed class DeskCompanion : IPetStageHost
                 if (TypingHold?.Invoke() == true)
                 {
                     Say(line);
-                    GracefulInterruptTyping?.Invoke("drink", L1, () => _stage.InterruptAndPlay(clip, L1, () => _stage.Idle()));
+                    GracefulInterruptTyping?.Invoke("drink", InterruptLevel.User, () => _stage.InterruptAndPlay(clip, InterruptLevel.User, () => _stage.Idle()));
                 }
-                else if (!_stage.Busy || _stage.InAir || InterruptPlanner.CanInterrupt(_stage.EffectivePlayLevel, L1, _stage.IsIdleLoop))
+                else if (!_stage.Busy || _stage.InAir || InterruptPlanner.CanInterrupt(_stage.EffectivePlayLevel, InterruptLevel.User, _stage.IsIdleLoop))
                 {
                     // Waking and cancelling happen only on the in-place path. The typing path lets
                     // the typing controller decide when to interrupt.
                     if (Sleeping) Wake();
                     CancelAutonomous();
                     Say(line);
-                    _stage.InterruptAndPlay(clip, L1, () => _stage.Idle());
+                    _stage.InterruptAndPlay(clip, InterruptLevel.User, () => _stage.Idle());
                 }
                 else if (_drinkToast != null) _drinkToast(line);
                 else _balloon(line);
@@ -1358,7 +1358,7 @@ internal sealed class DeskCompanion : IPetStageHost
         if (Sleeping) Wake();
         CancelAutonomous();
         Say(WinL10n.Get("desk.stretchTogetherLine", null));
-        _stage.InterruptAndPlay(_stage.ResolveV5ClipId("act.yawn", "stretch"), L1, () => _stage.Idle());
+        _stage.InterruptAndPlay(_stage.ResolveV5ClipId("act.yawn", "stretch"), InterruptLevel.User, () => _stage.Idle());
     }
 
     /// <summary>Records a completed stretch set locally and uploads it.</summary>
@@ -1382,7 +1382,7 @@ internal sealed class DeskCompanion : IPetStageHost
             _playSound?.Invoke(SoundCueKind.Tap);
             Say(WinL10n.Get("desk.stoodAckLine", null));
             var clip = _stage.ResolveV5ClipId("act.pat", "pat");
-            _stage.InterruptAndPlay(clip, L1, () => _stage.Idle());
+            _stage.InterruptAndPlay(clip, InterruptLevel.User, () => _stage.Idle());
         }
     }
 
@@ -1398,14 +1398,14 @@ internal sealed class DeskCompanion : IPetStageHost
         var patClip = _stage.ResolveV5ClipId("act.pat", "pat");
         if (TypingHold?.Invoke() == true)
         {
-            GracefulInterruptTyping?.Invoke("pat", L1, () => _stage.InterruptAndPlay(patClip, L1, () => _stage.Idle()));
+            GracefulInterruptTyping?.Invoke("pat", InterruptLevel.User, () => _stage.InterruptAndPlay(patClip, InterruptLevel.User, () => _stage.Idle()));
             return;
         }
-        // Taps and snacks yield to a busy clip that will not take an L1 interrupt, except in the
+        // Taps and snacks yield to a busy clip that will not take an InterruptLevel.User interrupt, except in the
         // air.
-        if (_stage.Busy && !_stage.InAir && !InterruptPlanner.CanInterrupt(_stage.EffectivePlayLevel, L1, _stage.IsIdleLoop)) return;
+        if (_stage.Busy && !_stage.InAir && !InterruptPlanner.CanInterrupt(_stage.EffectivePlayLevel, InterruptLevel.User, _stage.IsIdleLoop)) return;
         CancelAutonomous();
-        _stage.InterruptAndPlay(patClip, L1, () => _stage.Idle());
+        _stage.InterruptAndPlay(patClip, InterruptLevel.User, () => _stage.Idle());
     }
 
     public void FeedSnack()
@@ -1418,12 +1418,12 @@ internal sealed class DeskCompanion : IPetStageHost
         clip = _stage.ResolveV5ClipId("act.knead", clip);
         if (TypingHold?.Invoke() == true)
         {
-            GracefulInterruptTyping?.Invoke("snack", L1, () => _stage.InterruptAndPlay(clip, L1, () => _stage.Idle()));
+            GracefulInterruptTyping?.Invoke("snack", InterruptLevel.User, () => _stage.InterruptAndPlay(clip, InterruptLevel.User, () => _stage.Idle()));
             return;
         }
-        if (_stage.Busy && !_stage.InAir && !InterruptPlanner.CanInterrupt(_stage.EffectivePlayLevel, L1, _stage.IsIdleLoop)) return;
+        if (_stage.Busy && !_stage.InAir && !InterruptPlanner.CanInterrupt(_stage.EffectivePlayLevel, InterruptLevel.User, _stage.IsIdleLoop)) return;
         CancelAutonomous();
-        _stage.InterruptAndPlay(clip, L1, () => _stage.Idle());
+        _stage.InterruptAndPlay(clip, InterruptLevel.User, () => _stage.Idle());
     }
 
     private void SyncTreeTopRimFront()

@@ -63,11 +63,11 @@ internal sealed partial class Playground
                         break;
                     case 2:
                         _stage.Play(_stage.ResolveV5ClipId("act.pee", "do08"), () => RunGrassHop(i + 1), 1d, default(bool?), null,
-                                    InterruptLevel.Autonomous);
+                                    InterruptLevel.Ambient);
                         break;
                     default:
                         _stage.Play(_stage.ResolveV5ClipId("act.smell", "do09"), () => RunGrassHop(i + 1), 1d, default(bool?), null,
-                                    InterruptLevel.Autonomous);
+                                    InterruptLevel.Ambient);
                         break;
                 }
             }
@@ -561,7 +561,7 @@ internal sealed partial class Playground
         else if (!Free)
             return;
         var epoch = _desk.Epoch;
-        var level = userInitiated ? InterruptLevel.User : InterruptLevel.Autonomous;
+        var level = userInitiated ? InterruptLevel.User : InterruptLevel.Ambient;
         _desk.InSequence = true;
         var mid = _f.MidPerch!.Value;
         // Already at the mid perch (4 DIP high, 36 DIP wide), so play immediately.
@@ -588,7 +588,7 @@ internal sealed partial class Playground
         StartTreeBallClip(epoch, level);
     }
 
-    private void StartTreeBallClip(int epoch, InterruptLevel level = InterruptLevel.Autonomous)
+    private void StartTreeBallClip(int epoch, InterruptLevel level = InterruptLevel.Ambient)
     {
         // Skins without tb1 still get a kick, and the sequence is released at once.
         if (!_stage.HasClip("tb1"))
@@ -632,7 +632,7 @@ internal sealed partial class Playground
             return;
         }
 
-        _stage.Play("tb1", onHit: OnHit, inertialAmount: 1.0, facingRight: true, onCompleted: OnCompleted, level: InterruptLevel.Autonomous);
+        _stage.Play("tb1", onHit: OnHit, inertialAmount: 1.0, facingRight: true, onCompleted: OnCompleted, level: InterruptLevel.Ambient);
     }
 
     /// <summary>
@@ -700,7 +700,7 @@ internal sealed partial class Playground
             {
                 if (fairId == "fall.air")
                     _stage.Play(fairId, facingRight: _stage.FacingRight,
-                                level: InterruptLevel.Required);
+                                level: InterruptLevel.Physical);
                 else
                 {
                     // No v5 fall.air — play the opening of fallair, still untilted.
@@ -709,7 +709,7 @@ internal sealed partial class Playground
                     // past frame 45.
                     _stage.PlayRange("fallair", 0,
                                 Math.Min(45, Math.Max(0, fairHold)), () => { },
-                                rate: TypingStrikeRightRate, level: InterruptLevel.Required);
+                                rate: TypingStrikeRightRate, level: InterruptLevel.Physical);
                 }
             }
             else if (_stage.HasClip("j06f"))
@@ -717,12 +717,12 @@ internal sealed partial class Playground
                 var jf = _stage.Clips["j06f"]?.HoldFrame ?? 228;
                 // Holds the single hold frame of j06f as the mid-air pose.
                 _stage.PlayRange("j06f", jf, jf, () => { },
-                                level: InterruptLevel.Required);
+                                level: InterruptLevel.Physical);
             }
             else if (_stage.HasClip(_stage.ResolveV5ClipId("act.airplane", "airplane")))
             {
                 _stage.Play(_stage.ResolveV5ClipId("act.airplane", "airplane"), facingRight: _stage.FacingRight,
-                            level: InterruptLevel.Required);
+                            level: InterruptLevel.Physical);
             }
 
             // Stop a pause timer that is still pending before replacing it, so two drops cannot

@@ -59,7 +59,7 @@ internal sealed partial class Playground
             case CursorPhase.Approach when _stage.IsWalking:
                 _stage.RetargetWalk(CursorPlayTargets.StandX(_stage.FootX, cursor.X, body, screen.Left, screen.Right),
                     () => _stage.PlaySitDown(() => BeginStare(), _stage.FacingRight, null, 1.85,
-                        InterruptLevel.Decide, true, true));
+                        InterruptLevel.Ambient, true, true));
                 break;
             case CursorPhase.Stare:
                 var drift = cursor - _stareAt;
@@ -255,7 +255,7 @@ internal sealed partial class Playground
         _wand.Show();
         if (_typing.HoldsStage)
         {
-            BeginGracefulTypingInterrupt("wand", InterruptLevel.Explicit,
+            BeginGracefulTypingInterrupt("wand", InterruptLevel.User,
                 ReturnToIdleAfterWandTransition);
         }
         else
@@ -264,9 +264,9 @@ internal sealed partial class Playground
             // Only a settled, grounded, non-walking action is cut short, and only when the planner
             // lets an Explicit interrupt through.
             if (_stage.Busy && !_stage.InAir && !_stage.IsWalking
-                && InterruptPlanner.CanInterrupt(_stage.EffectivePlayLevel, InterruptLevel.Explicit, _stage.IsIdleLoop))
+                && InterruptPlanner.CanInterrupt(_stage.EffectivePlayLevel, InterruptLevel.User, _stage.IsIdleLoop))
             {
-                _stage.InterruptToExit(InterruptLevel.Explicit, ReturnToIdleAfterWandTransition);
+                _stage.InterruptToExit(InterruptLevel.User, ReturnToIdleAfterWandTransition);
             }
         }
     }
@@ -306,7 +306,7 @@ internal sealed partial class Playground
                 if (_stage.IsWalking)
                 {
                     _stage.RetargetWalk(_stage.FootX, () => _stage.PlaySitDown(null, _stage.FacingRight, null, 1.85,
-                        InterruptLevel.Decide, true, true));
+                        InterruptLevel.Ambient, true, true));
                     break;
                 }
                 var clip = _stage.ActiveClipId;
@@ -319,7 +319,7 @@ internal sealed partial class Playground
                     {
                         if (returnedToOrigin) _stage.Idle();
                         else _stage.PlaySitDown(null, stoodWalkRight, null, 1.85,
-                            InterruptLevel.Decide, true, true);
+                            InterruptLevel.Ambient, true, true);
                     });
                     break;
                 }
@@ -328,7 +328,7 @@ internal sealed partial class Playground
                 var handBusy = _stage.Busy && !_stage.IsInterrupting
                     && _stage.ActiveClipId is "po" or "pat" or "wp" or "act.pat";
                 if (handBusy)
-                    _stage.InterruptToExit(InterruptLevel.Explicit, () => _stage.Idle());
+                    _stage.InterruptToExit(InterruptLevel.User, () => _stage.Idle());
                 break;
             case WandReleaseFallback.ResumeFall:
                 ClearPerch();

@@ -532,7 +532,7 @@ sealed partial class Playground
         var exits = slice is { } s ? _stage.ExitsOf(s.ClipId) : null;
         var decision = slice is { } ss
             ? InterruptPlanner.Plan(ss, exits, level, verified: false)
-            : new InterruptDecision(InterruptAction.Hold, null, 1.0);
+            : new InterruptDecision(InterruptAction.Immediate, null, 1.0);
         ProbeLog.Write($"typing: wrap ({why}) level={level} clip={slice?.ClipId}.{slice?.Segment} f={slice?.CurrentFrame} -> {decision.Action} target={decision.TargetFrame} rate={decision.Rate:0.00}");
         // A scrubbing mouse clip glides back to its center frame before the wrap completes,
         // instead of following the planner's decision.
@@ -548,12 +548,12 @@ sealed partial class Playground
         ClearMouseScrubState();
         switch (decision.Action)
         {
-            case InterruptAction.Hold:
+            case InterruptAction.Immediate:
                 CompleteTypingInterrupt(decision.TargetFrame);
                 break;
-            case InterruptAction.Finish:
-            case InterruptAction.Reverse:
-            case InterruptAction.Expedite:
+            case InterruptAction.FinishSmall:
+            case InterruptAction.WaitUntil:
+            case InterruptAction.FastForward:
                 {
                     // With no planned target, play to the slice's end in its own direction:
                     // FromFrame when it runs in reverse, ToFrame otherwise, and 0 when nothing is
@@ -573,9 +573,9 @@ sealed partial class Playground
                     {
                         // When the rewind cannot run, plan a forward fallback instead.
                         var fb = slice is { } fs ? InterruptPlanner.PlanForwardFallback(fs, exits)
-                            : new InterruptDecision(InterruptAction.Hold, null, 1.0);
+                            : new InterruptDecision(InterruptAction.Immediate, null, 1.0);
                         ProbeLog.Write($"typing: wrap stream-rewind fallback -> {fb.Action} target={fb.TargetFrame} rate={fb.Rate:0.00}");
-                        if (fb.Action == InterruptAction.Hold)
+                        if (fb.Action == InterruptAction.Immediate)
                             CompleteTypingInterrupt(fb.TargetFrame);
                         else
                             _stage.ContinueUntilFrame(fb.TargetFrame ?? rewindTarget, fb.Rate,
@@ -592,7 +592,7 @@ sealed partial class Playground
         if (!_typing.HoldsStage) return false;
         var phase = _typing.Phase;
         if (phase is Phase.Preempting or Phase.PrepareWait)
-            return BeginGracefulTypingInterrupt("nudge", InterruptLevel.Nudge,
+            return BeginGracefulTypingInterrupt("nudge", InterruptLevel.System,
                 () => _desk.RunDeferredNudge(n));
         // During a leaving walk the nudge is stored and runs after the walk, not through a
         // graceful wrap.

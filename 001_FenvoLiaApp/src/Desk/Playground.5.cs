@@ -324,7 +324,7 @@ internal sealed partial class Playground
         string clipId = _stage.HasClip(primary) ? primary
             : _stage.HasClip(fallback) ? fallback : "slowblink";
         Action finish = done ?? (() => { });
-        if (!_stage.InterruptAndPlay(clipId, InterruptLevel.Flavor, finish, rate, facingRight: facingRight))
+        if (!_stage.InterruptAndPlay(clipId, InterruptLevel.Ambient, finish, rate, facingRight: facingRight))
             _stage.Play(clipId, finish, rate: rate, facingRight: facingRight);
     }
 

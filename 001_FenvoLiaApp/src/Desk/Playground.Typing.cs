@@ -519,7 +519,7 @@ internal sealed partial class Playground {
                     _typingPreempting = true;
                     // If the stage cannot interrupt to an exit, the pet is stopped in place and
                     // the visit continues at once.
-                    if (!_stage.InterruptToExit(InterruptLevel.MouseNudge, ContinueTypingAfterPreempt)) {
+                    if (!_stage.InterruptToExit(InterruptLevel.System, ContinueTypingAfterPreempt)) {
                         if (preemptEpoch == _typingPreemptEpoch) {
                             _typingPreempting = false;
                         }

@@ -524,7 +524,7 @@ internal sealed class ProgressBarWatcher : IDisposable
                 // With clip "wp" present, it is picked 70% of the time; otherwise "pat" is always
                 // used.
                 string paw = _stage.HasClip("wp") && _rng.NextDouble() < 0.7 ? "wp" : "pat";
-                if (!_stage.InterruptAndPlay(paw, InterruptLevel.Wave, () =>
+                if (!_stage.InterruptAndPlay(paw, InterruptLevel.System, () =>
                     {
                         _pawPlaying = false;
                         if (IsRunAlive(runGen, epoch) && !_finishing) _stage.Idle();
@@ -561,7 +561,7 @@ internal sealed class ProgressBarWatcher : IDisposable
 
         // Both the completed and the refused stretch paths lead to the same idle, wait 1.6 s, then
         // return-home flow.
-        if (!_stage.InterruptAndPlay("stretch", InterruptLevel.Pop, () =>
+        if (!_stage.InterruptAndPlay("stretch", InterruptLevel.System, () =>
         {
             if (_disposed || _runGen != runGen || _desk.Epoch != epoch) return;
             if (!IsRunAlive(runGen, epoch)) { AbortQuietly(); return; }

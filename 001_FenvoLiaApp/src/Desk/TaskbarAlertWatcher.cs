@@ -504,7 +504,7 @@ namespace FenvoLia.App.Desk
 
             if (!_stage.InterruptAndPlay(
                     clip,
-                    InterruptLevel.Interactive,
+                    InterruptLevel.System,
                     onClipDone,
                     1.0))
             {
