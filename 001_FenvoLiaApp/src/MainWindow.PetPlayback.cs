@@ -54,7 +54,7 @@ public partial class MainWindow
             && done is null
             && SegmentCache.GetWholeClip(info.Id) is { Frames.Length: > 0 } wholeRoute)
         {
-            // A move intent never waits on an interrupt that is already in flight. Any other level
+            // A Physical request never waits on an interrupt that is already in flight. Any other level
             // must outrank that interrupt, or it is deferred through InterruptToExit and replayed
             // from scratch once the exit is reached.
             var routeLevel = _interruptingLevel;
@@ -84,7 +84,7 @@ public partial class MainWindow
 
             if (level == InterruptLevel.Physical)
             {
-                // A move intent discards every queued commit callback, so callbacks from the
+                // A Physical request discards every queued commit callback, so callbacks from the
                 // motion being replaced never fire afterwards.
                 _commitDispatcher.DiscardAll();
             }
@@ -624,7 +624,7 @@ public partial class MainWindow
             return false;
         }
 
-        // MoveIntent stops whatever is playing and starts the clip at once.
+        // A Physical request stops whatever is playing and starts the clip at once.
         if (level == InterruptLevel.Physical)
         {
             StopMotion();
@@ -634,7 +634,7 @@ public partial class MainWindow
             return true;
         }
 
-        // The `level != MoveIntent` test always holds here, since move intents returned above.
+        // The `level != Physical` test always holds here, since Physical requests returned above.
         if (InAir && level != InterruptLevel.Physical)
         {
             // Airborne: defer the clip until landing. Unleveled requests are

@@ -26,7 +26,7 @@ public partial class MainWindow
         InterruptLevel level = InterruptLevel.Ambient, bool clearInterrupt = true, bool flushDeferredCallbacks = true,
         bool preservePendingCallbacks = false)
     {
-        // Damage-level plays drop every staged and queued callback before anything else, so older
+        // Physical-level plays drop every staged and queued callback before anything else, so older
         // plans can't fire after the hit.
         if (level == InterruptLevel.Physical)
             _commitDispatcher.DiscardAll();
@@ -85,7 +85,7 @@ public partial class MainWindow
         _lastFrame = _spriteShownFrame;
 
         bool shifted;
-        // Damage discards any pending end-of-transition window shift instead of applying it.
+        // A Physical level discards any pending end-of-transition window shift instead of applying it.
         if (level == InterruptLevel.Physical)
         {
             _pendingTransitionEndShiftDip = 0;
@@ -576,7 +576,7 @@ public partial class MainWindow
             bool faceChanged = facingRight is { } fr && fr != FacingRight;
             if (faceChanged)
                 FacingRight = facingRight!.Value;
-            // Under damage the shift is cleared and the expression always yields false.
+            // At the Physical level the shift is cleared and the expression always yields false.
             bool shifted = level == InterruptLevel.Physical
                 ? (_pendingTransitionEndShiftDip = 0) != 0
                 : ConsumePendingTransitionEndShift();

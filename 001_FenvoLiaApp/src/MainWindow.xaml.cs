@@ -241,7 +241,7 @@ namespace FenvoLia.App {
                 _airTo = new Point(_airTo.X + dx, _airTo.Y);
         }
         /// <summary>
-        /// A Blend-level play counts as busy unless it is an idle loop.
+        /// An Ambient-level play counts as busy unless it is an idle loop.
         /// </summary>
         public bool Busy => IsWalking || _air || _guided != null || _clipDone != null
                             || _pending?.Done != null || _waitDone != null
