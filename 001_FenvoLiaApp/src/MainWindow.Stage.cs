@@ -437,7 +437,7 @@ public partial class MainWindow
         bool apexPose = plan.Kind == JumpKind.Big && !midAir && !isFlatHop && HasClip("j2");
         void Launch()
         {
-            if (apexPose) Play("j2", null, 1.0, level: InterruptLevel.Physical);
+            if (apexPose) Play("j2", null, 1.0);
             LaunchArc(label, clearance, air, fastHop ? 0 : plan.LandSettle);
         }
         if (!plan.Crouch || midAir || fastHop)
@@ -547,7 +547,7 @@ public partial class MainWindow
             }
             if (settle != null) Play(settle, Finish);
             else Finish();
-        }, rate, right, level: InterruptLevel.Physical);
+        }, rate, right);
         UpdatePetShadow();
     }
 
