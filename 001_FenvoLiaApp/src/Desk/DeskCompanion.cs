@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using FenvoLia.App.Platform;
-using FenvoLia.App.Winui;
 using FenvoLia.Core.Desk;
 using FenvoLia.Core.Idle;
 using FenvoLia.Core.L10n;
@@ -558,7 +557,7 @@ internal sealed class DeskCompanion : IPetStageHost
                 Furniture?.SetPetAway(true);
                 ClearUserHiddenIfNeeded();
                 after();
-            }, toward: false);
+            }, sitAtEnd: false);
         }, towardRight: e.Side == EdgeSide.Right, settleOnFloor: false);
     }
 
@@ -587,7 +586,7 @@ internal sealed class DeskCompanion : IPetStageHost
         {
             double fallbackStopX = e.StopX ?? Home.X;
             double safeFallbackStopX = ScreenBoundsGuard.ClampFootX(fallbackStopX, e.Screen.Left, e.Screen.Right, MainWindow.PetSizeDip);
-            _stage.WalkInFrom(e.OffscreenX, e.FloorY, safeFallbackStopX, Arrived, emerge: true);
+            _stage.WalkInFrom(e.OffscreenX, e.FloorY, safeFallbackStopX, Arrived);
             return;
         }
         // With a StopX she emerges and walks to it before climbing. Without one she walks to the
@@ -595,7 +594,7 @@ internal sealed class DeskCompanion : IPetStageHost
         if (e.StopX is { } stopX)
         {
             double safeStopX = ScreenBoundsGuard.ClampFootX(stopX, e.Screen.Left, e.Screen.Right, MainWindow.PetSizeDip);
-            _stage.WalkInFrom(e.OffscreenX, e.FloorY, safeStopX, () => { _stage.IsInEdgeTransit = false; ClimbHome(Arrived); }, emerge: true);
+            _stage.WalkInFrom(e.OffscreenX, e.FloorY, safeStopX, () => { _stage.IsInEdgeTransit = false; ClimbHome(Arrived); });
         }
         else
         {
@@ -736,10 +735,10 @@ internal sealed class DeskCompanion : IPetStageHost
                     else _balloon(line);
                 }
                 break;
-            case IdleEvent.SedentaryReset:
+            case IdleEvent.UserLeft:
                 Planner.SedentaryReset();
                 break;
-            case IdleEvent.StandHourIdle60:
+            case IdleEvent.IdleBreakStand:
                 // Offline only: when signed in the server's events feed the tally, so a local entry would count twice.
                 if (_controller == null && Tally.AddLocalStandHourIfAbsent(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()))
                     PersistTally();
@@ -818,7 +817,7 @@ internal sealed class DeskCompanion : IPetStageHost
             {
                 switch (nudge)
                 {
-                    case Nudge.Remind: if (DeferNudge?.Invoke(Nudge.Remind) == true) break; RunStretch(); break;
+                    case Nudge.Stretch: if (DeferNudge?.Invoke(Nudge.Stretch) == true) break; RunStretch(); break;
                     // The planner is saved before a bedtime nudge, even a deferred one, so a
                     // restart does not fire bedtime again.
                     case Nudge.Bedtime: PersistPlanner(); if (DeferNudge?.Invoke(Nudge.Bedtime) == true) break; RunBedtime(); break;
@@ -924,7 +923,7 @@ internal sealed class DeskCompanion : IPetStageHost
                 if (Stale()) return;
                 if (last) Finish();
                 else Stroll(i + 1);
-            }, toward: last, fromFurniture: i == 0);
+            }, sitAtEnd: last);
         }
 
         if (plan.StrollXs.Count > 0)
@@ -986,7 +985,7 @@ internal sealed class DeskCompanion : IPetStageHost
             if (Epoch != epoch) return;
             // A hub transition to curl is preferred. The two-clip chain is the fallback when the
             // hub refuses.
-            if (_stage.PlayHubTransition(MotionHub.Curl, Curled, force: true)) return;
+            if (_stage.PlayHubTransition(MotionHub.Curl, Curled)) return;
             _stage.Play(sitToLoaf, () =>
             {
                 if (Epoch != epoch) return;
@@ -1051,7 +1050,7 @@ internal sealed class DeskCompanion : IPetStageHost
             _stage.Play(id, Done);
             return id;
         }
-        if (_stage.PlayHubTransition(MotionHub.Sit, Done, MotionHub.Curl, force: true)) return id;
+        if (_stage.PlayHubTransition(MotionHub.Sit, Done, MotionHub.Curl)) return id;
         _stage.Play(id, Done);
         return id;
     }
@@ -1097,7 +1096,7 @@ internal sealed class DeskCompanion : IPetStageHost
         GoToFloorThen(() => _stage.WalkTo(area.Left + area.Width * 0.5, () =>
         {
             _stage.Face(false);
-            _playSound?.Invoke(SoundCueKind.Long);
+            _playSound?.Invoke(SoundCueKind.Stretch);
             var bal = phone ? WinL10n.Format("desk.sedentaryPhone", minutes) : WinL10n.Format("desk.sedentaryDesk", minutes);
             Say(bal);
             _sedentaryToast?.Invoke(bal);
@@ -1106,7 +1105,7 @@ internal sealed class DeskCompanion : IPetStageHost
                 if (phone) { SendAway("remind"); return; }
                 GoHome(() => { _runningNudge = false; _sequence = false; });
             }, 1, null, null, InterruptLevel.System);
-        }, toward: true));
+        }, sitAtEnd: true));
     }
 
     private void RunBedtime()
@@ -1119,14 +1118,13 @@ internal sealed class DeskCompanion : IPetStageHost
         FenvoLia.App.Platform.ProbeLog.Write($"nudge bedtime phone={phone}");
         Say(phone ? WinL10n.Get("desk.bedtimePhone", null) : WinL10n.Get("desk.bedtimeDesk", null));
         int epoch = Epoch;
-        // InterruptLevel.System with interruptibleUntilFrame at its maximum keeps the yawn cancellable to the end. A
-        // refused interrupt unwinds the nudge flags so input is not blocked.
+        // A refused interrupt unwinds the nudge flags so input is not blocked.
         if (!_stage.InterruptAndPlay(_stage.ResolveV5ClipId("act.yawn", "yawn"), InterruptLevel.System, () =>
         {
             if (Epoch != epoch) return;
             if (phone) GoToFloorThen(() => SendAway("bedtime"), towardRight: Edge().Side == EdgeSide.Right);
             else { _stage.Idle(); _runningNudge = false; _sequence = false; }
-        }, interruptibleUntilFrame: int.MaxValue))
+        }))
         {
             FenvoLia.App.Platform.ProbeLog.Write("nudge bedtime: yawn interrupt refused, resetting sequence");
             _runningNudge = false;
@@ -1139,7 +1137,7 @@ internal sealed class DeskCompanion : IPetStageHost
     {
         _transit = Transit.Nudge; _nudgeReason = reason;
         _stage.IsInEdgeTransit = true;
-        _stage.WalkTo(Edge().OffscreenX, () => SafeFireAndForget(CompleteSendAwayAsync(reason), "SendAway"), toward: false);
+        _stage.WalkTo(Edge().OffscreenX, () => SafeFireAndForget(CompleteSendAwayAsync(reason), "SendAway"), sitAtEnd: false);
     }
 
     private async Task CompleteSendAwayAsync(string reason)
@@ -1176,7 +1174,7 @@ internal sealed class DeskCompanion : IPetStageHost
         try
         {
             var id = Guid.NewGuid().ToString(); var at = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            Tally.AddLocalDrink(id, at, effectiveMl ?? ml); PersistTally(); Changed?.Invoke(); _playSound?.Invoke(SoundCueKind.Short);
+            Tally.AddLocalDrink(id, at, effectiveMl ?? ml); PersistTally(); Changed?.Invoke(); _playSound?.Invoke(SoundCueKind.Drink);
             var waterLabel = WinL10n.Get("drink.water.label", null);
             var line = !string.IsNullOrWhiteSpace(customLine) ? customLine
                 : (!string.IsNullOrWhiteSpace(sourceLabel) && sourceLabel != waterLabel && sourceLabel != "水")
@@ -1367,7 +1365,7 @@ internal sealed class DeskCompanion : IPetStageHost
         var id = Guid.NewGuid().ToString(); var at = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         Tally.AddLocalStretch(id, at); PersistTally(); Changed?.Invoke();
         _ = _controller?.LogStretchAsync(id, at, reps);
-        _playSound?.Invoke(SoundCueKind.Long);
+        _playSound?.Invoke(SoundCueKind.Stretch);
     }
 
     /// <summary>Resets the sedentary streak from the panel and acknowledges with a pat.</summary>
@@ -1379,7 +1377,7 @@ internal sealed class DeskCompanion : IPetStageHost
         if (PetHere && _stage.PetShown && !_stage.HiddenByAny && !_stage.Dragging && !InSystemSequence)
         {
             if (Sleeping) Wake();
-            _playSound?.Invoke(SoundCueKind.Tap);
+            _playSound?.Invoke(SoundCueKind.Pat);
             Say(WinL10n.Get("desk.stoodAckLine", null));
             var clip = _stage.ResolveV5ClipId("act.pat", "pat");
             _stage.InterruptAndPlay(clip, InterruptLevel.User, () => _stage.Idle());
@@ -1394,7 +1392,7 @@ internal sealed class DeskCompanion : IPetStageHost
         if (Asleep) { if (_stage.HasClip("tr.curlToSit") || _stage.HasClip("wake")) WakeNaturally(() => { }); else Wake(); return; } // a touch wakes her; the touch is consumed
         if (!head || _stage.Dragging || _stage.HiddenByAny || InSystemSequence) return;
         if (_dozing) Wake();
-        _playSound?.Invoke(SoundCueKind.Tap);
+        _playSound?.Invoke(SoundCueKind.Pat);
         var patClip = _stage.ResolveV5ClipId("act.pat", "pat");
         if (TypingHold?.Invoke() == true)
         {
@@ -1413,7 +1411,7 @@ internal sealed class DeskCompanion : IPetStageHost
         LastTouched = DateTime.Now;
         if (!_stage.PetShown || _stage.Dragging || _stage.HiddenByAny || InSystemSequence) return;
         if (Asleep || _dozing) Wake();
-        _playSound?.Invoke(SoundCueKind.Tap);
+        _playSound?.Invoke(SoundCueKind.Pat);
         var clip = _stage.HasClip("knead") ? "knead" : _stage.HasClip("drink") ? "drink" : "pat";
         clip = _stage.ResolveV5ClipId("act.knead", clip);
         if (TypingHold?.Invoke() == true)
@@ -1554,6 +1552,24 @@ internal sealed class DeskCompanion : IPetStageHost
         else Playground?.Invoke();
     }
 
+    /// <summary>Holds off the next idle-life beat for <paramref name="seconds"/> once a play sequence has ended.</summary>
+    public void SetCooldownSeconds(double seconds) => _nextIdleLife = DateTime.Now.AddSeconds(Math.Max(0, seconds));
+
+    /// <summary>
+    /// Wander where she stands: on the floor a few strolls within 2.5 bodies either side (or a look
+    /// around and groom), then <paramref name="stopped"/> and <paramref name="done"/>; a nap instead
+    /// calls <paramref name="done"/> when she wakes.
+    /// </summary>
+    public void Wander(Action done, Action? stopped = null)
+    {
+        var area = Area;
+        var reach = 2.5 * MainWindow.PetSizeDip;
+        (double Left, double Right)? span = _stage.FootY >= FloorY(_stage.FootX) - 2
+            ? (Math.Max(area.Left, _stage.FootX - reach), Math.Min(area.Right, _stage.FootX + reach))
+            : null;
+        SettleAt(span, () => { stopped?.Invoke(); done(); }, woke: done);
+    }
+
     public Action? Playground { get; set; }
     public Action<Surfaces.Spot>? Landed { get; set; }
     public Func<bool>? TypingHold { get; set; }
@@ -1568,7 +1584,7 @@ internal sealed class DeskCompanion : IPetStageHost
     {
         switch (n)
         {
-            case Nudge.Remind: RunStretch(); break;
+            case Nudge.Stretch: RunStretch(); break;
             case Nudge.Bedtime: RunBedtime(); break;
         }
     }
@@ -1699,9 +1715,9 @@ internal sealed class DeskCompanion : IPetStageHost
                 _stage.Wait(JumpPlanner.StepStoneGap(_rng), () =>
                 {
                     if (Epoch != epoch) return;
-                    _stage.JumpTo(downX, downY, () => { if (Epoch == epoch) then(); }, landPoseAfter: settleOnFloor, skipClimb: IsCatTreeTierHop(_stage.FootX, _stage.FootY, downX, downY, downY));
+                    _stage.JumpTo(downX, downY, () => { if (Epoch == epoch) then(); }, settle: settleOnFloor, preferSmallHop: IsCatTreeTierHop(_stage.FootX, _stage.FootY, downX, downY, downY));
                 });
-            }, landPoseAfter: false, skipClimb: descentHop);
+            }, settle: false, preferSmallHop: descentHop);
             return;
         }
         double x;
@@ -1725,7 +1741,7 @@ internal sealed class DeskCompanion : IPetStageHost
         }
         double y = landY ?? FloorY(x);
         bool hop = IsCatTreeTierHop(_stage.FootX, _stage.FootY, x, y, y);
-        _stage.JumpTo(x, y, () => { if (Epoch == epoch) then(); }, landPoseAfter: settleOnFloor, skipClimb: hop);
+        _stage.JumpTo(x, y, () => { if (Epoch == epoch) then(); }, settle: settleOnFloor, preferSmallHop: hop);
     }
 
     private bool IsCatTreeTierHop(double fromX, double fromY, double toX, double toY, double groundY)
@@ -1769,11 +1785,11 @@ internal sealed class DeskCompanion : IPetStageHost
             if (Epoch != epoch) return;
             if (Furniture?.TreeTop is null)
             {
-                _stage.WalkTo(Home.X, () => { if (Epoch == epoch) done?.Invoke(); }, toward: true, landY: FloorY(Home.X));
+                _stage.WalkTo(Home.X, () => { if (Epoch == epoch) done?.Invoke(); }, sitAtEnd: true, targetY: FloorY(Home.X));
                 return;
             }
             var hx = Furniture.BaseX();
-            _stage.WalkTo(hx, () => { if (Epoch == epoch) ClimbHome(done); }, toward: false, landY: FloorY(hx));
+            _stage.WalkTo(hx, () => { if (Epoch == epoch) ClimbHome(done); }, sitAtEnd: false, targetY: FloorY(hx));
         }
         // Within half a pet height of the floor counts as grounded, so she walks home without a
         // jump down.
@@ -1808,13 +1824,13 @@ internal sealed class DeskCompanion : IPetStageHost
                 {
                     if (Epoch != epoch) return;
                     bool landHop = IsCatTreeTierHop(_stage.FootX, _stage.FootY, top.X, top.Y, groundY);
-                    _stage.JumpTo(top.X, top.Y, SettleOnTop, landPoseAfter: true, skipClimb: landHop);
+                    _stage.JumpTo(top.X, top.Y, SettleOnTop, settle: true, preferSmallHop: landHop);
                 });
-            }, landPoseAfter: false, skipClimb: climbHop);
+            }, settle: false, preferSmallHop: climbHop);
             return;
         }
         bool topHop = IsCatTreeTierHop(_stage.FootX, _stage.FootY, top.X, top.Y, groundY);
-        _stage.JumpTo(top.X, top.Y, SettleOnTop, landPoseAfter: true, skipClimb: topHop);
+        _stage.JumpTo(top.X, top.Y, SettleOnTop, settle: true, preferSmallHop: topHop);
     }
 
     // --- dev trigger ---------------------------------------------
@@ -1879,7 +1895,7 @@ internal sealed class DeskCompanion : IPetStageHost
                 Wake();
                 CancelAutonomous();
                 _stage.StopMotion();
-                _stage.PlayClipChain(new[] { _stage.ResolveV5ClipId("tr.sitToLoaf", "sittoloaf"), _stage.ResolveV5ClipId("tr.loafToCurl", "loaftocurl"), _stage.ResolveV5ClipId("tr.curlToSit", "wake"), _stage.ResolveV5ClipId("tr.sitToStandR", "sittostand"), _stage.ResolveV5ClipId("idle.stand", "standidle"), _stage.ResolveV5ClipId("tr.turnR2L", "t4") }, () => _stage.Idle(), force: true);
+                _stage.PlayClipChain(new[] { _stage.ResolveV5ClipId("tr.sitToLoaf", "sittoloaf"), _stage.ResolveV5ClipId("tr.loafToCurl", "loaftocurl"), _stage.ResolveV5ClipId("tr.curlToSit", "wake"), _stage.ResolveV5ClipId("tr.sitToStandR", "sittostand"), _stage.ResolveV5ClipId("idle.stand", "standidle"), _stage.ResolveV5ClipId("tr.turnR2L", "t4") }, () => _stage.Idle());
                 return true;
             case "v5.chain2":
                 Wake();
@@ -1891,7 +1907,7 @@ internal sealed class DeskCompanion : IPetStageHost
                 var area2 = Area;
                 var landY = Math.Max(area2.Top + MainWindow.PetSizeDip * 1.4, y0 - MainWindow.PetSizeDip * 1.2);
                 var walkX = _stage.ClampSafeFootX(landX + MainWindow.PetSizeDip * 1.6);
-                _stage.JumpTo(landX, landY, () => _stage.WalkTo(walkX, () => _stage.Idle(), toward: true));
+                _stage.JumpTo(landX, landY, () => _stage.WalkTo(walkX, () => _stage.Idle(), sitAtEnd: true));
                 return true;
             case "v5.bigJump":
                 Wake();

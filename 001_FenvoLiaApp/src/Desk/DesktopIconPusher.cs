@@ -280,7 +280,7 @@ internal sealed class DesktopIconPusher : IDisposable
             // so the climb rhythm is not uniform.
             var dwell = isLast ? 0.25 : 0.20 + _rng.NextDouble() * 0.18;
             _stage.Wait(dwell, () => ExecuteStep(steps, index + 1, area, isDemoLadder, runGen, epoch));
-        }, isLast, skipAimGap: false, null, arcOverride: false, keepWalkFrame: !isLast, smallJump: small);
+        }, isLast, midAir: false, null, toWindow: false, fastHop: !isLast, preferSmallHop: small);
     }
 
     private void CompleteSequence(Rect area, int runGen, int epoch)

@@ -333,6 +333,17 @@ internal sealed class ProgressBarWatcher : IDisposable
 
     private void EnsureDemoWindow()
     {
+        if (_demoWin is not null) return;
+        _demoPercentLabel = new TextBlock { Text = "0%", FontSize = 22, FontWeight = FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 8) };
+        _demoBar = new ProgressBar { Minimum = 0, Maximum = 100, Height = 14 };
+        var panel = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(20) };
+        panel.Children.Add(_demoPercentLabel);
+        panel.Children.Add(_demoBar);
+        _demoWin = new Window
+        {
+            WindowStyle = WindowStyle.None, ResizeMode = ResizeMode.NoResize, Topmost = true,
+            ShowInTaskbar = false, ShowActivated = false, Background = SystemColors.WindowBrush, Content = panel,
+        };
     }
 
     private void CloseDemoWindow()
@@ -483,8 +494,8 @@ internal sealed class ProgressBarWatcher : IDisposable
 
         switch (decision.Action)
         {
-            case ProgressBarAction.Track:
-            case ProgressBarAction.Follow:
+            case ProgressBarAction.TrackLeadingEdge:
+            case ProgressBarAction.Approach:
                 if (_pawPlaying) return;
                 // Within 36 DIP of the target, the pet stays put instead of starting a new walk
                 // for every small movement of the bar.
@@ -506,7 +517,7 @@ internal sealed class ProgressBarWatcher : IDisposable
                         {
                             if (IsRunAlive(runGen, epoch) && !_finishing)
                                 _stage.Face(decision.FaceRight);
-                        }, bottomAlign: true, faceRight: decision.FaceRight, durationSeconds: 1.85);
+                        }, endFacingRight: decision.FaceRight, rate: 1.85);
                     });
                     return;
                 }
@@ -514,10 +525,10 @@ internal sealed class ProgressBarWatcher : IDisposable
                 {
                     if (IsRunAlive(runGen, epoch) && !_finishing)
                         _stage.Face(decision.FaceRight);
-                }, track: true, bottomAlign: true, faceRight: decision.FaceRight);
+                }, endFacingRight: decision.FaceRight);
                 break;
 
-            case ProgressBarAction.Paw:
+            case ProgressBarAction.PawLeadingEdge:
                 if (_pawPlaying || _stage.IsWalking || _stage.InAir) return;
                 _pawPlaying = true;
                 _stage.Face(decision.FaceRight);
@@ -534,7 +545,7 @@ internal sealed class ProgressBarWatcher : IDisposable
                 }
                 break;
 
-            case ProgressBarAction.Celebrate:
+            case ProgressBarAction.CelebrateComplete:
                 FinishWithCelebration(runGen, epoch);
                 break;
 

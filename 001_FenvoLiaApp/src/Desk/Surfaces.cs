@@ -46,7 +46,7 @@ internal static class Surfaces
         // off the top of the screen.
         if (w.Top - area.Top < 0.86 * px) return null;  // less than a body above it
         if (w.Top >= area.Bottom - px * 0.5) return null;   // (mostly) off its screen
-        var safe = Core.Motion.ScreenBoundsGuard.SafeHorizontalRange(area.Left, area.Right, px, 0.72);
+        (double Left, double Right) safe = Core.Motion.ScreenBoundsGuard.SafeHorizontalRange(area.Left, area.Right, px, 0.72);
         // The usable band is recessed from the window's corners: 92 plus 0.6 body from the left,
         // 140 from the right. For px = 100 on a window 300 wide that leaves 300 - 152 - 140 = 8,
         // below one body, so it is rejected unless the safe range would not matter anyway.
@@ -65,7 +65,7 @@ internal static class Surfaces
         var px = MainWindow.PetSizeDip;
         if (w.Width < MinWindowW || w.Height < MinWindowH) return null;
         if (w.Top >= area.Bottom - px * 0.5) return null;   // (mostly) off its screen
-        var safe = Core.Motion.ScreenBoundsGuard.SafeHorizontalRange(area.Left, area.Right, px, 0.72);
+        (double Left, double Right) safe = Core.Motion.ScreenBoundsGuard.SafeHorizontalRange(area.Left, area.Right, px, 0.72);
         var l = Math.Max(w.Left + 92 + 0.6 * px, safe.Left);
         var r = Math.Min(w.Right - 140, safe.Right);
         return r - l > px ? (l, r) : null;
@@ -132,7 +132,7 @@ internal static class Surfaces
     {
         var px = MainWindow.PetSizeDip;
         var area = Screens.At(x, scale);
-        var safe = Core.Motion.ScreenBoundsGuard.SafeHorizontalRange(area.Left, area.Right, px, 0.72);
+        (double Left, double Right) safe = Core.Motion.ScreenBoundsGuard.SafeHorizontalRange(area.Left, area.Right, px, 0.72);
         var floorX = Math.Clamp(x, safe.Left, safe.Right);
         // The floor is always available: every column can reach the bottom of the screen.
         var best = new Spot(Kind.Floor, new Point(floorX, area.Bottom));

@@ -408,7 +408,7 @@ namespace FenvoLia.App.Desk
                     var edgeX = bounds.Left + bounds.Width * 0.45;
                     if (Math.Abs(edgeX - _stage.FootX) < petWidth * 1.1)
                         edgeX = _stage.FootX + (_stage.FootX > bounds.Left + bounds.Width * 0.5 ? -1.6 : 1.6) * petWidth;
-                    edgeX = ScreenBoundsGuard.ClampFootX(edgeX, bounds.Left, bounds.Right, petWidth, edgeMargin: 0.72);
+                    edgeX = ScreenBoundsGuard.ClampFootX(edgeX, bounds.Left, bounds.Right, petWidth, marginBodies: 0.72);
                     standX = edgeX;
                     faceRight = edgeX >= _stage.FootX;
                     ProbeLog.Write($"taskbarpatrol fallback edge standX={standX:F0}");
@@ -455,9 +455,7 @@ namespace FenvoLia.App.Desk
                         _stage.Idle();
                         _stage.Wait(0.55, () => ExecutePatTap(1, iconRectPx, runGen, epoch));
                     },
-                    allowCrowded: true,
-                    allowNonIdle: true,
-                    faceAfter: faceRight);
+                    endFacingRight: faceRight);
             }, null, null, null, true);
         }
 
