@@ -75,6 +75,7 @@ internal sealed class Furniture
     private Window? _card, _note, _rim;
     private TextBlock? _noteText;
     private Rect _area;
+    private Point? _rimAt;
     private bool _shown, _hidden, _petAway, _callInFlight, _rimWanted;
     private double _lastBallStep;
     private (Piece P, double StartX, double LastX, bool Moved)? _press;
@@ -378,7 +379,8 @@ internal sealed class Furniture
     public void SetTreeTopRimFrontVisible(bool visible)
     {
         _rimWanted = visible;
-        if (!visible || !_shown || _hidden || TreeTop is not { } top) { _rim?.Hide(); return; }
+        if (!visible || !_shown || _hidden || TreeTop is not { } top) { if (_rim?.IsVisible == true) _rim.Hide(); return; }
+        if (_rim?.IsVisible == true && _rimAt == top) return;
         if (_rim is null)
         {
             if (new WindowInteropHelper(_stage).Handle == 0) return;
@@ -395,6 +397,7 @@ internal sealed class Furniture
         };
         _rim.Left = top.X - w / 2; _rim.Top = top.Y; _rim.Width = w; _rim.Height = h;
         _rim.Show();
+        _rimAt = top;
     }
 
     // ── building, placing, dragging ──
@@ -403,6 +406,8 @@ internal sealed class Furniture
     {
         foreach (var p in _pieces) p.Win.Close();
         _pieces.Clear();
+        _press = null;
+        _rimAt = null;
         _ball.Reset();
         _ballTurn = null;
         var grid = new Grid();
