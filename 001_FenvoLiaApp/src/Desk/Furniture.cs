@@ -360,7 +360,7 @@ internal sealed class Furniture
         card.Loaded += (_, _) =>
         {
             var r = TreeRect;
-            card.Left = Math.Clamp(r.Left + r.Width / 2 - card.ActualWidth / 2, _area.Left, _area.Right - card.ActualWidth);
+            card.Left = Math.Max(_area.Left, Math.Min(r.Left + r.Width / 2 - card.ActualWidth / 2, _area.Right - card.ActualWidth));
             card.Top = Math.Max(_area.Top, r.Top - card.ActualHeight - 8);
         };
         _card = card;
