@@ -846,7 +846,7 @@ public partial class App : Application
         menu.Items.Add(new System.Windows.Controls.Separator());
 
         var furnitureItem = new System.Windows.Controls.MenuItem { Header = FenvoLia.Core.L10n.WinL10n.Get("menu.dressAndFurniture") };
-        furnitureItem.Click += (_, _) => OpenDen(DesktopDenCategory.Furniture);
+        furnitureItem.Click += (_, _) => OpenDen(DesktopDenCategory.Trees);
         menu.Items.Add(furnitureItem);
 
         menu.Items.Add(new System.Windows.Controls.Separator());
