@@ -1497,21 +1497,21 @@ public partial class App : Application
         var nowMsPanel = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         _panel.Update(_desk.Tally.Today(nowMsPanel), BuildNextReminderText(now), fish, _desk.Planner.IsPaused(now), isPetOnPc, status,
                       ActiveSkinId(),
-                      standalone: _controller != null && !isPetOnPc,
-                      petHidden: IsUserHidden,
-                      followOn: followOn,
-                      passThrough: _prefs.PassThroughMode,
-                      sedentarySeconds: sedMinutes,
-                      sedentaryThresholdMinutes: _desk.Planner.SedentaryMinutes,
-                      snackGoal: 12,
+                      canCall: _controller != null && !isPetOnPc,
+                      isHidden: IsUserHidden,
+                      canSendToPhone: followOn,
+                      passThroughMode: _prefs.PassThroughMode,
+                      sedentaryMinutes: sedMinutes,
+                      sedentaryThreshold: _desk.Planner.SedentaryMinutes,
+                      standGoal: 12,
                       isPro: _fish?.IsPro == true,
                       todayWaterMl: _desk.Tally.TodayWaterMl(nowMsPanel),
                       drinkGoalMl: _desk.Planner.DrinkGoalMl,
-                      useOzUnit: _prefs.UseOzUnit,
-                      awaitingStretchArrival: _desk.IsAwaitingStretchArrival,
-                      update: _updater?.Status,
+                      useOz: _prefs.UseOzUnit,
+                      isAwaitingStretchArrival: _desk.IsAwaitingStretchArrival,
+                      updateStatus: _updater?.Status,
                       dismissedUpdateVersion: _prefs.DismissedUpdateVersion,
-                      manualWandPlaying: _playground?.ManualWandActive == true);
+                      isManualWandActive: _playground?.ManualWandActive == true);
     }
 
     private void Quit()
