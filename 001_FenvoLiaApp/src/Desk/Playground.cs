@@ -404,8 +404,8 @@ internal sealed partial class Playground
         _progressWatcher.Cancel();
         _taskbarWatcher.Cancel();
         var interrupt = physical
-            ? WebPlayInterruptReason.PhysicalInput
-            : WebPlayInterruptReason.NonPhysical;
+            ? WebPlayInterruptReason.ScruffOrDrop
+            : WebPlayInterruptReason.UserWandOrCall;
         CancelWebPlay(interrupt);
         _audioSwayActive = false;
         _audioStartleTiltActive = false;

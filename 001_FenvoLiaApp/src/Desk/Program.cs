@@ -394,7 +394,7 @@ internal sealed partial class Playground
     /// Cancels any running web play: invalidates the session, clears the overlay and,
     /// depending on the cancel plan, sends the pet home or interrupts the current clip.
     /// </summary>
-    private void CancelWebPlay(WebPlayInterruptReason reason = WebPlayInterruptReason.HideOrHandoff)
+    private void CancelWebPlay(WebPlayInterruptReason reason = WebPlayInterruptReason.UserInteraction)
     {
         var wasActive = _webPlayActive;
         var plan = _webActivePlan;
@@ -450,7 +450,7 @@ internal sealed partial class Playground
     {
         // Blocked is passed so the cancel plan treats shutdown like a blocked foreground, not a
         // hand-off.
-        CancelWebPlay(WebPlayInterruptReason.Blocked);
+        CancelWebPlay(WebPlayInterruptReason.FullscreenOrMeeting);
         _webOverlay.Dispose();
     }
 
@@ -478,7 +478,7 @@ internal sealed partial class Playground
 
         if (IsWebPlayBlockedByFocusOrFullscreen())
         {
-            CancelWebPlay(WebPlayInterruptReason.Blocked);
+            CancelWebPlay(WebPlayInterruptReason.FullscreenOrMeeting);
             return;
         }
 
@@ -522,7 +522,7 @@ internal sealed partial class Playground
                 var probe = t.Result;
                 if (probe.IsSecureInput || IsWebPlayBlockedByFocusOrFullscreen())
                 {
-                    CancelWebPlay(WebPlayInterruptReason.Blocked);
+                    CancelWebPlay(WebPlayInterruptReason.FullscreenOrMeeting);
                     return;
                 }
                 if (WebPlaySessionGuard.ShouldJumpAwayOnSelectionCleared(
@@ -531,7 +531,7 @@ internal sealed partial class Playground
                         _webPlayInWaitingOrHolding,
                         probe.SelectionBoundsDip))
                 {
-                    CancelWebPlay(WebPlayInterruptReason.TargetVanished);
+                    CancelWebPlay(WebPlayInterruptReason.SelectionCleared);
                     return;
                 }
                 // Pounce is judged by the live selection bounds; kinds with a tracked element use
@@ -543,7 +543,7 @@ internal sealed partial class Playground
                         ? probe.TargetBoundsDip
                         : (WebElementRect?)plan.TargetRect);
                 if (!WebPlaySessionGuard.IsTargetStillValid(plan.Kind, plan.TargetRect, targetOk, initialWin, probe.WindowBoundsDip, petSz))
-                    CancelWebPlay(WebPlayInterruptReason.TargetMoved);
+                    CancelWebPlay(WebPlayInterruptReason.TargetGoneOrScrolled);
             }));
     }
 
@@ -557,7 +557,7 @@ internal sealed partial class Playground
             return false;
 
         PrepareManualDesktopPlay(cmd);
-        CancelWebPlay(WebPlayInterruptReason.HideOrHandoff);
+        CancelWebPlay(WebPlayInterruptReason.UserInteraction);
         if (IsWebPlayBlockedByFocusOrFullscreen())
         {
             ShowWebPlayBlockedHint();

@@ -17,7 +17,9 @@ public enum WebElementKind
     Link,
     InputBox,
     ScrollbarThumb,
-    ParagraphGap
+    ParagraphGap,
+    // The browser window a play runs in, as the session guard compares it.
+    Window
 }
 
 public enum WebPlayKind
