@@ -250,7 +250,7 @@ internal sealed partial class Playground
         _desk.Wake();
         _wandOn = true;
         _wandOffAt = DateTime.MinValue;
-        if (_perchHang != PerchHangState.None)
+        if (_perchHang != PerchHangState.Perched)
             Drop("wand");
         _wand.Show();
         if (_typing.HoldsStage)

@@ -60,7 +60,7 @@ sealed partial class Playground
         bool onLine = _lineHopper.IsRowPerched;
         return TypingFootSupport.Evaluate(
             _stage.InAir,
-            _stage.Dragging || _perchHang != PerchHangState.None || _minimizePauseActive,
+            _stage.Dragging || _perchHang != PerchHangState.Perched || _minimizePauseActive,
             _stage.ActiveClipId ?? _stage.ClipId,
             floor,
             tree,
@@ -109,7 +109,7 @@ sealed partial class Playground
             return;
         // A running keys loop at a nonzero rate counts as busy typing, so no blink.
         if (_typing.Mode == Mode.Keys && _typing.CurrentLoopRate > 0) return;
-        if (_typing.Phase is not (Phase.Rest or Phase.Watching or Phase.Blinking)) return;
+        if (_typing.Phase is not (Phase.Rest or Phase.Mouse or Phase.Keys)) return;
         // An infinite deadline is unset: seed the clock instead of blinking.
         if (double.IsInfinity(_nextTypingBlinkAt))
         { ScheduleNextTypingBlink(now); return; }
@@ -155,7 +155,7 @@ sealed partial class Playground
                 _typingAfterBlink = null;
                 PlayTypingPawDirect(paw, pSeg, pSeq);
             }
-            else if (_typing.Phase is Phase.Rest or Phase.Watching or Phase.Blinking
+            else if (_typing.Phase is Phase.Rest or Phase.Mouse or Phase.Keys
                 && !_typing.PawBusy)
             {
                 HoldTypingRest();
@@ -217,7 +217,7 @@ sealed partial class Playground
         _typingLayeredActive = true;
         // An initial activation has no hover wait; a re-entry starts its hover wait now.
         _typingHoverWaitStartedAt = initialTyping ? double.NaN : now;
-        _typingPrevLoopPhase = initialTyping ? TypingLoopPhase.Active : TypingLoopPhase.Watching;
+        _typingPrevLoopPhase = initialTyping ? TypingLoopPhase.Typing : TypingLoopPhase.HoverWait;
         ProbeLog.Write($"typingLayer: active set={set.Set} tail={set.Tail.Frames}f head={set.Head.Frames}f p2={set.Head.LayerSpec.HasP2Acting}");
         return true;
     }
@@ -368,14 +368,14 @@ sealed partial class Playground
         var switchNow = _clock.Elapsed.TotalSeconds;
         FlushDroppedBlinkPaw(switchNow);
         _diagSwitchStart = switchNow;
-        var seg = ev == TypingEvent.SwitchToMouse ? "toMouse" : "toKeys";
+        var seg = ev == TypingEvent.ToMouse ? "toMouse" : "toKeys";
         // Switching to Mouse while layered rejoins the layer clocks; the layers stay up
         // only when the no-tail set is ready.
         var useNoTailSwitch = _typingLayeredActive
-            && ev == TypingEvent.SwitchToMouse
+            && ev == TypingEvent.ToMouse
             && _stage.HasTypingNoTailReady("k4");
         // Rejoin starts on any layered switch to Mouse, even when the layers are then hidden.
-        if (_typingLayeredActive && ev == TypingEvent.SwitchToMouse)
+        if (_typingLayeredActive && ev == TypingEvent.ToMouse)
         {
             _typingLayerClocks.BeginRejoin(switchNow);
             EmitTypingLayerEvents(new[]
@@ -388,9 +388,9 @@ sealed partial class Playground
                 _stage.HideTypingLayers();
             }
         }
-        ProbeLog.Write("typing: switch -> " + (ev == TypingEvent.SwitchToMouse ? "Mouse" : "Keys"));
+        ProbeLog.Write("typing: switch -> " + (ev == TypingEvent.ToMouse ? "Mouse" : "Keys"));
         var epoch = _typingEpoch;
-        if (ev == TypingEvent.SwitchToKeys)
+        if (ev == TypingEvent.ToKeys)
             // Switching to Keys first returns the scrub to center.
             ReturnScrubToCenterThen(() => { if (epoch == _typingEpoch) PlayTypingPersonaSegment(seg); });
         else
@@ -433,8 +433,8 @@ sealed partial class Playground
         Handle(evs);
         // A picked-up active session gets a quick props fade, unless it had not started
         // or was already fading out.
-        if (physical && wasActive && preState != Phase.None && preState != Phase.Preempting
-            && preState != Phase.FadingOut)
+        if (physical && wasActive && preState != Phase.Off && preState != Phase.Approach
+            && preState != Phase.Leaving)
             _stage.FadeOutTypingPropsQuick(MotionParams.InterruptNoticeSeconds);
     }
 
@@ -472,7 +472,7 @@ sealed partial class Playground
         // makes them do nothing.
         _typingEpoch++;
         var wrapEpoch = _typingEpoch;
-        if (startPhase == Phase.Preempting)
+        if (startPhase == Phase.Approach)
         {
             if (_stage.InAir)
             {
@@ -498,13 +498,13 @@ sealed partial class Playground
             }
             return true;
         }
-        if (startPhase == Phase.PrepareWait)
+        if (startPhase == Phase.Settle)
         {
             ProbeLog.Write($"typing: wrap ({why}) settle -> fade props 0.15s");
             FadeTypingPropsForWrap();
             return true;
         }
-        if (startPhase == Phase.LeavingWalk && !MainWindow.IsTypingClipId(_stage.ClipId))
+        if (startPhase == Phase.Leaving && !MainWindow.IsTypingClipId(_stage.ClipId))
         {
             // A leaving walk off the typing clips is stopped once the pet has landed.
             if (_stage.InAir)
@@ -591,12 +591,12 @@ sealed partial class Playground
     {
         if (!_typing.HoldsStage) return false;
         var phase = _typing.Phase;
-        if (phase is Phase.Preempting or Phase.PrepareWait)
+        if (phase is Phase.Approach or Phase.Settle)
             return BeginGracefulTypingInterrupt("nudge", InterruptLevel.Nudge,
                 () => _desk.RunDeferredNudge(n));
         // During a leaving walk the nudge is stored and runs after the walk, not through a
         // graceful wrap.
-        if (phase == Phase.LeavingWalk)
+        if (phase == Phase.Leaving)
         {
             _nudgeAfterLeave = n;
             return true;

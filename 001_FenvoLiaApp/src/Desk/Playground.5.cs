@@ -14,7 +14,7 @@ internal sealed partial class Playground
 {
     static readonly int[] WatchKeyboardProbeVks = BuildWatchKeyboardProbeVks();
     static readonly TimeSpan PerchMax = TimeSpan.FromMinutes(3);
-    static readonly (string, string, string)[] TypingPersonas =
+    static readonly (string Key, string KeysClip, string MouseClip)[] TypingPersonas =
     {
         ("o", "k1", "k5"),
         ("a", "ka1", "ka5"),
@@ -35,12 +35,12 @@ internal sealed partial class Playground
         // Cheap reactive signals gate the expensive subtree scan.
         bool need = false;
         if (_webLastClickDip is { } click && now - _webLastClickAt is >= 0 and <= 1.2
-            && _webScheduler.IsReady(WebPlayKind.FindButton, now, cfg, devBoost)
+            && _webScheduler.IsReady(WebPlayKind.Startle, now, cfg, devBoost)
             && new WebGeoPoint(_stage.FootX, _stage.FootY).DistanceTo(click) <= cfg.StartleRadiusBodies * MainWindow.PetSizeDip)
             need = true;
         else if (_webPerchedLine is not null
                  && Math.Abs(CurrentRecentScrollDeltaY(now)) >= 4d
-                 && _webScheduler.IsReady(WebPlayKind.FollowScroll, now, cfg, devBoost))
+                 && _webScheduler.IsReady(WebPlayKind.Surf, now, cfg, devBoost))
             need = true;
 
         // Throttled reactive probe (once per 2.5s) feeds the cheap signals.
@@ -98,27 +98,18 @@ internal sealed partial class Playground
         double sinceTyping = EstimateSecondsSinceTyping(now);
         double scrollRead = EstimateScrollOnlyReadingSeconds(now);
         double scrollDelta = CurrentRecentScrollDeltaY(now);
-        bool imageNapReady = _webScheduler.IsReady(WebPlayKind.RollInAndNap, now, cfg, devBoost);
-        bool watchReady = _webScheduler.IsReady(WebPlayKind.WatchVideo, now, cfg, devBoost);
+        bool imageNapReady = _webScheduler.IsReady(WebPlayKind.ImageNap, now, cfg, devBoost);
+        bool watchReady = _webScheduler.IsReady(WebPlayKind.Watch, now, cfg, devBoost);
 
-        Task.Run(() => _webScanner.ScanAsync(ownHwnd, petFoot, petSize, scale, cursorDip, lastClick, sinceClick, selStable,
-                sinceInput, sinceTyping, scrollRead, scrollDelta, _webScheduler, cfg, imageNapReady, watchReady, devBoost, default))
-            .ContinueWith(t => _stage.Dispatcher.BeginInvoke(() =>
-            {
-                if (!t.IsCompletedSuccessfully) return;
-                var scan = t.Result;
-                // Re-check on the UI thread: user may have clicked/typed during the scan.
-                if (gen != _webPlayGen || !Free || _wandOn || _typing.HoldsStage || _typing.IsInTypingQuietWindow(_clock.Elapsed.TotalSeconds))
-                    return;
-                if (scan.Outcome != WebScanOutcome.Ready || scan.Plan is null)
-                {
-                    if (scan.Secret) ShowWebPlayBlockedHint();
-                    else if (scan.Outcome == WebScanOutcome.NoTarget && scan.IdleKind is { } k)
-                        ShowWebPlayHint(k);
-                    return;
-                }
-                ExecuteWebPlayPlan(scan.Plan, scan, gen);
-            }));
+        var scan = new AutonomousPlayScan
+        {
+            owner = this, ownHwnd = ownHwnd, scale = scale, petFoot = petFoot, petSize = petSize, cursorDip = cursorDip,
+            lastClick = lastClick, sinceClick = sinceClick, sinceInput = sinceInput, sinceTyping = sinceTyping,
+            scrollRead = scrollRead, scrollDelta = scrollDelta, now = now, selStable = selStable,
+            imageNapReady = imageNapReady, watchReady = watchReady, gen = gen, cfg = cfg, devBoost = devBoost,
+        };
+        // The scan runs off the UI thread; the plan is picked and run back on the dispatcher.
+        Task.Run(scan.ScanAsync).ContinueWith(scan.ApplyScan);
     }
 
     void UpdateScrollTracking(double? scrollPercent, double now)
@@ -166,13 +157,13 @@ internal sealed partial class Playground
         _webActiveTargetElement = scan.ElementsByRect.TryGetValue(plan.TargetRect, out var el)
             ? el
             : scan.ElementsByRect.FirstOrDefault(kv => Math.Abs(kv.Key.CenterY - plan.TargetRect.CenterY) <= 12 && kv.Key.Right >= plan.TargetRect.Left).Value;
-        if (plan.Kind == WebPlayKind.FindButton)
+        if (plan.Kind == WebPlayKind.Startle)
         {
             PerformWebPlayClip(plan, scan, gen);
             return;
         }
         // Tab hop: one jump per waypoint along the tab row; the last stop is the plan's perch.
-        if (plan.Kind == WebPlayKind.HopsToTabs && plan.HopWaypoints is { Count: >= 2 } waypoints)
+        if (plan.Kind == WebPlayKind.Tabs && plan.HopWaypoints is { Count: >= 2 } waypoints)
         {
             HopTabWaypoints(plan, scan, waypoints, 0, gen);
             return;
@@ -180,7 +171,7 @@ internal sealed partial class Playground
         MoveToWebPlaySpot(plan.PerchFoot.X, plan.PerchFoot.Y, gen, () =>
         {
             if (_webPlayGen != gen) return;
-            if (plan.Kind is WebPlayKind.Startle or WebPlayKind.RipLine or WebPlayKind.FollowScroll)
+            if (plan.Kind is WebPlayKind.Push or WebPlayKind.Swat or WebPlayKind.Surf)
                 _webPerchedLine = plan.TargetRect;
             if (plan.StareSeconds >= 0.35)
             {
@@ -237,7 +228,7 @@ internal sealed partial class Playground
 
         switch (plan.Kind)
         {
-            case WebPlayKind.Startle:
+            case WebPlayKind.Push:
                 PlayClipOrFallback(primary, fallback, facingRight, rate: 1.15, done: () => { });
                 // Wind-up before the glyph moves, then the word drops away.
                 double pushHoldAfterImpact = WebWordDropPhysics.TotalDuration(plan.WordRestoreDelaySeconds) + 0.35;
@@ -253,8 +244,8 @@ internal sealed partial class Playground
                         });
                 });
                 break;
-            case WebPlayKind.RipLine:
-                PlayClipOrFallback(primary, fallback, facingRight, rate: plan.Variant == WebPlayVariant.SwatWord3 ? 1.25 : 1.05, done: () => { });
+            case WebPlayKind.Swat:
+                PlayClipOrFallback(primary, fallback, facingRight, rate: plan.Variant == WebPlayVariant.SwatCombo ? 1.25 : 1.05, done: () => { });
                 double swatHoldAfterImpact = Math.Max(2.8, WebWordSwatPhysics.TotalDuration(plan.SwatCount) + 1.2);
                 ScheduleWebTimer(0.55, gen, () =>
                 {
@@ -268,7 +259,7 @@ internal sealed partial class Playground
                         });
                 });
                 break;
-            case WebPlayKind.RollInAndNap:
+            case WebPlayKind.ImageNap:
                 PlayClipOrFallback("sittoloaf", "loaftwitch", facingRight, rate: 1.1,
                     done: () => PerformWebImageCluster(plan, scan, gen));
                 break;
@@ -276,11 +267,11 @@ internal sealed partial class Playground
                 PlayClipOrFallback(primary, fallback, facingRight, rate: 1.15,
                     done: () => PresentStolenSelection(plan, scan, gen));
                 break;
-            case WebPlayKind.JumpsTheGap:
+            case WebPlayKind.GapNap:
                 PlayClipOrFallback("sittoloaf", "loaftwitch", facingRight, rate: 1.1, done: () => FinishWebPlayPlan(plan, gen));
                 break;
-            case WebPlayKind.LoafAtTheDesk:
-                if (plan.Variant == WebPlayVariant.WatchVideoRoomNoises)
+            case WebPlayKind.InputWatch:
+                if (plan.Variant == WebPlayVariant.InputWatchPeek)
                     PlayClipOrFallback("sittoloaf", "loaftwitch", facingRight, rate: 1.1,
                         done: () => RunWebWatchVideoSequence(plan, scan, gen));
                 else PlayClipOrFallback(primary, fallback, facingRight, rate: 1.05, done: () => FinishWebPlayPlan(plan, gen));
@@ -352,16 +343,16 @@ internal sealed partial class Playground
     {
         string key = kind switch
         {
-            WebPlayKind.Startle or WebPlayKind.RipLine or WebPlayKind.FollowScroll => "webplay.noTarget.text",
-            WebPlayKind.RollInAndNap or WebPlayKind.Awaken or WebPlayKind.SilentWatch => "webplay.noTarget.image",
-            WebPlayKind.WatchVideo => "webplay.noTarget.video",
+            WebPlayKind.Push or WebPlayKind.Swat or WebPlayKind.Surf => "webplay.noTarget.text",
+            WebPlayKind.ImageNap or WebPlayKind.CornerRub or WebPlayKind.ImageSniff => "webplay.noTarget.image",
+            WebPlayKind.Watch => "webplay.noTarget.video",
             WebPlayKind.Pounce => "webplay.noTarget.selection",
-            WebPlayKind.HopsToTabs => "webplay.noTarget.tabs",
-            WebPlayKind.JumpsTheGap => "webplay.noTarget.gap",
-            WebPlayKind.FindButton or WebPlayKind.LoafAndSettle => "webplay.noTarget.button",
-            WebPlayKind.SitsAtTheWheel => "webplay.noTarget.blank",
-            WebPlayKind.LoafAtTheDesk => "webplay.noTarget.input",
-            WebPlayKind.RollOnDrag => "webplay.noTarget.scrollbar",
+            WebPlayKind.Tabs => "webplay.noTarget.tabs",
+            WebPlayKind.GapNap => "webplay.noTarget.gap",
+            WebPlayKind.Startle or WebPlayKind.LinkTease => "webplay.noTarget.button",
+            WebPlayKind.BlankWait => "webplay.noTarget.blank",
+            WebPlayKind.InputWatch => "webplay.noTarget.input",
+            WebPlayKind.ScrollTrack => "webplay.noTarget.scrollbar",
             _ => "webplay.noTarget.text"
         };
         string msg = WinL10n.Get(key);
@@ -433,7 +424,7 @@ internal sealed partial class Playground
     void OnPerchedWindowPickedUp()
     {
         ClearPerch();
-        CancelDesktopPlayModules(pickup: true);
+        CancelDesktopPlayModules(physical: true);
         _treeBallPlayActive = false;
         StopCursorPlay("picked");
         InterruptTyping("picked");

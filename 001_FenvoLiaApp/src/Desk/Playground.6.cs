@@ -79,9 +79,9 @@ internal sealed partial class Playground
                 }, clearJumpsFirst: true);
                 return true;
             case "winhang":
-                // A hang can only start from the Riding state on a window perch; any other perch
+                // A hang can only start from the Perched state on a window perch; any other perch
                 // state, or no perch, logs and returns false.
-                if (_perch is { } hangPerch && _perchHang == PerchHangState.Riding)
+                if (_perch is { } hangPerch && _perchHang == PerchHangState.Perched)
                 {
                     if (_desk.Sleeping) _desk.Wake();
                     _desk.CancelAutonomous();

@@ -261,7 +261,7 @@ internal sealed partial class Playground
         if (_typing.PawBusy || _typingBlinking)
             return;
         TypingPhase phase = _typing.Phase;
-        if (phase == TypingPhase.Typing || phase == TypingPhase.Resting || phase == TypingPhase.Mousing)
+        if (phase == TypingPhase.Keys || phase == TypingPhase.Rest || phase == TypingPhase.Mouse)
             HoldTypingRest(_typing.Mode == TypingMode.Mouse);
     }
 

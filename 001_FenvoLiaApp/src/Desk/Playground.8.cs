@@ -260,7 +260,7 @@ internal sealed partial class Playground
         {
             if (owner._webPlayGen != gen)
                 return;
-            if (plan.Variant == WebPlayVariant.WordPounce)
+            if (plan.Variant == WebPlayVariant.PounceHitLoaf)
             {
                 // The loaf-to-sit route is taken only when both clips exist; otherwise it goes
                 // straight to grooming.

@@ -216,7 +216,7 @@ internal sealed partial class Playground {
             return;
         }
         bool pausedSitIdle = _typing.Mode == TypingMode.Mouse &&
-                             _typing.Phase is TypingPhase.MouseIdle or TypingPhase.Sitting &&
+                             _typing.Phase is TypingPhase.Mouse or TypingPhase.Rest &&
                              !_typingPawsOn && !_typing.PawBusy;
         if (!pausedSitIdle) {
             return;
@@ -357,7 +357,7 @@ internal sealed partial class Playground {
         }
         // Walking over or settling must not count as the user going idle, so the typing state is
         // kept alive meanwhile.
-        if (_typing.Phase is TypingPhase.Coming or TypingPhase.TypingSitting &&
+        if (_typing.Phase is TypingPhase.Approach or TypingPhase.Settle &&
             (_stage.IsWalking || _stage.Busy)) {
             _typing.KeepAlive(now);
         }
@@ -391,13 +391,13 @@ internal sealed partial class Playground {
         _typingPrevLayerKeyTick = kbTick;
 
         if (_typingLayeredActive && _typing.Mode == TypingMode.Keys &&
-            _typing.Phase is TypingPhase.KeysIdle or TypingPhase.Sitting) {
+            _typing.Phase is TypingPhase.Keys or TypingPhase.Rest) {
             // Key presses and mouse nudges feed the layer clocks.
             if (!_typingPawsOn) {
                 if (keyPressed) {
                     IReadOnlyList<TypingLayerEvent> events =
                         _typingLayerClocks.RecordKeyPress(now,
-                            _typingPrevLoopPhase == TypingLoopPhase.Hover);
+                            _typingPrevLoopPhase == TypingLoopPhase.HoverWait);
                     EmitTypingLayerEvents(events, now);
                 } else if (mouseNudged) {
                     _typingLayerClocks.RecordMouseNudge(now);
@@ -417,13 +417,13 @@ internal sealed partial class Playground {
                                 _typingWrapping ||
                                 _desk.InTransition ||
                                 _typingWaking;
-        bool animBusy = !Free || _cp != RestCp.None;
+        bool animBusy = !Free || _cp != CursorPhase.Off;
         bool footOk = true;
         // Foot support is probed only when a visit could actually start, and the airborne gate is
         // logged once per gated stretch.
         if ((_typing.WantsCompany(now) || _typing.ForcedPending) &&
             !_typing.HoldsStage && !interruptBlocked && !suppressForQuietTime) {
-            footOk = HasTypingFootSupport(allowWalkingSettle: true);
+            footOk = HasTypingFootSupport(verifyLiveWindow: true);
             if (!footOk) {
                 if (!_typingGatedAirborneLogged) {
                     _typingGatedAirborneLogged = true;
@@ -496,7 +496,7 @@ internal sealed partial class Playground {
                 };
                 waitAir.Start();
             }
-            else if (_perchHang is not PerchHangState.None) {
+            else if (_perchHang is not PerchHangState.Perched) {
                 _typingPreempting = true;
                 int preemptEpoch = ++_typingPreemptEpoch;
                 SettlePerchHangForTyping("typing-preempt", () => {
@@ -600,7 +600,7 @@ internal sealed partial class Playground {
             }
         }
         if (_typing.Mode == TypingMode.Keys &&
-            _typing.Phase is TypingPhase.KeysIdle or TypingPhase.Sitting &&
+            _typing.Phase is TypingPhase.Keys or TypingPhase.Rest &&
             !_typingPawsOn &&
             !_typingBlinking &&
             !_typingWrapping) {
@@ -619,7 +619,7 @@ internal sealed partial class Playground {
                         _stage.ClipFps(_activeKeysClip),
                         dtForTail, now);
                     _typingLoopCursorFrame = loopStep.Frame;
-                    if (loopStep.LoopPhase == TypingLoopPhase.Hover) {
+                    if (loopStep.LoopPhase == TypingLoopPhase.HoverWait) {
                         if (double.IsNaN(_typingHoverWaitStartedAt)) {
                             _typingHoverWaitStartedAt = now;
                         }
@@ -638,8 +638,8 @@ internal sealed partial class Playground {
                         // Fast typing makes the next key tap urgent.
                         bool reactUrgent = _typing.CurrentLoopRate >= 1.6;
                         TypingLayerStepResult layers = _typingLayerClocks.Step(dtForTail, now,
-                            loopStep.LoopPhase == TypingLoopPhase.Forwards,
-                            loopStep.LoopPhase == TypingLoopPhase.Hover,
+                            loopStep.LoopPhase == TypingLoopPhase.Typing,
+                            loopStep.LoopPhase == TypingLoopPhase.HoverWait,
                             hoverSinceStart, reactUrgent);
                         EmitTypingLayerEvents(layers.Events, now);
                         _stage.PresentTypingLayeredFrame(_activeKeysClip,
@@ -663,7 +663,7 @@ internal sealed partial class Playground {
         }
         bool scrubHandled = false;
         if (_typing.Mode == TypingMode.Mouse &&
-            _typing.Phase is TypingPhase.MouseIdle or TypingPhase.Sitting &&
+            _typing.Phase is TypingPhase.Mouse or TypingPhase.Rest &&
             !_typingPawsOn &&
             !_typingBlinking &&
             !_typingWrapping &&
@@ -692,7 +692,7 @@ internal sealed partial class Playground {
                         sitContext: false);
                     ScheduleNextTypingBlink(now);
                     if (tapStep.Finished) {
-                        HoldTypingRest(releaseHold: true);
+                        HoldTypingRest(snapMouseToCursor: true);
                     }
                     // A handled tap frame suppresses scrubbing so the two never present in the
                     // same poll.
@@ -706,15 +706,15 @@ internal sealed partial class Playground {
         if (!scrubHandled) {
             StepMouseScrub(now, cx);
         }
-        if (phaseCfg == TypingPhase.TypingCooldown &&
-            _typing.Phase == TypingPhase.TypingIdle) {
+        if (phaseCfg == TypingPhase.Cooldown &&
+            _typing.Phase == TypingPhase.Off) {
             ProbeLog.Write("typing: cooldown done");
         }
-        if (phaseCfg == TypingPhase.TypingWatchdogHold &&
-            _typing.Phase is TypingPhase.KeysIdle or TypingPhase.MouseIdle) {
+        if (phaseCfg == TypingPhase.Switching &&
+            _typing.Phase is TypingPhase.Keys or TypingPhase.Mouse) {
             ProbeLog.Write($"typing: mode={_typing.Mode} (watchdog-switch)");
         }
-        if (_typing.Phase == TypingPhase.TypingCooldown &&
+        if (_typing.Phase == TypingPhase.Cooldown &&
             !double.IsNaN(_typing.StreakStart) &&
             now - _typing.StreakStart >= MotionParams.TypingNeedSeconds) {
             // The cooldown block is logged once per streak, keyed on the streak start time.
@@ -742,7 +742,7 @@ internal sealed partial class Playground {
                         // Skip if something else took the stage during the wake.
                         if (wakeEpoch != _typingEpoch ||
                             !_stage.PetShown || _stage.HiddenByAny ||
-                            _wandOn || _cp != RestCp.None) {
+                            _wandOn || _cp != CursorPhase.Off) {
                             return;
                         }
                         _typingForced = true;

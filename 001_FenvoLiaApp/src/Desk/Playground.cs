@@ -216,7 +216,7 @@ internal sealed partial class Playground
     private double _typingTailFadeStart = double.NaN;
     private double _typingTailFadeDur = 0.25;
     private double _typingHoverWaitStartedAt = double.NaN;
-    private TypingLoopPhase _typingPrevLoopPhase = TypingLoopPhase.Wait;
+    private TypingLoopPhase _typingPrevLoopPhase = TypingLoopPhase.HoverWait;
     private double _typingSessionStartedAt = double.NaN;
     private readonly DispatcherTimer _typingPoll = new() { Interval = TimeSpan.FromMilliseconds(1000.0 / MotionParams.TypingWatchHz) };
     private bool _typingOn = true;
@@ -258,7 +258,7 @@ internal sealed partial class Playground
         _desk.Playground = Autonomous;
         _desk.Landed = OnLanded;
         _desk.PerchedOnWindow = IsPerchedOnWindowForSceneManifest;
-        _desk.IsInteractingWithPerchedWindow = IsInteractingWithPerchedWindow;
+        _desk.IsInteractingWithPerchedWindow = IsPerchMoveImmune;
         _desk.IsPerchedWindowDragging = () => _wandDraggingPerch;
         _f.BallClicked += OnTreeBallClicked;
         _f.BallBrushed += OnTreeBallBrushed;
@@ -298,24 +298,24 @@ internal sealed partial class Playground
         _stage.Closed += (_, _) => Dispose();
         _stage.PetPicked += () => { _perchSlept = false; _perchShake.Reset(); ResetPerchHang(); };
         _perchHook.LocationChanged += OnPerchLocationChanged;
-        _perchWatch.Tick += (_, _) => CheckPerch();
-        _wandPoll.Tick += (_, _) => TickWand();
-        _typingPoll.Tick += (_, _) => TickTyping();
-        _ambientPoll.Tick += (_, _) => TickAmbientSensors();
+        _perchWatch.Tick += OnPerchWatchTick;
+        _wandPoll.Tick += OnWandPollTick;
+        _typingPoll.Tick += OnTypingPollTick;
+        _ambientPoll.Tick += OnAmbientPollTick;
         // The render tick is kept alive only while something needs per-frame updates: typing, the
         // wand, the attract wait, a cycling line-hop sprite, or a perch still following its
         // window. Otherwise rendering can freeze.
-        _stage.NeedsRenderTick = () => _typingOn || _wandOn || _typingActivity == TypingActivityPolicy.State.AttractWaiting || _lineHopper.WantsCyclingSpriteTick || NeedsPerchRenderTick;
-        _stage.RenderTick += OnPetRenderFrame;
+        _stage.NeedsRenderTick = () => _typingOn || _wandOn || _typingWaking || _lineHopper.WantsCyclingSpriteTick || NeedsPerchRenderTick;
+        _stage.RenderTick += OnRenderTick;
         _desk.InterruptTyping = m => InterruptTyping(m);
         _desk.GracefulInterruptTyping = BeginGracefulTypingInterrupt;
         _desk.CleanupPlayground = CleanupForHideOrExit;
         _desk.CancelDesktopPlay = CancelDesktopPlayModules;
         // Typing holds the desk tick while wrapping a clip, while typing steals the desktop, or
         // when the desk-tick hold says so. Autonomous play can't start underneath typing.
-        _desk.TypingHold = () => _typingWrapping || _typingSuppressesDesktopStole || DeskTickTypingHold();
+        _desk.TypingHold = () => _typingWrapping || _typingPreempting || IsTypingHoldingStage();
         _desk.TypingQuietHold = () => _typing.IsInTypingQuietWindow(_clock.Elapsed.TotalSeconds);
-        _desk.OnAutonomousStarted = RequestTypingPersonaForActive;
+        _desk.OnAutonomousStarted = LogTypingNextAction;
         _desk.DeferNudge = DeferTypingNudge;
         // The desk treats the wand as active for a manual session as well as for an autonomous
         // wand that is still shown.
@@ -349,7 +349,7 @@ internal sealed partial class Playground
         _wandPoll.Start();
         _typingPoll.Start();
         _ambientPoll.Start();
-        _desk.DevPlay = DevPlay;
+        _desk.DevPlay = afc;
     }
 
     // ----- the stage everything's measured against -----
@@ -362,13 +362,13 @@ internal sealed partial class Playground
     /// </summary>
     private bool Free =>
         _stage.PetShown && !_stage.HiddenByAny && !_stage.Busy && !_desk.InSequence && !_stage.Dragging
-        && !_desk.Sleeping && _perchHang == PerchHangState.None
+        && !_desk.Sleeping && _perchHang == PerchHangState.Perched
         && !_lineHopper.IsRowPerched
         && !_iconPusher.IsActive && !_progressWatcher.IsActive && !_taskbarWatcher.IsActive
         && !_webPlayActive && !_minimizePauseActive;
     private bool FreeForCompanion =>
         _stage.PetShown && !_stage.HiddenByAny && !_stage.Busy && !_desk.InSequence && !_stage.Dragging
-        && !_desk.Sleeping && _perchHang == PerchHangState.None
+        && !_desk.Sleeping && _perchHang == PerchHangState.Perched
         && !_iconPusher.IsActive && !_progressWatcher.IsActive && !_taskbarWatcher.IsActive
         && !_webPlayActive && !_minimizePauseActive;
 
@@ -411,7 +411,7 @@ internal sealed partial class Playground
         _audioStartleTiltActive = false;
         // The tilt is reset only if nothing else owns it. A perch hang or a drag sets its own
         // angle.
-        if (pausedAudio && _perchHang == PerchHangState.None && !_stage.Dragging)
+        if (pausedAudio && _perchHang == PerchHangState.Perched && !_stage.Dragging)
             _stage.Tilt(0);
     }
 
@@ -495,7 +495,7 @@ internal sealed partial class Playground
     private void FinishExitPerchHangToSit(string reason)
     {
         // Returns early when no hang is active, so calling this twice is harmless.
-        if (_perchHang == PerchHangState.None) return;
+        if (_perchHang == PerchHangState.Perched) return;
         ProbeLog.Write($"perch hang -> perched ({reason}, was={_perchHang})");
         _perchFollowActive = false;
         if (_perch is not null)
@@ -685,7 +685,7 @@ internal sealed partial class Playground
             if (roll < 0.35)
             {
                 LogTypingNextActionIfNeeded("treeBall", now);
-                PlayTreeBall(cyclic: false);
+                PlayTreeBall(userInitiated: false);
             }
             else if (roll < 0.55 && PerchHop())
             {

@@ -28,7 +28,7 @@ internal sealed partial class Playground
                         var climbEpoch = _typingEpoch;
                         if (_lineHopper.TryClimbForegroundForTyping(
                                 () => ClearPerch(),
-                                () => OnTypingClimbDone(climbEpoch)))
+                                () => AfterTypingClimb(climbEpoch)))
                         {
                             ProbeLog.Write("typing: 50% branch -> climb foreground window text lines");
                             _typing.Interrupt(_clock.Elapsed.TotalSeconds, "interrupt");
@@ -52,7 +52,7 @@ internal sealed partial class Playground
                     _typingLayeredActive = false;
                     _typingLayersFallbackLogged = false;
                     _typingHoverWaitStartedAt = double.NaN;
-                    _typingPrevLoopPhase = TypingLoopPhase.None;
+                    _typingPrevLoopPhase = TypingLoopPhase.HoverWait;
                     _typingSessionStartedAt = _clock.Elapsed.TotalSeconds;
                     _stage.HideTypingLayers(false);
                     ClearMouseScrubState();
@@ -97,7 +97,7 @@ internal sealed partial class Playground
                     // The epoch is captured so a pawsOn clip ending after a retract or abort is
                     // recognised as stale.
                     var onEpoch = _typingEpoch;
-                    _stage.PlaySegment("k2", "pawsOn", () => OnTypingPawsOnDone(onEpoch), pawsOnRate, true);
+                    _stage.PlaySegment("k2", "pawsOn", () => OnTypingPawsOn(onEpoch), pawsOnRate, true);
                     break;
                 }
 
@@ -152,7 +152,7 @@ internal sealed partial class Playground
                     }
                     break;
 
-                case TypingEvent.MouseClick:
+                case TypingEvent.MousePress:
                     CountTypingPaw();
                     if (_stage.HasSegment(_activeMouseClip, "mouseClick"))
                         PlayTypingPaw(_activeMouseClip, "mouseClick");
@@ -177,7 +177,7 @@ internal sealed partial class Playground
                     }
                     break;
 
-                case TypingEvent.Rest:
+                case TypingEvent.PawsRest:
                     ProbeLog.Write($"typing: rest mode={_typing.Mode}");
                     if (!_typing.PawBusy && !_typingPawsOn && !_typingBlinking)
                     {
@@ -189,8 +189,8 @@ internal sealed partial class Playground
                     }
                     break;
 
-                case TypingEvent.SwitchToKeys:
-                case TypingEvent.SwitchToMouse:
+                case TypingEvent.ToKeys:
+                case TypingEvent.ToMouse:
                     // A switch during pawsOn is parked and run once pawsOn finishes, so the intro
                     // clip is not cut off.
                     if (_typingPawsOn)
@@ -205,7 +205,7 @@ internal sealed partial class Playground
                     // Decided before the layer state below is torn down, since it needs
                     // _typingLayeredActive still set.
                     var useNoTailRetract = _typingLayeredActive &&
-                                           _typing.Mode == TypingMode.QuietTyping &&
+                                           _typing.Mode == TypingMode.Keys &&
                                            _stage.HasTypingNoTailReady("k2");
                     if (_typingLayeredActive)
                     {
@@ -267,7 +267,7 @@ internal sealed partial class Playground
                     _typingLayeredActive = false;
                     _typingLayersFallbackLogged = false;
                     _typingHoverWaitStartedAt = double.NaN;
-                    _typingPrevLoopPhase = TypingLoopPhase.None;
+                    _typingPrevLoopPhase = TypingLoopPhase.HoverWait;
                     _typingSessionStartedAt = _clock.Elapsed.TotalSeconds;
                     _stage.HideTypingLayers(false);
                     ClearMouseScrubState();
@@ -295,7 +295,7 @@ internal sealed partial class Playground
                     break;
                 }
 
-                case TypingEvent.ReleaseNudge:
+                case TypingEvent.ReminderNow:
                     // Taken and cleared before running so a nudge that re-enters this handler
                     // cannot run twice.
                     if (_deferredNudge is { } deferred)
@@ -588,36 +588,13 @@ internal sealed partial class Playground
             ? Math.Max(0, now - _webSelectionStableSince)
             : 0.0;
 
-        System.Threading.Tasks.Task.Run(() => _webScanner.ScanFullContext(
-                petFoot: petFoot,
-                petSizeDip: petSize,
-                scaleFactor: scale,
-                ownHwnd: ownHwnd,
-                displayBoundsDip: MainWindow.GetDisplayBoundsDip(),
-                cursorDip: cursorDip,
-                lastClick: lastClick,
-                sinceClick: sinceClick,
-                sinceInput: sinceInput,
-                sinceTyping: sinceTyping,
-                scrollReadSeconds: scrollRead,
-                recentScrollDeltaY: scrollDelta,
-                lastSelectionRect: _webLastSelection,
-                selectionStableSeconds: selStable))
-            .ContinueWith(t => _stage.Dispatcher.BeginInvoke(() =>
-            {
-                // A newer command or a cancel during the scan moves the generation on; the stale
-                // result is dropped without touching _webPlayActive, which now belongs to the
-                // newer session.
-                if (_webPlayGen != gen) return;
-                // No usable target: clear the active flag set above so session ticks stop, without
-                // running the cancel plan.
-                if (!t.IsCompletedSuccessfully || t.Result.Best is null)
-                {
-                    _webPlayActive = false;
-                    return;
-                }
-                StartWebPlay(kind, t.Result);
-            }));
+        var request = new mk
+        {
+            cbx = this, ownHwnd = ownHwnd, scale = scale, petFoot = petFoot, petSize = petSize, cursorDip = cursorDip,
+            lastClick = lastClick, sinceClick = sinceClick, sinceInput = sinceInput, sinceTyping = sinceTyping,
+            scrollRead = scrollRead, scrollDelta = scrollDelta, selStable = selStable, kind = kind, gen = gen,
+        };
+        System.Threading.Tasks.Task.Run(request.ScanForRequestedPlayAsync).ContinueWith(request.ApplyRequestedScan);
         return true;
     }
 }
