@@ -76,7 +76,7 @@ internal sealed partial class Playground
             var targetX = Skin.TreeGrassBaseX(_stage.FootX, Screens.Primary(Scale));
             // The display x moves part of the way toward the target by the feature-flag progress;
             // at zero it stays at the current foot.
-            double dispX() => _stage.FootX + (targetX - _stage.FootX) * FenvoLia.Core.Platform.FeatureFlags.VisitInstantAnimationProgress;
+            double dispX() => _stage.FootX + (targetX - _stage.FootX) * MotionParams.VisitInstantAnimationProgress;
             _stage.Blocked = true;
             _stage.Wait(0.4, () =>
             {
@@ -89,7 +89,7 @@ internal sealed partial class Playground
                     // block and must always lift it.
                     _stage.Blocked = false;
                     if (_desk.Epoch != epoch) return;
-                    if (FenvoLia.Core.Platform.FeatureFlags.VisitInstantAnimationProgress > 0)
+                    if (MotionParams.VisitInstantAnimationProgress > 0)
                     {
                         _stage.FaceTowards(Math.Abs(_stage.FootX - dispX()) >= 4d, dispX());
                     }
@@ -225,7 +225,7 @@ internal sealed partial class Playground
                         if (_desk.Epoch != epoch) return;
                         _desk.InSequence = false;
                         JumpDirectlyToWindowSpot(windowSpot);
-                    }, run: true, face: true);
+                    }, sitAtEnd: true, standFirst: true);
                 });
                 return;
             }
@@ -343,7 +343,7 @@ internal sealed partial class Playground
                         if (_desk.Epoch != epoch) return;
                         _desk.InSequence = false;
                     }, () => Skin.BackOffBlock(ref _stage.Blocked));
-                }, run: _rng.NextDouble() < 0.5);
+                }, sitAtEnd: _rng.NextDouble() < 0.5);
             }
 
             Pace();
@@ -396,7 +396,7 @@ internal sealed partial class Playground
             _perchWatch.Start();
             // A sleepy pet may drift to sleep there directly.
             _perchSlept = _desk.SettleAt(Surfaces.PerchSpan(b, Screens.At(_stage.FootX, Scale)),
-                leaveAt: TimeSpan.FromMinutes(2 + 2 * _rng.NextDouble()), doze: LeavePerch).SleepDirectly;
+                napFor: TimeSpan.FromMinutes(2 + 2 * _rng.NextDouble()), woke: LeavePerch).SleepDirectly;
         }
         else
             _perchWatch.Stop();
@@ -579,9 +579,9 @@ internal sealed partial class Playground
         if (Math.Abs(_stage.FootX - mid.X) > 2.2 * MainWindow.PetSizeDip)
         {
             if (onFloor)
-                _stage.WalkTo(_f.BaseX(), () => StartTreeBallClip(epoch, level), run: true, face: true);
+                _stage.WalkTo(_f.BaseX(), () => StartTreeBallClip(epoch, level), sitAtEnd: true, standFirst: true);
             else
-                _desk.GoToFloorThen(() => _stage.WalkTo(_f.BaseX(), () => StartTreeBallClip(epoch, level), run: true, face: true));
+                _desk.GoToFloorThen(() => _stage.WalkTo(_f.BaseX(), () => StartTreeBallClip(epoch, level), sitAtEnd: true, standFirst: true));
             return;
         }
 
@@ -622,7 +622,7 @@ internal sealed partial class Playground
             // nothing was playing, because a running tb1 still owns it.
             var wasPlaying = _treeBallPlayActive;
             _treeBallPlayActive = false;
-            if (!_stage.InterruptAndPlay("tb1", InterruptLevel.User, onHit: OnHit, inertialAmount: 1.0, facingRight: true, onCompleted: OnCompleted))
+            if (!_stage.InterruptAndPlay("tb1", InterruptLevel.User, onFirstFrame: OnHit, rate: 1.0, facingRight: true, done: OnCompleted))
             {
                 ProbeLog.Write("play treeball: tb1 interrupt refused");
                 _treeBallPlayActive = wasPlaying;
@@ -632,7 +632,7 @@ internal sealed partial class Playground
             return;
         }
 
-        _stage.Play("tb1", onHit: OnHit, inertialAmount: 1.0, facingRight: true, onCompleted: OnCompleted, level: InterruptLevel.Ambient);
+        _stage.Play("tb1", onFirstFrame: OnHit, rate: 1.0, facingRight: true, done: OnCompleted, level: InterruptLevel.Ambient);
     }
 
     /// <summary>

@@ -301,7 +301,7 @@ internal sealed partial class Playground
         var floor = screen.Bottom;
         switch (WandChasePlanner.PlanWandRelease(_stage.InAir, _stage.FootY, floor))
         {
-            case WandReleaseFallback.None:
+            case WandReleaseFallback.KeepStanding:
                 // Mid-walk: stop where she is and sit down.
                 if (_stage.IsWalking)
                 {
@@ -330,14 +330,14 @@ internal sealed partial class Playground
                 if (handBusy)
                     _stage.InterruptToExit(InterruptLevel.User, () => _stage.Idle());
                 break;
-            case WandReleaseFallback.ResumeFall:
+            case WandReleaseFallback.ReturnToTree:
                 ClearPerch();
                 _stage.StopMotion();
                 _stage.Tilt(0);
                 _stage.MoveFoot(_stage.FootX, floor);
                 _stage.Idle();
                 break;
-            case WandReleaseFallback.SettleFall:
+            case WandReleaseFallback.FallWithGravity:
                 ClearPerch();
                 _stage.StopMotion();
                 _stage.Tilt(0);

@@ -2,7 +2,6 @@ namespace FenvoLia.App.Desk;
 
 using System.Windows.Threading;
 using FenvoLia.App.Platform;
-using FenvoLia.App.Windowing;
 using FenvoLia.Core.Clips;
 using FenvoLia.Core.Motion;
 using FenvoLia.Core.Reminders;
@@ -66,7 +65,7 @@ sealed partial class Playground
             tree,
             atLeft,
             onLine,
-            false).Typing;
+            false).Show;
     }
 
     private void LogForcedBlocked(string reason)
@@ -161,7 +160,7 @@ sealed partial class Playground
                 HoldTypingRest();
                 ScheduleNextTypingBlink(_clock.Elapsed.TotalSeconds);
             }
-        }, 1.0, cutOnSettle: false);
+        }, 1.0, hidePropsOnFirstFrame: false);
     }
 
     /// <summary>
@@ -266,7 +265,7 @@ sealed partial class Playground
                     return;
                 }
                 _stage.PresentCachedSegmentFrame(_activeKeysClip, "loop", loop.From,
-                    cutOnSettle: true);
+                    isLoopSegment: true);
             }
             else
                 _stage.PlaySegment(_activeKeysClip, "restKeys", null);
@@ -328,7 +327,7 @@ sealed partial class Playground
             return;
         }
         _stage.PlaySegment(clipId, segment, PawDone,
-            TypingPawRate(clipId, segment), cutOnSettle: false);
+            TypingPawRate(clipId, segment), hidePropsOnFirstFrame: false);
     }
 
     /// <summary>
@@ -531,7 +530,7 @@ sealed partial class Playground
         var slice = _stage.CurrentPlayback();
         var exits = slice is { } s ? _stage.ExitsOf(s.ClipId) : null;
         var decision = slice is { } ss
-            ? InterruptPlanner.Plan(ss, exits, level, verified: false)
+            ? InterruptPlanner.Plan(ss, exits, level)
             : new InterruptDecision(InterruptAction.Immediate, null, 1.0);
         ProbeLog.Write($"typing: wrap ({why}) level={level} clip={slice?.ClipId}.{slice?.Segment} f={slice?.CurrentFrame} -> {decision.Action} target={decision.TargetFrame} rate={decision.Rate:0.00}");
         // A scrubbing mouse clip glides back to its center frame before the wrap completes,

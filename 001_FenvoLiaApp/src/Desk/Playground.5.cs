@@ -196,9 +196,9 @@ internal sealed partial class Playground
             if (isLast) PerformWebPlayClip(plan, scan, gen);
             else ScheduleWebTimer(0.22, gen, () => HopTabWaypoints(plan, scan, tabs, idx + 1, gen));
         },
-            isFinalMoveInSequence: isLast, adaptiveSteps: false, stepMinOverride: null,
-            arcLoft: false,
-            skipTransitionPreparation: !isLast, skipPostLandingPoses: true, arcHeightOverride: null);
+            settle: isLast, midAir: false, gaveUp: null,
+            toWindow: false,
+            fastHop: !isLast, preferSmallHop: true, onTouchdown: null);
     }
 
     void MoveToWebPlaySpot(double targetX, double targetY, int gen, Action onArrived)
@@ -214,8 +214,8 @@ internal sealed partial class Playground
         }
         // Hop onto a higher tier / taller button
         _stage.JumpTo(targetX, targetY, () => { if (_webPlayGen == gen) onArrived(); },
-            isFinalMoveInSequence: true, adaptiveSteps: false, stepMinOverride: null, arcLoft: false,
-            skipTransitionPreparation: false, skipPostLandingPoses: true, arcHeightOverride: null);
+            settle: true, midAir: false, gaveUp: null, toWindow: false,
+            fastHop: false, preferSmallHop: true, onTouchdown: null);
     }
 
     void PerformWebPlayClip(WebPlayPlan plan, WebElementScanner.ScanResult scan, int gen)
@@ -235,7 +235,7 @@ internal sealed partial class Playground
                 ScheduleWebTimer(0.88, gen, () =>
                 {
                     ShowWebPlayPushAnswerToast(plan);
-                    StartWordShotSequence(plan.Identity.PlainTextSnippet ?? string.Empty, pushHoldAfterImpact,
+                    StartWordShotSequence(WebWordSnippet(plan, scan), pushHoldAfterImpact,
                         ruleShift: surface => _webOverlay.TryApplyItem(TtsCueItem.WordPushFall, surface),
                         onComplete: () =>
                         {
@@ -250,7 +250,7 @@ internal sealed partial class Playground
                 ScheduleWebTimer(0.55, gen, () =>
                 {
                     ShowWebPlayPushAnswerToast(plan);
-                    StartWordShotSequence(plan.Identity.PlainTextSnippet ?? string.Empty, swatHoldAfterImpact,
+                    StartWordShotSequence(WebWordSnippet(plan, scan), swatHoldAfterImpact,
                         ruleShift: surface => _webOverlay.TryApplyItem(TtsCueItem.WordSwat, surface),
                         onComplete: () =>
                         {

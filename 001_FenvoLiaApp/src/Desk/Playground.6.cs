@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Threading;
 using FenvoLia.App.Platform;
-using FenvoLia.App.Persona;
 using FenvoLia.Core.Motion;
 
 namespace FenvoLia.App.Desk;
@@ -70,13 +69,13 @@ internal sealed partial class Playground
                         _stage.WalkTo(spot.At.X, () =>
                         {
                             if (!TryJumpOnWindow()) ProbeLog.Write("play perch: still no window");
-                        }, autonomous: true, clearJumpsFirst: true);
+                        }, sitAtEnd: true, standFirst: true);
                     }
                     else
                     {
                         ProbeLog.Write("play perch: no window in reach");
                     }
-                }, clearJumpsFirst: true);
+                });
                 return true;
             case "winhang":
                 // A hang can only start from the Perched state on a window perch; any other perch
@@ -99,8 +98,8 @@ internal sealed partial class Playground
                     if (_stage.HasClip(hangLoopId))
                     {
                         _stage.WarmWholeClip(hangLoopId);
-                        _stage.Play(hangLoopId, null, 1.0, loop: true,
-                            level: InterruptLevel.Physical, allowWhileDragging: false);
+                        _stage.Play(hangLoopId, null, 1.0,
+                            level: InterruptLevel.Physical);
                     }
                     ProbeLog.Write(
                         $"play winhang: entered hang ({hangLoopId}, will climb back via {ActiveHangClimbClipId()})");
@@ -182,7 +181,7 @@ internal sealed partial class Playground
 
             case "iconpush":
                 PrepareManualDesktopPlay("iconpush");
-                _iconPusher.TryPushDesktopIcon(manual: true);
+                _iconPusher.TryPushDesktopIcon(allowDemoFallback: true);
                 return true;
 
             case "winshake":
@@ -195,7 +194,7 @@ internal sealed partial class Playground
             // Progress watcher: a real transfer-bar ride, else demo bars.
             case "progresswatch":
                 PrepareManualDesktopPlay("progresswatch");
-                _progressWatcher.StartDemoOrLive(manual: true);
+                _progressWatcher.StartDemoOrLive(allowDemoFallback: true);
                 return true;
 
             // Start-ripple reaction, triggered directly for a deterministic review.
@@ -210,7 +209,7 @@ internal sealed partial class Playground
             // Taskbar alert watcher patrol.
             case "taskbarpatrol":
                 PrepareManualDesktopPlay("taskbarpatrol");
-                _taskbarWatcher.TriggerPatrol(manual: true);
+                _taskbarWatcher.TriggerPatrol(allowAnyButtonFallback: true);
                 return true;
 
             // A guaranteed mouse pass for deterministic review — needs the
@@ -239,13 +238,13 @@ internal sealed partial class Playground
                 // The target is the middle of the perch span; without a span it falls back to the
                 // middle of the window, e.g. Left 100 and Width 400 give x 300.
                 double targetX = range is { } span
-                    ? (span.Left + span.Right) * 0.5
+                    ? (span.L + span.R) * 0.5
                     : bounds.Left + bounds.Width * 0.5;
                 var target = new Surfaces.Spot(Surfaces.Kind.Window, new Point(targetX, bounds.Top),
                     _devSceneWindowHwnd);
                 // Reveal inline, then enter the perch without its own
                 // random-settle wrapper.
-                _stage.ShowAt(targetX, bounds.Top, revealInline: true);
+                _stage.ShowAt(targetX, bounds.Top);
                 // Success means the perch really attached to the dev-scene window, not just that
                 // the cat was shown there.
                 AttachPerchWithoutSettle(target);
@@ -293,9 +292,9 @@ internal sealed partial class Playground
                 _stage.StopMotion();
                 var pgm = Screens.At(pg.Left + pg.Width * 0.5, Scale);
                 var pgr = Surfaces.PerchSpan(pg, pgm);
-                double pgx = pgr is { } ps ? (ps.Left + ps.Right) * 0.5 : pg.Left + pg.Width * 0.5;
+                double pgx = pgr is { } ps ? (ps.L + ps.R) * 0.5 : pg.Left + pg.Width * 0.5;
                 var pgTarget = new Surfaces.Spot(Surfaces.Kind.Window, new Point(pgx, pg.Top), _devSceneWindowHwnd);
-                _stage.ShowAt(pgx, pg.Top, revealInline: true);
+                _stage.ShowAt(pgx, pg.Top);
                 AttachPerchWithoutSettle(pgTarget);
                 return _perch?.Window == _devSceneWindowHwnd;
             }
@@ -334,11 +333,11 @@ internal sealed partial class Playground
                 _stage.StopMotion();
                 var dm = Screens.At(dg.Left + dg.Width * 0.5, Scale);
                 var dr = Surfaces.PerchSpan(dg, dm);
-                double dx = dr is { } ds ? (ds.Left + ds.Right) * 0.5 : dg.Left + dg.Width * 0.5;
+                double dx = dr is { } ds ? (ds.L + ds.R) * 0.5 : dg.Left + dg.Width * 0.5;
                 var dTarget = new Surfaces.Spot(Surfaces.Kind.Window, new Point(dx, dg.Top), _devSceneWindowHwnd);
-                _stage.ShowAt(dx, dg.Top, revealInline: true);
+                _stage.ShowAt(dx, dg.Top);
                 AttachPerchWithoutSettle(dTarget);
-                // revealInline skips the show-settle that runs the production
+                // ShowAt skips the show-settle that runs the production
                 // hang pre-warm, so warm the whole clip here.
                 var dloop = ActiveHangLoopClipId();
                 if (_stage.HasClip(dloop))
@@ -378,9 +377,9 @@ internal sealed partial class Playground
                 _stage.StopMotion();
                 var sm = Screens.At(sw.Left + sw.Width * 0.5, Scale);
                 var sr = Surfaces.PerchSpan(sw, sm);
-                double sx = sr is { } ssx ? (ssx.Left + ssx.Right) * 0.5 : sw.Left + sw.Width * 0.5;
+                double sx = sr is { } ssx ? (ssx.L + ssx.R) * 0.5 : sw.Left + sw.Width * 0.5;
                 var sTarget = new Surfaces.Spot(Surfaces.Kind.Window, new Point(sx, sw.Top), _devSceneWindowHwnd);
-                _stage.ShowAt(sx, sw.Top, revealInline: true);
+                _stage.ShowAt(sx, sw.Top);
                 AttachPerchWithoutSettle(sTarget);
                 _typingOn = true;
                 _typingForced = true;
@@ -402,7 +401,7 @@ internal sealed partial class Playground
                 _typingWaking = false;
                 // The nap is started only when awake, so a nap already in progress keeps its own
                 // length.
-                if (!_desk.Sleeping) _desk.FallAsleep(gentle: false, nap: TimeSpan.FromMinutes(2));
+                if (!_desk.Sleeping) _desk.FallAsleep(yawnFirst: false, napFor: TimeSpan.FromMinutes(2));
                 _typingPoll.Interval = TimeSpan.FromMilliseconds(50);
                 if (!_typingPoll.IsEnabled) _typingPoll.Start();
                 PollTyping(0);

@@ -20,7 +20,7 @@ internal sealed partial class Playground {
             _isPro(), _devCommands, _ownedItems());
         var eligible = TypingPersonas
             .Where(p => ActionUpgradePolicy.IsTypingPersonaAllowed(
-                    p.Key, upgradeUnlocked, isDevMode: false))
+                    p.Key, upgradeUnlocked, devCommands: false))
             .Where(p => _stage.HasClip(p.KeysClip) && _stage.HasClip(p.MouseClip))
             .ToList();
         // Fallback keeps the pick below from indexing an empty list when no persona passes the
@@ -596,7 +596,7 @@ internal sealed partial class Playground {
             _stage.UpdateTypingTailFade(_activeKeysClip, frameOut.TailFrame, fadeOut);
             if (fadeOut <= 0.001) {
                 _typingTailFadeActive = false;
-                _stage.HideTypingLayers(wakeCrossCarry: false);
+                _stage.HideTypingLayers(keepTailForFade: false);
             }
         }
         if (_typing.Mode == TypingMode.Keys &&
@@ -650,7 +650,7 @@ internal sealed partial class Playground {
                             _activeKeysClip,
                             "loop",
                             loopStep.DisplayFrame,
-                            sitContext: true);
+                            isLoopSegment: true);
                     }
                     if (!loopStep.Stopped) {
                         ScheduleNextTypingBlink(now);
@@ -689,7 +689,7 @@ internal sealed partial class Playground {
                         tapClip,
                         "tapKey",
                         tapStep.DisplayFrame,
-                        sitContext: false);
+                        isLoopSegment: false);
                     ScheduleNextTypingBlink(now);
                     if (tapStep.Finished) {
                         HoldTypingRest(snapMouseToCursor: true);

@@ -190,7 +190,7 @@ internal sealed partial class Playground
     private readonly WatchWritingPlanner _watchWritingPlanner = new();
     private readonly PureKeyboardTickTracker _watchKeyTracker = new();
     // Per-tick scratch — sized to the stripped probe list, never the platform pool.
-    private readonly (int Vk, bool Prev, bool Cur)[] _watchKeyScratch =
+    private readonly (int Vk, bool IsDown, bool IsToggle)[] _watchKeyScratch =
         new (int, bool, bool)[WatchKeyboardProbeVks.Length];
     private readonly FollowWindowPlanner _followWindowPlanner = new();
     private readonly WindowShakeDetector _perchShake = new();
@@ -270,16 +270,13 @@ internal sealed partial class Playground
             () => _clock.Elapsed.TotalSeconds,
             OnLanded)
         {
-            OwnTreeRectProvider = () => _f.MidTreeRectPhysical,
+            OwnTreeRectProvider = () => _f.TreeRect,
             OnRowPerchLost = reason => ClearPerch(),
         };
         _iconPusher = new DesktopIconPusher(_stage, _desk, _rng,
             () => _clock.Elapsed.TotalSeconds,
             () => _stage.StopMotion(),
-            TryContinueLineHop: pendingAction =>
-                pendingAction == FenvoLia.App.Desk.DeferredAction.Phantom
-                    ? _lineHopper.TryContinuePhantomFromParkingCorner()
-                    : _lineHopper.TryContinuePendingAction(pendingAction));
+            onBridgeToWindow: TryTextLineHop);
         _progressWatcher = new ProgressBarWatcher(
             _stage, _desk, _rng,
             () => _clock.Elapsed.TotalSeconds,
@@ -431,11 +428,11 @@ internal sealed partial class Playground
         var exit = WandChasePlanner.PlanPerchHangExitForTyping(_perchHang == PerchHangState.Hanging, _perchHang == PerchHangState.Climbing, hasClimbClip, canClimb);
         switch (exit)
         {
-            case WandChasePlanner.PerchHangTypingExit.SettleOnly:
+            case WandChasePlanner.PerchHangTypingExit.AlreadyPerched:
                 onSettled();
                 break;
 
-            case WandChasePlanner.PerchHangTypingExit.FinishClimbAlreadyOnClip:
+            case WandChasePlanner.PerchHangTypingExit.FinishClimbingWc:
                 // ContinueUntilFrame is a no-op without a stepping playback —
                 // treat as settle rather than wedging InteractionBusy.
                 if (_stage.ActiveClipId is "wc" or "hang.climb" &&
@@ -461,7 +458,7 @@ internal sealed partial class Playground
                 }
                 break;
 
-            case WandChasePlanner.PerchHangTypingExit.StartClimb:
+            case WandChasePlanner.PerchHangTypingExit.ClimbUpViaWc:
                 // Follow is stopped and the foot is snapped to the perch top before the climb. The
                 // climb clip then starts from the ledge, and the spring does not pull it back.
                 _perchFollowActive = false;
@@ -482,7 +479,7 @@ internal sealed partial class Playground
                     if (_perchHangEpoch != climbEpoch) return;
                     FinishExitPerchHangToSit(reason);
                     onSettled();
-                }, speedMultiplier: climbRate, allowWhileFrozen: true);
+                }, rate: climbRate);
                 break;
 
             default:
@@ -583,13 +580,13 @@ internal sealed partial class Playground
         return _manualWand.IsActive;
     }
 
-    public void StopManualWand(string reason = "manual")
+    public bool StopManualWand(string reason = "manual")
     {
         // Stop reports whether a session was running. Later calls return after unregistering, so a
         // redundant stop fires no state-change event.
         bool wasActive = _manualWand.Stop();
         UnregisterWandEscape();
-        if (!wasActive) return;
+        if (!wasActive) return false;
         ProbeLog.Write($"manual wand stopped ({reason})");
         // Preserve a Shift+Ctrl autonomous hold; Esc / second menu stop always hides.
         bool ctrlShiftHeld = (GetAsyncKeyState(VK_CONTROL) & 0x8000) != 0
@@ -597,6 +594,7 @@ internal sealed partial class Playground
         if (_wandOn && !ctrlShiftHeld)
             WandOff();
         ManualWandStateChanged?.Invoke();
+        return true;
     }
 
     /// <summary>
@@ -715,7 +713,7 @@ internal sealed partial class Playground
             LogTypingNextActionIfNeeded("visitDen", now);
             VisitDen();   // may be a hop (den is down the slope)
         }
-        else if (roll < 0.42 && _iconPusher.TryPushDesktopIcon(isForced: false))
+        else if (roll < 0.42 && _iconPusher.TryPushDesktopIcon(allowDemoFallback: false))
         {
             LogTypingNextActionIfNeeded("iconPush", now);
         }

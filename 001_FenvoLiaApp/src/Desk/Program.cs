@@ -1,8 +1,6 @@
 using System.Windows.Interop;
 using System.Windows.Threading;
-using FenvoLia.App.Engine;
 using FenvoLia.App.Platform;
-using FenvoLia.Core.Companions;
 using FenvoLia.Core.Motion;
 
 namespace FenvoLia.App.Desk;

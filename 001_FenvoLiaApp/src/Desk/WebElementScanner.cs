@@ -25,7 +25,8 @@ internal sealed class WebElementScanner
         Rect WindowBoundsDip,
         WebPageSnapshot Snapshot,
         IReadOnlyDictionary<WebElementRect, AutomationElement> ElementsByRect,
-        IReadOnlyList<WebElementRect> VideoCandidates);
+        IReadOnlyList<WebElementRect> VideoCandidates,
+        IReadOnlyDictionary<WebElementRect, string> TextByRect);
 
     /// <summary>Cheap signals read between scans and during a running play.</summary>
     internal readonly record struct Probe(
@@ -85,7 +86,7 @@ internal sealed class WebElementScanner
             var doc = FindDocument(root);
             var byRect = new Dictionary<WebElementRect, AutomationElement>();
             var elements = new List<WebElementRect>();
-            var textFragments = new List<(WebElementRect Rect, AutomationElement El)>();
+            var textFragments = new List<(WebElementRect Rect, AutomationElement El, string Text)>();
             var videoCandidates = new List<WebElementRect>();
 
             void Add(WebElementRect r, AutomationElement el)
@@ -100,6 +101,7 @@ internal sealed class WebElementScanner
             cache.Add(AutomationElement.ControlTypeProperty);
             cache.Add(AutomationElement.LocalizedControlTypeProperty);
             cache.Add(AutomationElement.IsOffscreenProperty);
+            cache.Add(AutomationElement.NameProperty);
             cache.Add(SelectionItemPattern.IsSelectedProperty);
             using (cache.Activate())
             {
@@ -119,7 +121,7 @@ internal sealed class WebElementScanner
                         if (type == ControlType.Text)
                         {
                             var r = ToDip(box, scale, WebElementKind.TextLine);
-                            if (r.IsValid && !IsCovered(r, covering)) { textFragments.Add((r, el)); byRect.TryAdd(r, el); }
+                            if (r.IsValid && !IsCovered(r, covering)) { textFragments.Add((r, el, el.Cached.Name)); byRect.TryAdd(r, el); }
                         }
                         else if (KindOf(type, el.Cached.LocalizedControlType) is { } kind)
                             Add(ToDip(box, scale, kind), el);
@@ -139,11 +141,15 @@ internal sealed class WebElementScanner
                 }
             }
 
+            // Each merged line keeps its fragments' text, left to right, and the first fragment's element.
+            var textByRect = new Dictionary<WebElementRect, string>();
             foreach (var line in WebTextLineMerger.Merge(textFragments.Select(f => f.Rect), petSize))
             {
                 elements.Add(line);
-                if (!byRect.ContainsKey(line) && textFragments.FirstOrDefault(f => Overlaps(f.Rect, line)).El is { } first)
-                    byRect[line] = first;
+                var parts = textFragments.Where(f => Overlaps(f.Rect, line)).OrderBy(f => f.Rect.Left).ToList();
+                if (parts.Count == 0) continue;
+                byRect.TryAdd(line, parts[0].El);
+                textByRect.TryAdd(line, string.Join(" ", parts.Select(f => f.Text.Trim()).Where(t => t.Length > 0)));
             }
 
             var videos = videoCandidates
@@ -154,7 +160,7 @@ internal sealed class WebElementScanner
                 doc is null ? null : SelectionOf(doc, scale), selectionStableSeconds, cursorDip, lastClick,
                 sinceClick, sinceInput, sinceTyping, scrollRead, scrollDelta, perchedLine,
                 IsPrivateWindow(hwnd), IsPasswordFocused(), bodyTypingWatchActive, hasVisualSlicePermission);
-            return new ScanResult(hwnd, scale, bounds, snapshot, byRect, videos);
+            return new ScanResult(hwnd, scale, bounds, snapshot, byRect, videos, textByRect);
         }
         catch (Exception ex) when (ex is ElementNotAvailableException or COMException or InvalidOperationException)
         {

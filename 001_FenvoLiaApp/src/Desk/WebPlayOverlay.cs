@@ -46,6 +46,18 @@ internal sealed class WebPlayOverlay : IDisposable
 
     public bool IsAnimating => _timer != null;
 
+    /// <summary>A word shot: the word's rect, which way it flies, how far it drops, when it comes back, how many swats.</summary>
+    public readonly record struct WordShot(double Scale, WebElementRect Word, double DirectionX, double DropDistance, double RestoreDelay, int SwatCount);
+
+    /// <summary>Starts the effect <paramref name="item"/> names on the shot's word; false once disposed.</summary>
+    public bool TryApplyItem(TtsCueItem item, WordShot shot)
+    {
+        if (_disposed) return false;
+        if (item == TtsCueItem.WordSwat) StartWordSwat(shot.Scale, shot.Word, shot.DirectionX, shot.SwatCount);
+        else StartWordDrop(shot.Scale, shot.Word, shot.DirectionX, shot.DropDistance, shot.RestoreDelay);
+        return true;
+    }
+
     public bool Cancel()
     {
         _effectGen++;
@@ -369,4 +381,11 @@ internal sealed class WebPlayOverlay : IDisposable
             return (null, Colors.Transparent);
         }
     }
+}
+
+/// <summary>The word effects a web play cues on the overlay.</summary>
+internal enum TtsCueItem
+{
+    WordPushFall,
+    WordSwat,
 }

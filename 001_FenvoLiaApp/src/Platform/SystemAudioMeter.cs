@@ -30,6 +30,16 @@ internal sealed class SystemAudioMeter : IDisposable
         }
     }
 
+    /// <summary>The playback peak level now, 0..1; 0 without a device or when it cannot be read.</summary>
+    public double Peak
+    {
+        get
+        {
+            try { return _meter?.MasterPeakValue ?? 0; }
+            catch (COMException) { return 0; }
+        }
+    }
+
     public void Dispose()
     {
         _meter?.Dispose();

@@ -920,6 +920,20 @@ public static class MotionParams
         get { return Read("followWindowCooldownSeconds", 600); }
     }
 
+    // ── 遊びのあとの間 ──
+
+    /// <summary>Quiet spell after a desktop play module (progress ride, taskbar patrol) before idle life resumes.</summary>
+    public static double CooldownSeconds
+    {
+        get { return Read("cooldownSeconds", 30); }
+    }
+
+    /// <summary>Share (0..1) of the den visit's glance that leads toward the grass; 0 keeps it off.</summary>
+    public static double VisitInstantAnimationProgress
+    {
+        get { return Read("visitInstantAnimationProgress", 0); }
+    }
+
     // ── Web の好奇遊び ──
 
     public static double WebPlayStareMinSeconds
@@ -1424,6 +1438,8 @@ public static class MotionParams
         public const double WatchWritingCooldownSeconds = 300;
         public const double FollowWindowDwellSeconds = 60;
         public const double FollowWindowCooldownSeconds = 600;
+        public const double CooldownSeconds = 30;
+        public const double VisitInstantAnimationProgress = 0;
         public const double WebPlayStareMinSeconds = 0.4;
         public const double WebPlayStareMaxSeconds = 1.2;
         public const double WebPlayGlobalCooldownSeconds = 45;

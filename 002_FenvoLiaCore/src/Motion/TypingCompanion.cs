@@ -126,6 +126,10 @@ public sealed class TypingCompanion
 
     public int PawSeq => _pawSeq;
 
+    /// <summary>True while a paw plays; PawQueued while another waits behind it.</summary>
+    public bool PawBusy => _playing is not null;
+    public bool PawQueued => _queued is not null;
+
     /// <summary>Why the session was torn down abnormally ("watchdog-*",
     /// "interrupt" or a caller-supplied reason) -- null on a normal end.</summary>
     public string? LastAbortReason { get; private set; }
