@@ -19,8 +19,9 @@ internal sealed partial class Playground
 
     /// <summary>
     /// Falls off the perch (window gone, shaken, dropped for the wand) onto whatever is below.
-    /// <paramref name="tuck"/> curls into the fall pose on the way down; <paramref name="yank"/>
-    /// marks a shake-off, which lands with the startled run.
+    /// With <paramref name="tuck"/> she settles in where she lands (a window below becomes the new
+    /// perch); without it she only lands. <paramref name="yank"/> marks a shake-off, which falls
+    /// with the startled run.
     /// </summary>
     private void Drop(string why, bool tuck = true, bool yank = false)
     {
@@ -29,11 +30,7 @@ internal sealed partial class Playground
         _minimizePauseActive = false;
         ClearPerch();
         if (_lineHopper.IsRowPerched) _lineHopper.Cancel(landOnTop: false);
-        _stage.StopMotion();
         _stage.Tilt(0);
-        var fallClip = _stage.ResolveV5ClipId("fall.air", "fallair");
-        if (tuck && fallClip is not null && _stage.HasClip(fallClip))
-            _stage.Play(fallClip, facingRight: _stage.FacingRight);
         var landed = Surfaces.Below(_stage.FootX, _stage.FootY + 2, _f, Scale, _stage);
         var epoch = _desk.Epoch;
         _desk.InSequence = true;
@@ -41,7 +38,8 @@ internal sealed partial class Playground
         {
             if (_desk.Epoch != epoch) return;
             _desk.InSequence = false;
-            OnLanded(landed);
+            if (tuck) OnLanded(landed);
+            else _stage.Idle();
         }, fromStartle: yank);
     }
 

@@ -417,7 +417,7 @@ internal sealed partial class Playground {
                                 _typingWrapping ||
                                 _desk.InTransition ||
                                 _typingWaking;
-        bool animBusy = !Free || _cp != CursorPhase.Off;
+        bool animBusy = !FreeForCompanion || _cp != CursorPhase.Off;
         bool footOk = true;
         // Foot support is probed only when a visit could actually start, and the airborne gate is
         // logged once per gated stretch.

@@ -267,23 +267,23 @@ internal sealed partial class Playground
         // so the whole gate path is deterministic per seed — no fresh DateTime.Now.
         _cursorGate = new CursorPlayGate(_rng, _clock.Elapsed.TotalSeconds);
         _lineHopper = new TextLineHopper(_stage, _desk, _rng,
-            () => _clock.Elapsed.TotalSeconds,
+            GetLineHopScale,
             OnLanded)
         {
             OwnTreeRectProvider = () => _f.TreeRect,
             OnRowPerchLost = reason => ClearPerch(),
         };
         _iconPusher = new DesktopIconPusher(_stage, _desk, _rng,
-            () => _clock.Elapsed.TotalSeconds,
+            GetIconPushScale,
             () => _stage.StopMotion(),
             onBridgeToWindow: TryTextLineHop);
         _progressWatcher = new ProgressBarWatcher(
             _stage, _desk, _rng,
-            () => _clock.Elapsed.TotalSeconds,
+            () => Scale,
             () => _desk.SetCooldownSeconds(MotionParams.CooldownSeconds));
         _taskbarWatcher = new TaskbarAlertWatcher(
             _stage, _desk, _rng,
-            () => _clock.Elapsed.TotalSeconds,
+            () => Scale,
             () => _desk.SetCooldownSeconds(MotionParams.CooldownSeconds));
         _taskbarWatcher.AttachShellHook(_stage);
         _stage.PreviewKeyDown += (_, e) =>

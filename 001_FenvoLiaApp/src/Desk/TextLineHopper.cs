@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
@@ -20,7 +21,8 @@ internal sealed class TextLineHopper : IDisposable
     private readonly MainWindow _stage;
     private readonly DeskCompanion _desk;
     private readonly Random _rng;
-    private readonly Func<double> _now;
+    private readonly Func<double> _scale;
+    private readonly Stopwatch _clock = Stopwatch.StartNew();
     private readonly Action<Surfaces.Spot> _onLanded;
     private readonly UiRowPerchPlanner _rows = new();
     private readonly DispatcherTimer _rowWatch = new() { Interval = TimeSpan.FromMilliseconds(250) };
@@ -45,17 +47,18 @@ internal sealed class TextLineHopper : IDisposable
     /// <summary>True while a hop sequence runs, so the render loop keeps stepping the sprite.</summary>
     public bool WantsCyclingSpriteTick => _hopping;
 
-    public TextLineHopper(MainWindow stage, DeskCompanion desk, Random rng, Func<double> now, Action<Surfaces.Spot> onLanded)
+    public TextLineHopper(MainWindow stage, DeskCompanion desk, Random rng, Func<double> scale, Action<Surfaces.Spot> onLanded)
     {
         _stage = stage;
         _desk = desk;
         _rng = rng;
-        _now = now;
+        _scale = scale;
         _onLanded = onLanded;
         _rowWatch.Tick += (_, _) => WatchRow();
     }
 
-    private double Scale => Screens.Scale(_stage);
+    private double Scale => _scale();
+    private double Now => _clock.Elapsed.TotalSeconds;
     private static double Body => MainWindow.PetSizeDip;
 
     /// <summary>
@@ -141,7 +144,7 @@ internal sealed class TextLineHopper : IDisposable
     /// </summary>
     public bool TryNearbyUiHop(bool isForced = false, bool left = false, bool manual = false, Action? onNoTarget = null)
     {
-        double now = _now();
+        double now = Now;
         bool free = isForced || manual;
         if (!CanStart(allowRow: true) || !free && !_rows.CanScanNearby(now, MotionParams.UiHopNearbyCooldownSeconds)) return false;
         var scale = Scale;
@@ -164,7 +167,7 @@ internal sealed class TextLineHopper : IDisposable
             var steps = UiSteppingPlanner.PlanNearbyHop(pool, near.Bounds.Left, near.Bounds.Top, near.Bounds.Right,
                 foot.X, foot.Y, Body, _rng, excl, Own(scale), stopChance: MotionParams.UiHopStopChance);
             if (steps is null) { onNoTarget?.Invoke(); return; }
-            _rows.RecordWindowHop(near.Handle, _now(), MotionParams.UiHopNearbyCooldownSeconds);
+            _rows.RecordWindowHop(near.Handle, Now, MotionParams.UiHopNearbyCooldownSeconds);
             RunSteps(steps, near.Handle, gen, null);
         });
         return true;
@@ -229,7 +232,7 @@ internal sealed class TextLineHopper : IDisposable
         return true;
     }
 
-    /// <summary>Reads the window's surfaces off the UI thread and hands them back on it, unless the run is stale.</summary>
+    /// <summary>Reads the window's surfaces off the UI thread and hands them back on it, unless the run is stale or the pet is picked up.</summary>
     private void Scan(nint hwnd, double scale, int gen, Action<List<UiSurfaceRect>> then)
     {
         _hopping = true;
@@ -237,8 +240,9 @@ internal sealed class TextLineHopper : IDisposable
         {
             if (gen != _gen) return;
             _hopping = false;
-            if (!t.IsCompletedSuccessfully || !_stage.PetShown || _stage.Dragging) return;
-            then(t.Result);
+            if (!_stage.PetShown || _stage.Dragging) return;
+            // An unreadable window gives no surfaces, so the caller's no-way path runs.
+            then(t.IsCompletedSuccessfully ? t.Result : new List<UiSurfaceRect>());
         }));
     }
 
@@ -283,8 +287,8 @@ internal sealed class TextLineHopper : IDisposable
         _row = row;
         _rowWindow = hwnd;
         _rowRested = false;
-        _rowNextAt = _now();
-        _rowScannedAt = _now();
+        _rowNextAt = Now;
+        _rowScannedAt = Now;
         _rowWatch.Start();
         ProbeLog.Write($"linehop: on row {row.Kind} at {row.Top:F0}");
     }
@@ -318,7 +322,7 @@ internal sealed class TextLineHopper : IDisposable
         if (_stage.Dragging || !_stage.PetShown) { EndRow(); return; }
         var scale = Scale;
         if (WindowGeometry.BoundsOf(_rowWindow, scale) is not { } win) { LoseRow("window gone"); return; }
-        double now = _now();
+        double now = Now;
         if (!_rowScanInFlight && now - _rowScannedAt >= UiRowPerchPlanner.RowScrollRescanIntervalSeconds)
         {
             _rowScanInFlight = true;
