@@ -110,8 +110,8 @@ internal sealed partial class Playground
         uint tick = Win32Signals.PollNonModifierKeyboardTick(now);
         bool input = tick != _followLastInputTick;
         _followLastInputTick = tick;
-        bool eligible = Free && _perch is null && !_typing.HoldsStage && !_typing.IsInTypingQuietWindow(now) && !_wandOn
-            && ActionUpgradePolicy.CanUseTextLineHop(_isPro(), _devCommands, _ownedItems());
+        // A perch or a text row is no bar: following leaves it for the window she is drawn to.
+        bool eligible = FreeForCompanion && !_typing.HoldsStage && !_typing.IsInTypingQuietWindow(now) && !_wandOn;
         long? onWindow = _perch is { Kind: Surfaces.Kind.Window } p ? p.Window : null;
         if (_followWindowPlanner.Observe(now, bounds is null ? 0 : fg, bounds?.Width ?? 0, MainWindow.PetSizeDip, onWindow,
                 input, eligible, MotionParams.FollowWindowDwellSeconds, MotionParams.FollowWindowCooldownSeconds)

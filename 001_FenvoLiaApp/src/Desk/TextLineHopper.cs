@@ -28,6 +28,7 @@ internal sealed class TextLineHopper : IDisposable
     private readonly DispatcherTimer _rowWatch = new() { Interval = TimeSpan.FromMilliseconds(250) };
     // Bumped by Cancel and every new run: a scan or hop callback from an older run returns early.
     private int _gen;
+    private bool _scanning;
     private bool _hopping;
     private bool _disposed;
     private nint _rowWindow;
@@ -177,20 +178,19 @@ internal sealed class TextLineHopper : IDisposable
     public bool TryBridgeFromCurrentSpot(Action onNoTarget) => TryNearbyUiHop(manual: true, onNoTarget: onNoTarget);
 
     /// <summary>
-    /// Stops the hopper. With <paramref name="landOnTop"/> a hop in the air still lands where it
-    /// was going; without it the motion stops at once for the caller's next move.
+    /// Stops the hopper. With <paramref name="landOnTop"/> a pet left on a row or in mid-hop drops
+    /// onto the top below her; without it the motion stops at once for the caller's next move.
     /// </summary>
     public void Cancel(bool landOnTop)
     {
         _gen++;
-        bool wasHopping = _hopping;
-        _hopping = false;
+        bool wasHopping = _hopping, wasOnRow = _row is not null;
+        _hopping = _scanning = false;
         EndRow();
-        if (wasHopping)
-        {
-            _desk.InSequence = false;
-            if (!landOnTop) _stage.StopMotion();
-        }
+        if (wasHopping) _desk.InSequence = false;
+        if (!wasHopping && !wasOnRow) return;
+        if (landOnTop) Fall("cancelled");
+        else _stage.StopMotion();
     }
 
     public void Dispose()
@@ -198,14 +198,14 @@ internal sealed class TextLineHopper : IDisposable
         if (_disposed) return;
         _disposed = true;
         _gen++;
-        _hopping = false;
+        _hopping = _scanning = false;
         EndRow();
     }
 
     // ---- climbs and hops ---------------------------------------------------
 
     private bool CanStart(bool allowRow = false) =>
-        !_disposed && !_hopping && (allowRow || _row is null)
+        !_disposed && !_hopping && !_scanning && (allowRow || _row is null)
         && _stage.PetShown && !_stage.HiddenByAny && !_stage.Dragging && !_stage.InAir;
 
     private bool StartClimb(nint hwnd, Rect bounds, bool includeTop, double stopChance, Action? onStart, Action? onNone, Action? onDone = null)
@@ -235,11 +235,11 @@ internal sealed class TextLineHopper : IDisposable
     /// <summary>Reads the window's surfaces off the UI thread and hands them back on it, unless the run is stale or the pet is picked up.</summary>
     private void Scan(nint hwnd, double scale, int gen, Action<List<UiSurfaceRect>> then)
     {
-        _hopping = true;
+        _scanning = true;
         Task.Run(() => ReadSurfaces(hwnd, scale)).ContinueWith(t => _stage.Dispatcher.BeginInvoke(() =>
         {
             if (gen != _gen) return;
-            _hopping = false;
+            _scanning = false;
             if (!_stage.PetShown || _stage.Dragging) return;
             // An unreadable window gives no surfaces, so the caller's no-way path runs.
             then(t.IsCompletedSuccessfully ? t.Result : new List<UiSurfaceRect>());
