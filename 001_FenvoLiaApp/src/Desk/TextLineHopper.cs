@@ -110,7 +110,7 @@ internal sealed class TextLineHopper : IDisposable
         Rect? bounds = hwnd != 0 ? WindowGeometry.BoundsOf(hwnd, scale) ?? perchBounds : null;
         if (hwnd == 0 && WindowGeometry.Visible(scale).FirstOrDefault(w => w.Bounds.Contains(new Point(_stage.FootX, _stage.FootY + 2))) is { Handle: not 0 } under)
             (hwnd, bounds) = (under.Handle, under.Bounds);
-        if (hwnd == 0 || bounds is not { } b || !TryDescendFromWindow(hwnd, b, () => { }, () => _desk.GoToFloorThen(() => _stage.Idle())))
+        if (hwnd == 0 || bounds is not { } b || !TryDescendFromWindow(hwnd, b, null, () => _desk.GoToFloorThen(() => _stage.Idle())))
             _desk.GoToFloorThen(() => _stage.Idle());
     }
 
@@ -118,7 +118,7 @@ internal sealed class TextLineHopper : IDisposable
     /// Steps down the window's rows to the floor. <paramref name="onLand"/> runs as the pet leaves
     /// the window, <paramref name="onFallToFloor"/> when no row leads down.
     /// </summary>
-    public bool TryDescendFromWindow(nint hwnd, Rect bounds, Action onLand, Action onFallToFloor)
+    public bool TryDescendFromWindow(nint hwnd, Rect bounds, Action? onLand, Action onFallToFloor)
     {
         if (!CanStart(allowRow: true) || hwnd == 0) return false;
         EndRow();
@@ -133,7 +133,7 @@ internal sealed class TextLineHopper : IDisposable
                 area.Bottom, area.Left + Body, area.Right - Body, Body, _rng, excl, Own(scale),
                 MotionParams.UiHopDownMaxRiseBodies, MotionParams.MaxLeapDownDXBodies);
             if (steps is null) { onFallToFloor(); return; }
-            onLand();
+            onLand?.Invoke();
             RunSteps(steps, hwnd, gen, () => _onLanded(new Surfaces.Spot(Surfaces.Kind.Floor, new Point(_stage.FootX, _stage.FootY))));
         });
         return true;
@@ -364,7 +364,7 @@ internal sealed class TextLineHopper : IDisposable
                 StartClimb(up, win, includeTop: true, stopChance: MotionParams.UiHopStopChance, null, () => StartRow(up, row));
                 break;
             default:
-                if (!TryDescendFromWindow(_rowWindow, win, () => { }, () => Fall("step down")))
+                if (!TryDescendFromWindow(_rowWindow, win, null, () => Fall("step down")))
                     LoseRow("step down");
                 break;
         }
