@@ -190,7 +190,7 @@ internal sealed partial class Playground
     private readonly WatchWritingPlanner _watchWritingPlanner = new();
     private readonly PureKeyboardTickTracker _watchKeyTracker = new();
     // Per-tick scratch — sized to the stripped probe list, never the platform pool.
-    private readonly (int Vk, bool Prev, bool Cur)[] _watchKeyScratch =
+    private readonly (int Vk, bool IsDown, bool IsToggle)[] _watchKeyScratch =
         new (int, bool, bool)[WatchKeyboardProbeVks.Length];
     private readonly FollowWindowPlanner _followWindowPlanner = new();
     private readonly WindowShakeDetector _perchShake = new();
@@ -216,7 +216,7 @@ internal sealed partial class Playground
     private double _typingTailFadeStart = double.NaN;
     private double _typingTailFadeDur = 0.25;
     private double _typingHoverWaitStartedAt = double.NaN;
-    private TypingLoopPhase _typingPrevLoopPhase = TypingLoopPhase.Wait;
+    private TypingLoopPhase _typingPrevLoopPhase = TypingLoopPhase.HoverWait;
     private double _typingSessionStartedAt = double.NaN;
     private readonly DispatcherTimer _typingPoll = new() { Interval = TimeSpan.FromMilliseconds(1000.0 / MotionParams.TypingWatchHz) };
     private bool _typingOn = true;
@@ -258,7 +258,7 @@ internal sealed partial class Playground
         _desk.Playground = Autonomous;
         _desk.Landed = OnLanded;
         _desk.PerchedOnWindow = IsPerchedOnWindowForSceneManifest;
-        _desk.IsInteractingWithPerchedWindow = IsInteractingWithPerchedWindow;
+        _desk.IsInteractingWithPerchedWindow = IsPerchMoveImmune;
         _desk.IsPerchedWindowDragging = () => _wandDraggingPerch;
         _f.BallClicked += OnTreeBallClicked;
         _f.BallBrushed += OnTreeBallBrushed;
@@ -267,26 +267,23 @@ internal sealed partial class Playground
         // so the whole gate path is deterministic per seed — no fresh DateTime.Now.
         _cursorGate = new CursorPlayGate(_rng, _clock.Elapsed.TotalSeconds);
         _lineHopper = new TextLineHopper(_stage, _desk, _rng,
-            () => _clock.Elapsed.TotalSeconds,
+            GetLineHopScale,
             OnLanded)
         {
-            OwnTreeRectProvider = () => _f.MidTreeRectPhysical,
+            OwnTreeRectProvider = () => _f.TreeRect,
             OnRowPerchLost = reason => ClearPerch(),
         };
         _iconPusher = new DesktopIconPusher(_stage, _desk, _rng,
-            () => _clock.Elapsed.TotalSeconds,
+            GetIconPushScale,
             () => _stage.StopMotion(),
-            TryContinueLineHop: pendingAction =>
-                pendingAction == FenvoLia.App.Desk.DeferredAction.Phantom
-                    ? _lineHopper.TryContinuePhantomFromParkingCorner()
-                    : _lineHopper.TryContinuePendingAction(pendingAction));
+            onBridgeToWindow: TryTextLineHop);
         _progressWatcher = new ProgressBarWatcher(
             _stage, _desk, _rng,
-            () => _clock.Elapsed.TotalSeconds,
+            () => Scale,
             () => _desk.SetCooldownSeconds(MotionParams.CooldownSeconds));
         _taskbarWatcher = new TaskbarAlertWatcher(
             _stage, _desk, _rng,
-            () => _clock.Elapsed.TotalSeconds,
+            () => Scale,
             () => _desk.SetCooldownSeconds(MotionParams.CooldownSeconds));
         _taskbarWatcher.AttachShellHook(_stage);
         _stage.PreviewKeyDown += (_, e) =>
@@ -298,24 +295,24 @@ internal sealed partial class Playground
         _stage.Closed += (_, _) => Dispose();
         _stage.PetPicked += () => { _perchSlept = false; _perchShake.Reset(); ResetPerchHang(); };
         _perchHook.LocationChanged += OnPerchLocationChanged;
-        _perchWatch.Tick += (_, _) => CheckPerch();
-        _wandPoll.Tick += (_, _) => TickWand();
-        _typingPoll.Tick += (_, _) => TickTyping();
-        _ambientPoll.Tick += (_, _) => TickAmbientSensors();
+        _perchWatch.Tick += OnPerchWatchTick;
+        _wandPoll.Tick += OnWandPollTick;
+        _typingPoll.Tick += OnTypingPollTick;
+        _ambientPoll.Tick += OnAmbientPollTick;
         // The render tick is kept alive only while something needs per-frame updates: typing, the
         // wand, the attract wait, a cycling line-hop sprite, or a perch still following its
         // window. Otherwise rendering can freeze.
-        _stage.NeedsRenderTick = () => _typingOn || _wandOn || _typingActivity == TypingActivityPolicy.State.AttractWaiting || _lineHopper.WantsCyclingSpriteTick || NeedsPerchRenderTick;
-        _stage.RenderTick += OnPetRenderFrame;
+        _stage.NeedsRenderTick = () => _typingOn || _wandOn || _typingWaking || _lineHopper.WantsCyclingSpriteTick || NeedsPerchRenderTick;
+        _stage.RenderTick += OnRenderTick;
         _desk.InterruptTyping = m => InterruptTyping(m);
         _desk.GracefulInterruptTyping = BeginGracefulTypingInterrupt;
         _desk.CleanupPlayground = CleanupForHideOrExit;
         _desk.CancelDesktopPlay = CancelDesktopPlayModules;
         // Typing holds the desk tick while wrapping a clip, while typing steals the desktop, or
         // when the desk-tick hold says so. Autonomous play can't start underneath typing.
-        _desk.TypingHold = () => _typingWrapping || _typingSuppressesDesktopStole || DeskTickTypingHold();
+        _desk.TypingHold = () => _typingWrapping || _typingPreempting || IsTypingHoldingStage();
         _desk.TypingQuietHold = () => _typing.IsInTypingQuietWindow(_clock.Elapsed.TotalSeconds);
-        _desk.OnAutonomousStarted = RequestTypingPersonaForActive;
+        _desk.OnAutonomousStarted = LogTypingNextAction;
         _desk.DeferNudge = DeferTypingNudge;
         // The desk treats the wand as active for a manual session as well as for an autonomous
         // wand that is still shown.
@@ -349,7 +346,7 @@ internal sealed partial class Playground
         _wandPoll.Start();
         _typingPoll.Start();
         _ambientPoll.Start();
-        _desk.DevPlay = DevPlay;
+        _desk.DevPlay = afc;
     }
 
     // ----- the stage everything's measured against -----
@@ -362,13 +359,13 @@ internal sealed partial class Playground
     /// </summary>
     private bool Free =>
         _stage.PetShown && !_stage.HiddenByAny && !_stage.Busy && !_desk.InSequence && !_stage.Dragging
-        && !_desk.Sleeping && _perchHang == PerchHangState.None
+        && !_desk.Sleeping && _perchHang == PerchHangState.Perched
         && !_lineHopper.IsRowPerched
         && !_iconPusher.IsActive && !_progressWatcher.IsActive && !_taskbarWatcher.IsActive
         && !_webPlayActive && !_minimizePauseActive;
     private bool FreeForCompanion =>
         _stage.PetShown && !_stage.HiddenByAny && !_stage.Busy && !_desk.InSequence && !_stage.Dragging
-        && !_desk.Sleeping && _perchHang == PerchHangState.None
+        && !_desk.Sleeping && _perchHang == PerchHangState.Perched
         && !_iconPusher.IsActive && !_progressWatcher.IsActive && !_taskbarWatcher.IsActive
         && !_webPlayActive && !_minimizePauseActive;
 
@@ -404,14 +401,14 @@ internal sealed partial class Playground
         _progressWatcher.Cancel();
         _taskbarWatcher.Cancel();
         var interrupt = physical
-            ? WebPlayInterruptReason.PhysicalInput
-            : WebPlayInterruptReason.NonPhysical;
+            ? WebPlayInterruptReason.ScruffOrDrop
+            : WebPlayInterruptReason.UserWandOrCall;
         CancelWebPlay(interrupt);
         _audioSwayActive = false;
         _audioStartleTiltActive = false;
         // The tilt is reset only if nothing else owns it. A perch hang or a drag sets its own
         // angle.
-        if (pausedAudio && _perchHang == PerchHangState.None && !_stage.Dragging)
+        if (pausedAudio && _perchHang == PerchHangState.Perched && !_stage.Dragging)
             _stage.Tilt(0);
     }
 
@@ -431,11 +428,11 @@ internal sealed partial class Playground
         var exit = WandChasePlanner.PlanPerchHangExitForTyping(_perchHang == PerchHangState.Hanging, _perchHang == PerchHangState.Climbing, hasClimbClip, canClimb);
         switch (exit)
         {
-            case WandChasePlanner.PerchHangTypingExit.SettleOnly:
+            case WandChasePlanner.PerchHangTypingExit.AlreadyPerched:
                 onSettled();
                 break;
 
-            case WandChasePlanner.PerchHangTypingExit.FinishClimbAlreadyOnClip:
+            case WandChasePlanner.PerchHangTypingExit.FinishClimbingWc:
                 // ContinueUntilFrame is a no-op without a stepping playback —
                 // treat as settle rather than wedging InteractionBusy.
                 if (_stage.ActiveClipId is "wc" or "hang.climb" &&
@@ -461,7 +458,7 @@ internal sealed partial class Playground
                 }
                 break;
 
-            case WandChasePlanner.PerchHangTypingExit.StartClimb:
+            case WandChasePlanner.PerchHangTypingExit.ClimbUpViaWc:
                 // Follow is stopped and the foot is snapped to the perch top before the climb. The
                 // climb clip then starts from the ledge, and the spring does not pull it back.
                 _perchFollowActive = false;
@@ -482,7 +479,7 @@ internal sealed partial class Playground
                     if (_perchHangEpoch != climbEpoch) return;
                     FinishExitPerchHangToSit(reason);
                     onSettled();
-                }, speedMultiplier: climbRate, allowWhileFrozen: true);
+                }, rate: climbRate);
                 break;
 
             default:
@@ -495,7 +492,7 @@ internal sealed partial class Playground
     private void FinishExitPerchHangToSit(string reason)
     {
         // Returns early when no hang is active, so calling this twice is harmless.
-        if (_perchHang == PerchHangState.None) return;
+        if (_perchHang == PerchHangState.Perched) return;
         ProbeLog.Write($"perch hang -> perched ({reason}, was={_perchHang})");
         _perchFollowActive = false;
         if (_perch is not null)
@@ -583,13 +580,13 @@ internal sealed partial class Playground
         return _manualWand.IsActive;
     }
 
-    public void StopManualWand(string reason = "manual")
+    public bool StopManualWand(string reason = "manual")
     {
         // Stop reports whether a session was running. Later calls return after unregistering, so a
         // redundant stop fires no state-change event.
         bool wasActive = _manualWand.Stop();
         UnregisterWandEscape();
-        if (!wasActive) return;
+        if (!wasActive) return false;
         ProbeLog.Write($"manual wand stopped ({reason})");
         // Preserve a Shift+Ctrl autonomous hold; Esc / second menu stop always hides.
         bool ctrlShiftHeld = (GetAsyncKeyState(VK_CONTROL) & 0x8000) != 0
@@ -597,6 +594,7 @@ internal sealed partial class Playground
         if (_wandOn && !ctrlShiftHeld)
             WandOff();
         ManualWandStateChanged?.Invoke();
+        return true;
     }
 
     /// <summary>
@@ -685,7 +683,7 @@ internal sealed partial class Playground
             if (roll < 0.35)
             {
                 LogTypingNextActionIfNeeded("treeBall", now);
-                PlayTreeBall(cyclic: false);
+                PlayTreeBall(userInitiated: false);
             }
             else if (roll < 0.55 && PerchHop())
             {
@@ -715,7 +713,7 @@ internal sealed partial class Playground
             LogTypingNextActionIfNeeded("visitDen", now);
             VisitDen();   // may be a hop (den is down the slope)
         }
-        else if (roll < 0.42 && _iconPusher.TryPushDesktopIcon(isForced: false))
+        else if (roll < 0.42 && _iconPusher.TryPushDesktopIcon(allowDemoFallback: false))
         {
             LogTypingNextActionIfNeeded("iconPush", now);
         }
