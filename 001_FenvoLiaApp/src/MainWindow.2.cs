@@ -399,14 +399,17 @@ public partial class MainWindow
 
     // ---- locomotion plays ----
 
+    /// <param name="bottomAlign">End with the foot on the bottom of the work area at the target.</param>
+    /// <param name="allowNonIdle">Walk even when she is sitting in an interrupt that is still winding down.</param>
     public void WalkTo(double targetX, Action? done = null, bool sitAtEnd = true, bool standFirst = true,
-                       bool? endFacingRight = null, double? targetY = null)
+                       bool? endFacingRight = null, double? targetY = null, bool bottomAlign = false, bool allowNonIdle = false)
     {
-        WalkToCore(targetX, done, sitAtEnd, standFirst, endFacingRight, targetY, allowSitReversal: true);
+        if (bottomAlign) targetY = Screens.At(ClampSafeFootX(targetX), Screens.Scale(this)).Bottom;
+        WalkToCore(targetX, done, sitAtEnd, standFirst, endFacingRight, targetY, allowSitReversal: true, allowNonIdle);
     }
 
     private void WalkToCore(double targetX, Action? done, bool sitAtEnd, bool standFirst,
-                            bool? endFacingRight, double? targetY, bool allowSitReversal)
+                            bool? endFacingRight, double? targetY, bool allowSitReversal, bool allowNonIdle = false)
     {
         targetX = ClampSafeFootX(targetX);
         string? id = _pending?.Clip.Id ?? _clip?.Id;
@@ -418,8 +421,9 @@ public partial class MainWindow
         // Within half a DIP the current facing is kept instead of turning on noise.
         bool walkedRight = dx > 0.5 ? targetX > effectiveFootX : FacingRight;
 
-        // A sit that is mid-interrupt drops the walk request entirely.
-        if (allowSitReversal && sitting && IsInterrupting)
+        // A sit that is mid-interrupt drops the walk request entirely, unless the walk is allowed
+        // while she is not idle.
+        if (allowSitReversal && sitting && IsInterrupting && !allowNonIdle)
         {
             return;
         }
@@ -559,13 +563,17 @@ public partial class MainWindow
         }
     }
 
-    public void WalkInFrom(double fromX, double y, double toX, Action? done = null, bool sitAtEnd = true)
+    public void WalkInFrom(double fromX, double y, double toX, Action? done = null, bool sitAtEnd = true, bool emerge = false)
     {
         StopMotion();
         // The pet is placed at the start point and shown before walking, without a stand-up.
         FootX = fromX; FootY = y; PlaceWindow();
         _petVisible = true; UpdatePetVisibility();
         WalkTo(toX, done, sitAtEnd, false);
+        // Emerging, she fades in over her first two body lengths, while she crosses the screen edge.
+        if (emerge)
+            BeginAnimation(OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0, 1,
+                TimeSpan.FromSeconds(Math.Min(Math.Abs(toX - fromX), 2 * PetSizeDip) / _walkSpeedDipPerSec)));
     }
 
     public void JumpTo(double x, double y, Action? done = null, bool settle = true,
@@ -649,7 +657,7 @@ public partial class MainWindow
             {
                 // A v5 up-jump that starts from a crouch needs a hub path to the crouch first. If
                 // there is none, it falls back.
-                hubCrouchSteps = Clips.PlanJumpCrouchSteps(hubNow, FacingRight, wantRight);
+                hubCrouchSteps = Clips.PlanJumpCrouchSteps(hubNow, FacingRight, wantRight, alreadyCrouched: false);
                 if (hubCrouchSteps.Count == 0)
                 {
                     ProbeLog.Write($"jump: v5 crouch path missing from {hubNow} -> fallback v4");

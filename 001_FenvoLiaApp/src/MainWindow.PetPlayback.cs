@@ -15,11 +15,13 @@ public partial class MainWindow
     /// <summary>
     /// Entry point for playing a whole clip. With no done callback the clip loops; with one it runs
     /// to its natural end frame and then calls done. A null facingRight keeps the current facing.
+    /// With allowWhileDragging false the request is dropped while she is held by a drag.
     /// </summary>
     public void Play(string id, Action? done = null, double rate = 1, bool? facingRight = null,
                      Action? onFirstFrame = null, InterruptLevel level = InterruptLevel.None,
-                     bool preservePendingCallbacks = false)
+                     bool preservePendingCallbacks = false, bool allowWhileDragging = true)
     {
+        if (!allowWhileDragging && Dragging) return;
         var info = ResolveClipWithSameSkinFallback(id);
         // Idle loops started without a completion callback keep to their
         // authored active window when one is set.
@@ -523,12 +525,14 @@ public partial class MainWindow
 
     /// <summary>Sit the pet down from its current walk or stand pose, then
     /// optionally enter the idle blink. <paramref name="rate"/> speeds up the
-    /// fallback sit-down clip.</summary>
+    /// fallback sit-down clip. <paramref name="bottomAlign"/> first sets the foot on the bottom
+    /// of the work area under her.</summary>
     public void PlaySitDown(Action? done = null, bool? walkedRight = null,
                             bool? endFacingRight = null, double rate = 1.85,
                             InterruptLevel level = InterruptLevel.None,
-                            bool idleAfter = true, bool clearInterrupt = true)
+                            bool idleAfter = true, bool clearInterrupt = true, bool bottomAlign = false)
     {
+        if (bottomAlign) MoveFoot(FootX, Desk.Screens.At(FootX, Desk.Screens.Scale(this)).Bottom);
         var facing = walkedRight ?? FacingRight;
 
         // v5: bridge from the walk hub the pet is on (or faces) into the sit hub.
@@ -612,16 +616,23 @@ public partial class MainWindow
     /// <summary>
     /// Interrupt the playing clip at its current frame and play
     /// <paramref name="clipId"/>. Reject interrupt if outranked or outside the safe Base window.
+    /// Until <paramref name="interruptibleUntilFrame"/> the clip holds no level, so any leveled
+    /// request may still cancel it.
     /// </summary>
     public bool InterruptAndPlay(string clipId, InterruptLevel level,
                                  Action? done = null, double rate = 1,
                                  bool? facingRight = null, Action? onFirstFrame = null,
-                                 int from = 0, int to = int.MaxValue)
+                                 int from = 0, int to = int.MaxValue, int interruptibleUntilFrame = 0)
     {
         if (Clips[clipId] is null)
         {
             ProbeLog.Write($"interrupt clip missing {clipId}");
             return false;
+        }
+        if (interruptibleUntilFrame > from)
+        {
+            var shown = onFirstFrame;
+            onFirstFrame = () => { _interruptibleUntilFrame = interruptibleUntilFrame; shown?.Invoke(); };
         }
 
         // A Physical request stops whatever is playing and starts the clip at once.

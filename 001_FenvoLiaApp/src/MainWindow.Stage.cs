@@ -65,6 +65,8 @@ public partial class MainWindow
     int _spritePos = -1, _spriteShownFrame = -1, _lastFrame = -1;
     double _rate = 1.0;
     InterruptLevel _playLevel = InterruptLevel.None;
+    /// <summary>Frames of the committed clip before this one count as a plain (None) play.</summary>
+    int _interruptibleUntilFrame = -1;
     DateTime _lastStep = DateTime.UtcNow;
     double _lastRenderMs = -1;
     double _walkTarget = double.NaN;

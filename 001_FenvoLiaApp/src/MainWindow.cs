@@ -75,6 +75,7 @@ public partial class MainWindow
         _clip = clip;
         _transitionEndRecorded = false;
         _playLevel = level;
+        _interruptibleUntilFrame = -1;
         _segmentName = segmentName;
         _segFrom = from;
         // The segment end is clamped to the clip's last frame, and to 0 for a clip with no frames.
@@ -694,6 +695,7 @@ public partial class MainWindow
         _clip = p.Clip;
         _transitionEndRecorded = false;
         _playLevel = p.Level;
+        _interruptibleUntilFrame = -1;
         _segmentName = p.SegmentName;
         _segFrom = p.SegFrom;
         _segTo = p.SegTo;

@@ -246,7 +246,8 @@ namespace FenvoLia.App {
         public bool Busy => IsWalking || _air || _guided != null || _clipDone != null
                             || _pending?.Done != null || _waitDone != null
                             || (CurrentPlayLevel == InterruptLevel.Ambient && !IsIdleLoop);
-        public InterruptLevel CurrentPlayLevel => _pending?.Level ?? _playLevel;
+        public InterruptLevel CurrentPlayLevel => _pending?.Level
+            ?? (CurrentFrame < _interruptibleUntilFrame ? InterruptLevel.None : _playLevel);
         public InterruptLevel EffectivePlayLevel =>
             InterruptPlanner.EffectiveLevel(CurrentPlayLevel, _interruptingLevel);
 
@@ -331,8 +332,9 @@ namespace FenvoLia.App {
         [DllImport("user32.dll", EntryPoint = "SetWindowLong")]
         static extern int GhostSetWindowLong(nint hWnd, int index, int value);
 
+        /// <summary>Play the clips one after another; with force each clip cancels an interrupt in flight.</summary>
         public void PlayClipChain(IReadOnlyList<string> clipIds, Action? done = null,
-                                  bool? facingRight = null) {
+                                  bool? facingRight = null, bool force = false) {
             // Each next clip is started through BeginInvoke, so the chain unwinds the completion
             // callback before the following clip starts, rather than nesting PlayClip calls.
             void Play(int i) {
@@ -340,7 +342,7 @@ namespace FenvoLia.App {
                 // Only the first clip takes the requested facing; later ones keep whatever facing
                 // the chain left.
                 bool? facing = i == 0 ? facingRight : null;
-                PlayClip(clipIds[i], () => Dispatcher.BeginInvoke(() => Play(i + 1)), 1.0, false, facingRight: facing);
+                PlayClip(clipIds[i], () => Dispatcher.BeginInvoke(() => Play(i + 1)), 1.0, false, facingRight: facing, clearInterrupt: force);
             }
             Play(0);
         }

@@ -586,7 +586,7 @@ internal sealed class DeskCompanion : IPetStageHost
         {
             double fallbackStopX = e.StopX ?? Home.X;
             double safeFallbackStopX = ScreenBoundsGuard.ClampFootX(fallbackStopX, e.Screen.Left, e.Screen.Right, MainWindow.PetSizeDip);
-            _stage.WalkInFrom(e.OffscreenX, e.FloorY, safeFallbackStopX, Arrived);
+            _stage.WalkInFrom(e.OffscreenX, e.FloorY, safeFallbackStopX, Arrived, emerge: true);
             return;
         }
         // With a StopX she emerges and walks to it before climbing. Without one she walks to the
@@ -594,7 +594,7 @@ internal sealed class DeskCompanion : IPetStageHost
         if (e.StopX is { } stopX)
         {
             double safeStopX = ScreenBoundsGuard.ClampFootX(stopX, e.Screen.Left, e.Screen.Right, MainWindow.PetSizeDip);
-            _stage.WalkInFrom(e.OffscreenX, e.FloorY, safeStopX, () => { _stage.IsInEdgeTransit = false; ClimbHome(Arrived); });
+            _stage.WalkInFrom(e.OffscreenX, e.FloorY, safeStopX, () => { _stage.IsInEdgeTransit = false; ClimbHome(Arrived); }, emerge: true);
         }
         else
         {
@@ -915,15 +915,15 @@ internal sealed class DeskCompanion : IPetStageHost
         void Stroll(int i)
         {
             if (Stale()) return;
-            // Only the last stroll leg faces the walk direction. Only the first leg is flagged as
-            // leaving furniture.
+            // Only the last stroll leg sits down at its end. Only the first leg, leaving the spot she
+            // rested on, stands up first.
             bool last = i == plan.StrollXs.Count - 1;
             _stage.WalkTo(plan.StrollXs[i], () =>
             {
                 if (Stale()) return;
                 if (last) Finish();
                 else Stroll(i + 1);
-            }, sitAtEnd: last);
+            }, sitAtEnd: last, standFirst: i == 0);
         }
 
         if (plan.StrollXs.Count > 0)
@@ -985,7 +985,7 @@ internal sealed class DeskCompanion : IPetStageHost
             if (Epoch != epoch) return;
             // A hub transition to curl is preferred. The two-clip chain is the fallback when the
             // hub refuses.
-            if (_stage.PlayHubTransition(MotionHub.Curl, Curled)) return;
+            if (_stage.PlayHubTransition(MotionHub.Curl, Curled, clearInterrupt: true)) return;
             _stage.Play(sitToLoaf, () =>
             {
                 if (Epoch != epoch) return;
@@ -1050,7 +1050,7 @@ internal sealed class DeskCompanion : IPetStageHost
             _stage.Play(id, Done);
             return id;
         }
-        if (_stage.PlayHubTransition(MotionHub.Sit, Done, MotionHub.Curl)) return id;
+        if (_stage.PlayHubTransition(MotionHub.Sit, Done, MotionHub.Curl, clearInterrupt: true)) return id;
         _stage.Play(id, Done);
         return id;
     }
@@ -1118,13 +1118,14 @@ internal sealed class DeskCompanion : IPetStageHost
         FenvoLia.App.Platform.ProbeLog.Write($"nudge bedtime phone={phone}");
         Say(phone ? WinL10n.Get("desk.bedtimePhone", null) : WinL10n.Get("desk.bedtimeDesk", null));
         int epoch = Epoch;
-        // A refused interrupt unwinds the nudge flags so input is not blocked.
+        // InterruptLevel.System with interruptibleUntilFrame at its maximum keeps the yawn cancellable
+        // to the end. A refused interrupt unwinds the nudge flags so input is not blocked.
         if (!_stage.InterruptAndPlay(_stage.ResolveV5ClipId("act.yawn", "yawn"), InterruptLevel.System, () =>
         {
             if (Epoch != epoch) return;
             if (phone) GoToFloorThen(() => SendAway("bedtime"), towardRight: Edge().Side == EdgeSide.Right);
             else { _stage.Idle(); _runningNudge = false; _sequence = false; }
-        }))
+        }, interruptibleUntilFrame: int.MaxValue))
         {
             FenvoLia.App.Platform.ProbeLog.Write("nudge bedtime: yawn interrupt refused, resetting sequence");
             _runningNudge = false;
@@ -1895,7 +1896,7 @@ internal sealed class DeskCompanion : IPetStageHost
                 Wake();
                 CancelAutonomous();
                 _stage.StopMotion();
-                _stage.PlayClipChain(new[] { _stage.ResolveV5ClipId("tr.sitToLoaf", "sittoloaf"), _stage.ResolveV5ClipId("tr.loafToCurl", "loaftocurl"), _stage.ResolveV5ClipId("tr.curlToSit", "wake"), _stage.ResolveV5ClipId("tr.sitToStandR", "sittostand"), _stage.ResolveV5ClipId("idle.stand", "standidle"), _stage.ResolveV5ClipId("tr.turnR2L", "t4") }, () => _stage.Idle());
+                _stage.PlayClipChain(new[] { _stage.ResolveV5ClipId("tr.sitToLoaf", "sittoloaf"), _stage.ResolveV5ClipId("tr.loafToCurl", "loaftocurl"), _stage.ResolveV5ClipId("tr.curlToSit", "wake"), _stage.ResolveV5ClipId("tr.sitToStandR", "sittostand"), _stage.ResolveV5ClipId("idle.stand", "standidle"), _stage.ResolveV5ClipId("tr.turnR2L", "t4") }, () => _stage.Idle(), force: true);
                 return true;
             case "v5.chain2":
                 Wake();

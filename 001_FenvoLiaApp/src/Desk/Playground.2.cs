@@ -605,6 +605,7 @@ internal sealed partial class Playground
                 return;
             _treeBallPlayActive = true;
             _treeBallPlayEpoch = epoch;
+            _ballHits.Reset();
             _stage.StartCompositeTrack("tb1");
             TickTreeBallPlay();
         }

@@ -530,7 +530,7 @@ sealed partial class Playground
         var slice = _stage.CurrentPlayback();
         var exits = slice is { } s ? _stage.ExitsOf(s.ClipId) : null;
         var decision = slice is { } ss
-            ? InterruptPlanner.Plan(ss, exits, level)
+            ? InterruptPlanner.Plan(ss, exits, level, screenHidden: false)
             : new InterruptDecision(InterruptAction.Immediate, null, 1.0);
         ProbeLog.Write($"typing: wrap ({why}) level={level} clip={slice?.ClipId}.{slice?.Segment} f={slice?.CurrentFrame} -> {decision.Action} target={decision.TargetFrame} rate={decision.Rate:0.00}");
         // A scrubbing mouse clip glides back to its center frame before the wrap completes,

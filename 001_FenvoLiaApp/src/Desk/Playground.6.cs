@@ -99,7 +99,7 @@ internal sealed partial class Playground
                     {
                         _stage.WarmWholeClip(hangLoopId);
                         _stage.Play(hangLoopId, null, 1.0,
-                            level: InterruptLevel.Physical);
+                            level: InterruptLevel.Physical, allowWhileDragging: false);
                     }
                     ProbeLog.Write(
                         $"play winhang: entered hang ({hangLoopId}, will climb back via {ActiveHangClimbClipId()})");

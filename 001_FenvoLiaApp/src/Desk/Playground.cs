@@ -293,6 +293,7 @@ internal sealed partial class Playground
             if (e.Key == Key.Escape && StopManualWand("esc")) e.Handled = true;
         };
         _stage.Closed += (_, _) => Dispose();
+        _stage.Closed += OnQuit;
         _stage.PetPicked += () => { _perchSlept = false; _perchShake.Reset(); ResetPerchHang(); };
         _perchHook.LocationChanged += OnPerchLocationChanged;
         _perchWatch.Tick += OnPerchWatchTick;

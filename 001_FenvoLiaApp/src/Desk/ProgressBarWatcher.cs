@@ -517,7 +517,7 @@ internal sealed class ProgressBarWatcher : IDisposable
                         {
                             if (IsRunAlive(runGen, epoch) && !_finishing)
                                 _stage.Face(decision.FaceRight);
-                        }, endFacingRight: decision.FaceRight, rate: 1.85);
+                        }, bottomAlign: true, endFacingRight: decision.FaceRight, rate: 1.85);
                     });
                     return;
                 }
@@ -525,7 +525,7 @@ internal sealed class ProgressBarWatcher : IDisposable
                 {
                     if (IsRunAlive(runGen, epoch) && !_finishing)
                         _stage.Face(decision.FaceRight);
-                }, endFacingRight: decision.FaceRight);
+                }, bottomAlign: true, endFacingRight: decision.FaceRight);
                 break;
 
             case ProgressBarAction.PawLeadingEdge:

@@ -455,6 +455,7 @@ namespace FenvoLia.App.Desk
                         _stage.Idle();
                         _stage.Wait(0.55, () => ExecutePatTap(1, iconRectPx, runGen, epoch));
                     },
+                    allowNonIdle: true,
                     endFacingRight: faceRight);
             }, null, null, null, true);
         }

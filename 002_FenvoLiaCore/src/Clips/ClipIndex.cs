@@ -119,18 +119,19 @@ public sealed class ClipIndex
         return StepsFor(edges);
     }
 
-    /// <summary>Clips for the crouch-start before a jump.</summary>
+    /// <summary>Clips for the crouch-start before a jump; none when she is already crouched.</summary>
     public IReadOnlyList<HubTransitionStep> PlanJumpCrouchSteps(
         MotionHub from,
         bool facingRight,
         bool jumpRight,
-        bool reduceMotion = false)
+        bool reduceMotion = false,
+        bool alreadyCrouched = false)
     {
         if (!MotionLibrarySwitch.IsV5 || V5AvailableIds.Count == 0)
             return Array.Empty<HubTransitionStep>();
 
         var edges = PostureTransitionRouter.PlanJumpCrouchPath(
-            from, facingRight, jumpRight, V5AvailableIds, reduceMotion);
+            alreadyCrouched ? MotionHub.Crouch : from, facingRight, jumpRight, V5AvailableIds, reduceMotion);
         return StepsFor(edges);
     }
 
