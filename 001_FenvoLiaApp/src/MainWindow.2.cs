@@ -401,15 +401,18 @@ public partial class MainWindow
 
     /// <param name="bottomAlign">End with the foot on the bottom of the work area at the target.</param>
     /// <param name="allowNonIdle">Walk even when she is sitting in an interrupt that is still winding down.</param>
+    /// <param name="run">Run (trot) the whole way instead of walking short distances.</param>
     public void WalkTo(double targetX, Action? done = null, bool sitAtEnd = true, bool standFirst = true,
-                       bool? endFacingRight = null, double? targetY = null, bool bottomAlign = false, bool allowNonIdle = false)
+                       bool? endFacingRight = null, double? targetY = null, bool bottomAlign = false, bool allowNonIdle = false,
+                       bool run = false)
     {
         if (bottomAlign) targetY = Screens.At(ClampSafeFootX(targetX), Screens.Scale(this)).Bottom;
-        WalkToCore(targetX, done, sitAtEnd, standFirst, endFacingRight, targetY, allowSitReversal: true, allowNonIdle);
+        WalkToCore(targetX, done, sitAtEnd, standFirst, endFacingRight, targetY, allowSitReversal: true, allowNonIdle, run);
     }
 
     private void WalkToCore(double targetX, Action? done, bool sitAtEnd, bool standFirst,
-                            bool? endFacingRight, double? targetY, bool allowSitReversal, bool allowNonIdle = false)
+                            bool? endFacingRight, double? targetY, bool allowSitReversal, bool allowNonIdle = false,
+                            bool run = false)
     {
         targetX = ClampSafeFootX(targetX);
         string? id = _pending?.Clip.Id ?? _clip?.Id;
@@ -432,7 +435,7 @@ public partial class MainWindow
             // The sit is reversed first, then this runs again with reversal disabled, so it cannot
             // loop.
             ReversePostureTransition(finalSittingClip => WalkToCore(targetX, done, sitAtEnd, standFirst,
-                endFacingRight, targetY, allowSitReversal: false), false);
+                endFacingRight, targetY, allowSitReversal: false, run: run), false);
             return;
         }
         // An interruptible ambient clip is exited briefly before the walk starts. The retry also
@@ -440,7 +443,7 @@ public partial class MainWindow
         if (allowSitReversal && !IsIdleLoop && !IsWalking && !InAir && !IsInterrupting && !sitting
             && InterruptPlanner.IsInterruptibleAmbientClip(id)
             && InterruptToExit(InterruptLevel.System, () => WalkToCore(targetX, done, sitAtEnd, standFirst,
-                endFacingRight, targetY, allowSitReversal: false)))
+                endFacingRight, targetY, allowSitReversal: false, run: run)))
         {
             return;
         }
@@ -457,6 +460,7 @@ public partial class MainWindow
             ? "loco.trotR"
             : "run";
         var runInfo = Clips[runClipId];
+        if (run && runInfo != null) walkOut = runInfo;
         // Stand up first unless already walking or the sit is still being reversed.
         bool effectiveStandFirst = standFirst && !ClipIndex.IsWalkClipId(id)
                                    && (!sitting || !allowSitReversal)

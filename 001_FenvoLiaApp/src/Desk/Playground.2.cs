@@ -225,7 +225,7 @@ internal sealed partial class Playground
                         if (_desk.Epoch != epoch) return;
                         _desk.InSequence = false;
                         JumpDirectlyToWindowSpot(windowSpot);
-                    }, sitAtEnd: true, standFirst: true);
+                    }, run: true);
                 });
                 return;
             }
@@ -343,7 +343,7 @@ internal sealed partial class Playground
                         if (_desk.Epoch != epoch) return;
                         _desk.InSequence = false;
                     }, () => Skin.BackOffBlock(ref _stage.Blocked));
-                }, sitAtEnd: _rng.NextDouble() < 0.5);
+                }, run: _rng.NextDouble() < 0.5);
             }
 
             Pace();
@@ -579,9 +579,9 @@ internal sealed partial class Playground
         if (Math.Abs(_stage.FootX - mid.X) > 2.2 * MainWindow.PetSizeDip)
         {
             if (onFloor)
-                _stage.WalkTo(_f.BaseX(), () => StartTreeBallClip(epoch, level), sitAtEnd: true, standFirst: true);
+                _stage.WalkTo(_f.BaseX(), () => StartTreeBallClip(epoch, level), run: true);
             else
-                _desk.GoToFloorThen(() => _stage.WalkTo(_f.BaseX(), () => StartTreeBallClip(epoch, level), sitAtEnd: true, standFirst: true));
+                _desk.GoToFloorThen(() => _stage.WalkTo(_f.BaseX(), () => StartTreeBallClip(epoch, level), run: true));
             return;
         }
 
