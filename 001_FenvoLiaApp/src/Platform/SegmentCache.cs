@@ -378,6 +378,77 @@ internal static class SegmentCache
         return list.ToArray();
     }
 
+    /// <summary>
+    /// A source reader on <paramref name="path"/> giving RGB32 frames, GPU-assisted when a device
+    /// manager is available, with the frame size and row layout it reports.
+    /// </summary>
+    internal static IMFSourceReader OpenRgb32Reader(string path, out int w, out int h, out int stride,
+        out bool bottomUp, out bool usingGpu)
+    {
+        using var attrs = MediaFactory.MFCreateAttributes(3);
+        var dxgiMgr = GpuDecode.Manager();
+        if (dxgiMgr is not null)
+        {
+            // D3D-manager accelerated decode when a device manager is available.
+            attrs.Set(SourceReaderAttributeKeys.D3DManager, dxgiMgr);
+            attrs.Set(SourceReaderAttributeKeys.EnableAdvancedVideoProcessing, 1u);
+        }
+        else
+        {
+            attrs.Set(SourceReaderAttributeKeys.EnableVideoProcessing, 1u);
+        }
+        var reader = MediaFactory.MFCreateSourceReaderFromURL(path, attrs);
+        try
+        {
+            using (var rgb = MediaFactory.MFCreateMediaType())
+            {
+                rgb.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
+                rgb.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.Rgb32);
+                reader.SetCurrentMediaType(SourceReaderIndex.FirstVideoStream, rgb);
+            }
+
+            using var cur = reader.GetCurrentMediaType(SourceReaderIndex.FirstVideoStream);
+            var size = cur.GetUInt64(MediaTypeAttributeKeys.FrameSize);
+            // FrameSize packs width in the high 32 bits and height in the low 32 bits.
+            w = (int)(size >> 32); h = (int)(size & 0xFFFFFFFF);
+            try { stride = (int)cur.GetUInt32(MediaTypeAttributeKeys.DefaultStride); }
+            catch { stride = w * 4; }
+            bottomUp = stride < 0;
+            stride = Math.Abs(stride);
+            usingGpu = dxgiMgr is not null;
+            return reader;
+        }
+        catch
+        {
+            reader.Dispose();
+            throw;
+        }
+    }
+
+    /// <summary>Copies one decoded frame into <paramref name="dest"/>, top row first.</summary>
+    internal static void CopyRows(IMFSample sample, byte[] dest, int w, int h, int stride, bool bottomUp)
+    {
+        int rowBytes = w * 4;
+        using var buffer = sample.ConvertToContiguousBuffer();
+        buffer.Lock(out var data, out _, out var mfLen);
+        try
+        {
+            // If the locked buffer is at least a full tightly packed frame, the real row
+            // pitch is derived from its length; for example, 1,228,800 bytes over 480 rows
+            // gives a 2,560-byte pitch for 640 pixels. Otherwise the reported default
+            // stride is used.
+            int srcStride = mfLen >= rowBytes * h ? mfLen / h : stride;
+            for (int i = 0; i < h; i++)
+            {
+                // A negative default stride means the image is stored bottom-up, so rows
+                // are copied in reverse to keep row 0 at the top.
+                int di = bottomUp ? h - 1 - i : i;
+                Marshal.Copy(data + di * srcStride, dest, i * rowBytes, rowBytes);
+            }
+        }
+        finally { buffer.Unlock(); }
+    }
+
     private sealed record Decoded(Dictionary<int, BitmapSource> Frames, int Width, int Height);
 
     /// <summary>
@@ -396,35 +467,7 @@ internal static class SegmentCache
         MediaFactory.MFStartup();
         try
         {
-            using var attrs = MediaFactory.MFCreateAttributes(3);
-            var dxgiMgr = GpuDecode.Manager();
-            if (dxgiMgr is not null)
-            {
-                // D3D-manager accelerated decode when a device manager is available.
-                attrs.Set(SourceReaderAttributeKeys.D3DManager, dxgiMgr);
-                attrs.Set(SourceReaderAttributeKeys.EnableAdvancedVideoProcessing, 1u);
-            }
-            else
-            {
-                attrs.Set(SourceReaderAttributeKeys.EnableVideoProcessing, 1u);
-            }
-            using var reader = MediaFactory.MFCreateSourceReaderFromURL(path, attrs);
-            using (var rgb = MediaFactory.MFCreateMediaType())
-            {
-                rgb.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
-                rgb.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.Rgb32);
-                reader.SetCurrentMediaType(SourceReaderIndex.FirstVideoStream, rgb);
-            }
-
-            using var cur = reader.GetCurrentMediaType(SourceReaderIndex.FirstVideoStream);
-            var size = cur.GetUInt64(MediaTypeAttributeKeys.FrameSize);
-            // FrameSize packs width in the high 32 bits and height in the low 32 bits.
-            int w = (int)(size >> 32), h = (int)(size & 0xFFFFFFFF);
-            int stride;
-            try { stride = (int)cur.GetUInt32(MediaTypeAttributeKeys.DefaultStride); }
-            catch { stride = w * 4; }
-            bool bottomUp = stride < 0;
-            stride = Math.Abs(stride);
+            using var reader = OpenRgb32Reader(path, out int w, out int h, out int stride, out bool bottomUp, out _);
             // An odd height drops its last row, because the top and bottom halves each take h / 2
             // rows.
             int halfH = h / 2;
@@ -451,24 +494,7 @@ internal static class SegmentCache
                 int yy = index++;
                 if (!needed.Contains(yy)) continue;
 
-                using var buffer = sample.ConvertToContiguousBuffer();
-                buffer.Lock(out var data, out _, out var mfLen);
-                try
-                {
-                    // If the locked buffer is at least a full tightly packed frame, the real row
-                    // pitch is derived from its length; for example, 1,228,800 bytes over 480 rows
-                    // gives a 2,560-byte pitch for 640 pixels. Otherwise the reported default
-                    // stride is used.
-                    int srcStride = mfLen >= rowBytes * h ? mfLen / h : stride;
-                    for (int i = 0; i < h; i++)
-                    {
-                        // A negative default stride means the image is stored bottom-up, so rows
-                        // are copied in reverse to keep row 0 at the top.
-                        int di = bottomUp ? h - 1 - i : i;
-                        Marshal.Copy(data + di * srcStride, row, i * rowBytes, rowBytes);
-                    }
-                }
-                finally { buffer.Unlock(); }
+                CopyRows(sample, row, w, h, stride, bottomUp);
 
                 // The mask applies only when its size is exactly the frame width by the top-half
                 // height; any other size is silently ignored and the frames come out unmasked

@@ -245,46 +245,14 @@ internal sealed class MfStackedPlayer : IAsyncDisposable
         ShownFrame = index;
     }
 
-    /// <summary>A source reader giving RGB32 frames, set up as SegmentCache sets up its own.</summary>
+    /// <summary>A source reader giving RGB32 frames, opened as SegmentCache opens its own.</summary>
     private IMFSourceReader OpenReader()
     {
-        using var attrs = MediaFactory.MFCreateAttributes(3);
-        var manager = GpuDecode.Manager();
-        if (manager is not null)
-        {
-            attrs.Set(SourceReaderAttributeKeys.D3DManager, manager);
-            attrs.Set(SourceReaderAttributeKeys.EnableAdvancedVideoProcessing, 1u);
-        }
-        else
-        {
-            attrs.Set(SourceReaderAttributeKeys.EnableVideoProcessing, 1u);
-        }
-        var reader = MediaFactory.MFCreateSourceReaderFromURL(_path, attrs);
-        try
-        {
-            using (var rgb = MediaFactory.MFCreateMediaType())
-            {
-                rgb.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
-                rgb.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.Rgb32);
-                reader.SetCurrentMediaType(SourceReaderIndex.FirstVideoStream, rgb);
-            }
-            using var cur = reader.GetCurrentMediaType(SourceReaderIndex.FirstVideoStream);
-            var size = cur.GetUInt64(MediaTypeAttributeKeys.FrameSize);
-            Width = (int)(size >> 32);
-            Height = (int)(size & 0xFFFFFFFF);
-            int stride;
-            try { stride = (int)cur.GetUInt32(MediaTypeAttributeKeys.DefaultStride); }
-            catch { stride = Width * 4; }
-            _bottomUp = stride < 0;
-            _stride = Math.Abs(stride);
-            UsingGpu = manager is not null;
-            return reader;
-        }
-        catch
-        {
-            reader.Dispose();
-            throw;
-        }
+        var reader = SegmentCache.OpenRgb32Reader(_path, out var w, out var h, out _stride, out _bottomUp, out var gpu);
+        Width = w;
+        Height = h;
+        UsingGpu = gpu;
+        return reader;
     }
 
     /// <summary>Decodes frames from..to into the queue; a loop reopens the clip at the loop start.</summary>
@@ -329,18 +297,6 @@ internal sealed class MfStackedPlayer : IAsyncDisposable
         }
     }
 
-    private void CopyFrame(IMFSample sample, byte[] dest)
-    {
-        using var buffer = sample.ConvertToContiguousBuffer();
-        buffer.Lock(out var data, out _, out var length);
-        try
-        {
-            int rowBytes = Width * 4;
-            // As in SegmentCache: a buffer holding a whole frame gives the real row pitch.
-            int pitch = length >= rowBytes * Height ? length / Height : _stride;
-            for (int y = 0; y < Height; y++)
-                Marshal.Copy(data + (_bottomUp ? Height - 1 - y : y) * pitch, dest, y * rowBytes, rowBytes);
-        }
-        finally { buffer.Unlock(); }
-    }
+    private void CopyFrame(IMFSample sample, byte[] dest) =>
+        SegmentCache.CopyRows(sample, dest, Width, Height, _stride, _bottomUp);
 }
