@@ -1,10 +1,9 @@
-using FenvoLia.Core.Idle;
 using FenvoLia.Core.Motion;
 using FenvoLia.Core.Reminders;
 
 namespace FenvoLia.Core.Tests;
 
-/// <summary>The library logic the desk companion, its reminders and its watchers rest on.</summary>
+/// <summary>The library logic the desk companion, its tally and its watchers rest on.</summary>
 public class DeskLogicTests
 {
     [Fact]
@@ -36,40 +35,6 @@ public class DeskLogicTests
             Assert.Equal((0, 0, 0), back.Today(noon + 86_400_000));
         }
         finally { File.Delete(path); }
-    }
-
-    [Fact]
-    public void PlannerDeliversAReachedStretchOnceKeepsItWhileHiddenAndDropsItOnReset()
-    {
-        var p = new NudgePlanner { SleepStartMinute = 0, SleepEndMinute = 0 };
-        var now = new DateTime(2025, 3, 3, 14, 0, 0);
-        p.SedentaryReached(now);
-        Assert.Null(p.Next(now, petHere: true, hidden: true, seriouslyUsing: false));
-        Assert.Equal(Nudge.Stretch, p.Next(now, true, false, false));
-        Assert.Null(p.Next(now, true, false, false));
-        p.SedentaryReached(now);
-        p.SedentaryReset();
-        Assert.Null(p.Next(now, true, false, false));
-    }
-
-    [Fact]
-    public void SittingToTheTargetRaisesSedentaryReachedAndAShortIdleAfterwardCountsAsAStand()
-    {
-        var t = new SedentaryTracker();
-        var events = new List<IdleEvent>();
-        for (var i = 0; i < 90; i++) events.AddRange(t.Tick(new IdleSample(10, 0, true, false, 15, false)));
-        Assert.Equal(new[] { IdleEvent.SedentaryReached }, events);
-        Assert.Equal(new[] { IdleEvent.IdleBreakStand }, t.Tick(new IdleSample(10, 130, true, false, 15, false)));
-    }
-
-    [Fact]
-    public void LeavingTheDeskResetsTheSittingStreakAndSaysSoOnce()
-    {
-        var t = new SedentaryTracker();
-        t.Tick(new IdleSample(10, 0, true, false, 50, false));
-        Assert.Contains(IdleEvent.UserLeft, t.Tick(new IdleSample(10, 300, true, false, 50, false)));
-        Assert.Equal(0, t.SedentarySeconds);
-        Assert.DoesNotContain(IdleEvent.UserLeft, t.Tick(new IdleSample(10, 310, true, false, 50, false)));
     }
 
     [Fact]
