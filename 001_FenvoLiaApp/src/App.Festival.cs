@@ -6,7 +6,8 @@ namespace FenvoLia.App;
 
 /// <summary>
 /// The seasonal overlay: started at launch and re-checked hourly, it runs while the library's
-/// festival policy puts today (raised by this season's event progress) at ambient decor or later.
+/// festival policy puts today (raised by this season's event progress) at ambient decor or later;
+/// a window shake that yanks her off her perch sprays snow from her foot.
 /// </summary>
 public partial class App
 {
@@ -19,7 +20,16 @@ public partial class App
         _festivalTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
         _festivalTimer.Tick += (_, _) => ConfigureFestivalOverlay();
         _festivalTimer.Start();
+        _playground!.WindowShaken += ShakeFestivalOverlay;
         ConfigureFestivalOverlay();
+    }
+
+    /// <summary>The window shake's snow sprays, from her foot, in the overlay's work-area coordinates.</summary>
+    private void ShakeFestivalOverlay(double footX, double footY)
+    {
+        if (_festival is null || _stage is null) return;
+        var area = Screens.Primary(Screens.Scale(_stage));
+        _festival.TriggerWindowShake(footX - area.Left, footY - area.Top);
     }
 
     private void ConfigureFestivalOverlay()

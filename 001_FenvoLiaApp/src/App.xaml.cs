@@ -218,6 +218,8 @@ public partial class App : Application
         _toasts.OpenDenRequested += () => OpenDen(DesktopDenCategory.Trees);
 
         _updater = new FenvoLia.App.Platform.AppUpdater(_relay, null);
+        // A restart into an update tears down like Quit before the updater applies it.
+        _updater.ExitForRestart += Quit;
         _updater.StatusChanged += status => Dispatcher.InvokeAsync(() =>
         {
             // Callbacks queued from background work may still arrive during

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using FenvoLia.Core.Identity;
@@ -123,5 +124,34 @@ public class PresenceTests
         Assert.Equal(("own-1", "pc-9"), await PresenceRelayClient.ClaimLink(Relay, "abc",
             StubHandler.Json(HttpStatusCode.OK, """{"owner":"own-1","deviceId":"pc-9"}""")));
         await Assert.ThrowsAsync<RelayException>(() => PresenceRelayClient.ClaimLink(Relay, "abc", StubHandler.Json(HttpStatusCode.OK, "{}")));
+    }
+
+    [Fact]
+    public async Task LivePushReachesTheAppAndStoppingClosesTheSocket()
+    {
+        var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        using var relay = new PresenceRelayClient(new Uri($"http://127.0.0.1:{port}"), DeviceKey.Generate());
+        var live = new LiveConnection(relay);
+        var got = new TaskCompletionSource<PetState>();
+        live.StateReceived += s => got.TrySetResult(s);
+        live.Start();
+
+        var ctx = await listener.GetContextAsync();
+        Assert.Equal("/v1/me/live", ctx.Request.Url!.AbsolutePath);
+        var ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
+        var frame = JsonSerializer.SerializeToUtf8Bytes(new { state = State(3) }, PetState.Json);
+        await ws.SendAsync(frame, WebSocketMessageType.Text, true, default);
+        Assert.Equal(3, (await got.Task.WaitAsync(TimeSpan.FromSeconds(10))).Version);
+
+        var closing = ws.ReceiveAsync(new byte[64], default);
+        await live.DisposeAsync();
+        Assert.Equal(WebSocketCloseStatus.NormalClosure, (await closing.WaitAsync(TimeSpan.FromSeconds(10))).CloseStatus);
+        listener.Stop();
     }
 }

@@ -26,6 +26,7 @@ internal sealed partial class Playground
     private void Drop(string why, bool tuck = true, bool yank = false)
     {
         ProbeLog.Write($"perch drop ({why}{(yank ? ", yanked" : "")})");
+        if (yank) WindowShaken?.Invoke(_stage.FootX, _stage.FootY);
         _minimizePauseGen++;
         _minimizePauseActive = false;
         ClearPerch();

@@ -566,6 +566,8 @@ internal sealed partial class Playground
     }
 
     public event Action? ManualWandStateChanged;
+    /// <summary>A sustained window shake yanked her off her perch, at her foot (DIPs).</summary>
+    public event Action<double, double>? WindowShaken;
     public bool ManualWandActive => _manualWand.IsActive;
 
     /// <summary>Pet-menu toggle — cursor-chase wand for <paramref name="seconds"/> (default 10s).</summary>

@@ -117,10 +117,17 @@ internal sealed class AppUpdater
         }
     }
 
-    /// <summary>Exits, applies the downloaded release and starts it.</summary>
+    /// <summary>Raised (on the UI thread) once Velopack's updater waits for this process to exit.</summary>
+    public event Action? ExitForRestart;
+
+    /// <summary>
+    /// Exits through the App's own shutdown, then Velopack applies the downloaded release and starts it.
+    /// </summary>
     public void ApplyAndRestart()
     {
-        if (_manager.UpdatePendingRestart is { } pending) _manager.ApplyUpdatesAndRestart(pending);
+        if (_manager.UpdatePendingRestart is not { } pending) return;
+        _manager.WaitExitThenApplyUpdates(pending, restart: true);
+        ExitForRestart?.Invoke();
     }
 
     public void OpenReleaseNotes()

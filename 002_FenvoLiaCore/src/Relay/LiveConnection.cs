@@ -18,6 +18,7 @@ public sealed class LiveConnection : IAsyncDisposable
     private readonly CancellationTokenSource _cts = new();
     private Task? _loop;
     private volatile bool _connected;
+    private volatile ClientWebSocket? _ws;
 
     public event Action<string>? Log;
     public event Action? Connected;
@@ -30,7 +31,7 @@ public sealed class LiveConnection : IAsyncDisposable
     public bool IsConnected => _connected;
 
     /// <summary>The WebSocket address of the live route on the relay's own host.</summary>
-    public Uri LiveUri
+    private Uri LiveUri
     {
         get
         {
@@ -77,6 +78,7 @@ public sealed class LiveConnection : IAsyncDisposable
 
             backoff = MinBackoff;
             _connected = true;
+            _ws = ws;
             Log?.Invoke("live connected");
             Connected?.Invoke();
             try { await ReceiveLoopAsync(ws, ct).ConfigureAwait(false); }
@@ -156,6 +158,8 @@ public sealed class LiveConnection : IAsyncDisposable
     /// <summary>Stops the loop, closes the socket and waits for the loop to end.</summary>
     public async ValueTask DisposeAsync()
     {
+        // Closed before the cancel: a cancel while the receive waits aborts the socket.
+        if (_ws is { } ws) await CloseQuietlyAsync(ws).ConfigureAwait(false);
         if (!_cts.IsCancellationRequested) _cts.Cancel();
         if (_loop != null)
         {
