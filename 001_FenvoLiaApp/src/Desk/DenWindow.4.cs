@@ -462,7 +462,7 @@ internal sealed partial class DenWindow : Window
             _ => WinL10n.Get("den.lilySubClaimed")
         };
 
-        var cardSurface = BuildPaperBrush();
+        var cardSurface = CreatePaperBrush();
         var art = new Grid
         {
             Width = m.TileWidth - 6,

@@ -40,8 +40,6 @@ internal sealed partial class DenWindow
         return brush;
     }
 
-    private static Brush BuildPaperBrush() => TrayIconRenderer.GetPaperBrush(Stage);
-
     private static TextBlock Text(string t, double size, FontWeight weight, Brush? fg = null) =>
         new() { Text = t, FontSize = size, FontWeight = weight, Foreground = fg ?? Ink, FontFamily = Font };
 
@@ -186,7 +184,7 @@ internal sealed partial class DenWindow
         {
             Width = m.TileWidth - 6,
             Height = m.TileArtHeight,
-            Background = BuildPaperBrush(),
+            Background = CreatePaperBrush(),
             CornerRadius = new CornerRadius(17),
             Child = art,
         };

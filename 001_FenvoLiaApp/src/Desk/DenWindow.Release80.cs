@@ -26,7 +26,7 @@ internal sealed partial class DenWindow
             _snap.Fish.Balance,
             hasCatgrass,
             withinLimit,
-            BuildPaperBrush(),
+            CreatePaperBrush(),
             line =>
             {
                 _previewLine = line;

@@ -131,23 +131,14 @@ internal sealed partial class DenWindow
     private static string ClockText(int minute) => $"{WrapMinute(minute) / 60:00}:{WrapMinute(minute) % 60:00}";
 
     /// <summary>
-    /// Applies one change to the reminder settings shown, hands the whole draft to the App (which
-    /// saves it through the planner) and redraws from the edited copy until a fresh snapshot lands.
+    /// Applies one change to the reminder settings shown and hands the whole draft to the App, which
+    /// saves it through the planner and redraws the den from a fresh snapshot.
     /// </summary>
     private void ChangeReminderSettings(Func<ReminderSettingsDraft, ReminderSettingsDraft> change)
     {
         var draft = change(new ReminderSettingsDraft(_snap.DrinkGoalMl, _snap.SedentaryEnabled, _snap.SedentaryThreshold,
             _snap.SleepStartMinute, _snap.SleepEndMinute));
-        _snap = _snap with
-        {
-            DrinkGoalMl = draft.DrinkGoalMl,
-            SedentaryEnabled = draft.SedentaryEnabled,
-            SedentaryThreshold = draft.SedentaryMinutes,
-            SleepStartMinute = draft.SleepStartMinute,
-            SleepEndMinute = draft.SleepEndMinute,
-        };
         ReminderSettingsChanged?.Invoke(draft);
-        RebuildAll();
     }
 
     private void BuildSettingsSyncProTab()

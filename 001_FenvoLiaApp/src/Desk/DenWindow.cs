@@ -264,7 +264,7 @@ internal sealed partial class DenWindow : Window
                 Close();
         };
 
-        var paper = BuildPaperBrush();
+        var paper = CreatePaperBrush();
         _stageContainer.Background = paper;
         _stageContainer.Children.Add(_stageScene);
 

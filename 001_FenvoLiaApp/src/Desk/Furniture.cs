@@ -75,7 +75,6 @@ internal sealed class Furniture
     private Window? _card, _note, _rim;
     private TextBlock? _noteText;
     private Rect _area;
-    private Point? _rimAt;
     private bool _shown, _hidden, _petAway, _callInFlight, _rimWanted;
     private double _lastBallStep;
     private (Piece P, double StartX, double LastX, bool Moved)? _press;
@@ -88,10 +87,8 @@ internal sealed class Furniture
         _fractions = LoadLayout(_layoutPath);
         _area = Screens.Primary(_scale());
         _ballTimer.Tick += (_, _) => StepBall();
-        Microsoft.Win32.SystemEvents.DisplaySettingsChanged += OnDisplayChanged;
         _stage.Closed += (_, _) =>
         {
-            Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= OnDisplayChanged;
             _ballTimer.Stop();
             DismissTreeCard();
             foreach (var p in _pieces) p.Win.Close();
@@ -360,8 +357,8 @@ internal sealed class Furniture
         card.Loaded += (_, _) =>
         {
             var r = TreeRect;
-            card.Left = Math.Max(_area.Left, Math.Min(r.Left + r.Width / 2 - card.ActualWidth / 2, _area.Right - card.ActualWidth));
-            card.Top = Math.Max(_area.Top, r.Top - card.ActualHeight - 8);
+            card.Left = r.Left + r.Width / 2 - card.ActualWidth / 2;
+            card.Top = r.Top - card.ActualHeight - 8;
         };
         _card = card;
         card.Show();
@@ -380,7 +377,6 @@ internal sealed class Furniture
     {
         _rimWanted = visible;
         if (!visible || !_shown || _hidden || TreeTop is not { } top) { if (_rim?.IsVisible == true) _rim.Hide(); return; }
-        if (_rim?.IsVisible == true && _rimAt == top) return;
         if (_rim is null)
         {
             if (new WindowInteropHelper(_stage).Handle == 0) return;
@@ -397,7 +393,6 @@ internal sealed class Furniture
         };
         _rim.Left = top.X - w / 2; _rim.Top = top.Y; _rim.Width = w; _rim.Height = h;
         _rim.Show();
-        _rimAt = top;
     }
 
     // ── building, placing, dragging ──
@@ -407,7 +402,6 @@ internal sealed class Furniture
         foreach (var p in _pieces) p.Win.Close();
         _pieces.Clear();
         _press = null;
-        _rimAt = null;
         _ball.Reset();
         _ballTurn = null;
         var grid = new Grid();
@@ -499,8 +493,6 @@ internal sealed class Furniture
         menu.IsOpen = true;
     }
 
-    private void OnDisplayChanged(object? sender, EventArgs e) => _stage.Dispatcher.InvokeAsync(() => { Relayout(); RefreshAwayNoteState(); });
-
     private void Relayout()
     {
         _area = Screens.Primary(_scale());
@@ -563,7 +555,7 @@ internal sealed class Furniture
         try
         {
             if (File.Exists(path) && JsonSerializer.Deserialize<Dictionary<string, double>>(File.ReadAllText(path)) is { } d)
-                return d.Where(kv => double.IsFinite(kv.Value)).ToDictionary(kv => kv.Key, kv => Math.Clamp(kv.Value, 0, 1));
+                return d;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { ProbeLog.Write("furniture layout unreadable: " + e.Message); }
         return new Dictionary<string, double>();

@@ -10,8 +10,7 @@ namespace FenvoLia.App.Platform;
 /// </summary>
 internal static class ProbeLog
 {
-    private const long MaxBytes = 2 * 1024 * 1024;
-    private static readonly BlockingCollection<string> Pending = new(new ConcurrentQueue<string>(), 10_000);
+    private static readonly BlockingCollection<string> Pending = new(new ConcurrentQueue<string>());
     private static int _unwritten;
     private static readonly Thread Writer = StartWriter();
 
@@ -21,8 +20,8 @@ internal static class ProbeLog
     {
         _ = Writer;
         var line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + " " + message;
-        // A full queue drops the line rather than blocking the caller.
-        if (Pending.TryAdd(line)) Interlocked.Increment(ref _unwritten);
+        Interlocked.Increment(ref _unwritten);
+        Pending.Add(line);
     }
 
     /// <summary>Waits up to <paramref name="timeoutMs"/> for the queued lines to reach the file.</summary>
@@ -50,11 +49,7 @@ internal static class ProbeLog
             try
             {
                 Directory.CreateDirectory(AppStore.Dir);
-                var path = FilePath;
-                // One previous file is kept when the log grows past its cap.
-                if (File.Exists(path) && new FileInfo(path).Length > MaxBytes)
-                    File.Move(path, path + ".1", overwrite: true);
-                using var writer = new StreamWriter(path, append: true);
+                using var writer = new StreamWriter(FilePath, append: true);
                 writer.WriteLine(first);
                 var written = 1;
                 while (Pending.TryTake(out var next)) { writer.WriteLine(next); written++; }

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Media;
-using System.Runtime.InteropServices;
 using FenvoLia.Core.Desk;
 
 namespace FenvoLia.App.Platform;
@@ -12,10 +11,6 @@ namespace FenvoLia.App.Platform;
 /// </summary>
 internal sealed class SoundService : IDisposable
 {
-    private const int QunsBusy = 2, QunsRunningD3DFullScreen = 3, QunsPresentationMode = 4, QunsQuietTime = 6;
-
-    [DllImport("shell32.dll")] private static extern int SHQueryUserNotificationState(out int state);
-
     private readonly Func<bool> _enabled;
     private readonly Func<double> _volume;
     private readonly Func<bool> _inSleepHours;
@@ -39,12 +34,10 @@ internal sealed class SoundService : IDisposable
     {
         if (_disposed) return;
         var volume = _volume();
-        var state = 0;
         var allowed = preview
             ? SoundPolicy.ShouldPlay(_enabled(), volume, false, false, false, false)
-            : SoundPolicy.ShouldPlay(_enabled(), volume,
-                SHQueryUserNotificationState(out state) == 0 && state is QunsBusy or QunsRunningD3DFullScreen or QunsPresentationMode,
-                state == QunsQuietTime, _inSleepHours(), _isLocked());
+            : SoundPolicy.ShouldPlay(_enabled(), volume, Win32Signals.IsFullscreenOrPresenting(),
+                Win32Signals.IsQuietTime(), _inSleepHours(), _isLocked());
         if (!allowed) return;
         var path = Path.Combine(AppContext.BaseDirectory, "Assets", "Sounds", SoundPolicy.FileNameFor(kind));
         try
