@@ -692,11 +692,12 @@ public partial class MainWindow
     /// True while any timed/keyframed motion still needs CompositionTarget.Rendering.
     private bool NeedsRenderingLoop()
     {
-        // Outside app mode, rendering is tied only to players and the visible stages.
+        // Outside app mode, rendering is tied only to players, a pending clip and the visible stages.
         if (!_appMode)
         {
             return _player != null
                 || _mf != null
+                || _pending != null
                 || BarStage.Visibility == Visibility.Visible
                 || VideoStage.Visibility == Visibility.Visible;
         }

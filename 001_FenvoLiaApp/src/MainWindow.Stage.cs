@@ -179,18 +179,6 @@ public partial class MainWindow
         _stageTick.Start();
     }
 
-    protected override void OnClosed(EventArgs e)
-    {
-        _stageTick?.Stop();
-        SystemEvents.SessionSwitch -= OnSessionSwitch;
-        SystemEvents.PowerModeChanged -= OnPowerModeChanged;
-        CompositionTarget.Rendering -= OnRendering;
-        _renderingHooked = false;
-        _pending?.Mf.DisposeAsync();
-        _mf?.DisposeAsync();
-        base.OnClosed(e);
-    }
-
     // ---- render loop ----
 
     [DllImport("dwmapi.dll")]
@@ -272,10 +260,6 @@ public partial class MainWindow
             _clip.Width * d * sx, _clip.Height * d * sy);
     }
 
-    /// <summary>The whole virtual desktop in DIP.</summary>
-    public static Rect GetDisplayBoundsDip() => new(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop,
-        SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight);
-
     /// <summary>Fade to <paramref name="ghostOpacity"/> and let clicks through while the cursor is over her.</summary>
     public void SetGhostPassThrough(bool ghost, double ghostOpacity = 0.08)
     {
@@ -295,8 +279,8 @@ public partial class MainWindow
         if (turn) Face(x > FootX);
     }
 
-    /// <summary>Keep the whole clip resident as an in-memory sprite track, so its plays can step and rewind frame by frame.</summary>
-    public void StartCompositeTrack(string id) => WarmWholeClip(id);
+    /// <summary>Called by the tb1 on-hit; that play has a done callback, so it steps through the decoder and needs no resident track.</summary>
+    public void StartCompositeTrack(string id) { }
 
     // ---- ticks: sitting, away, heartbeat ----
 
@@ -306,8 +290,9 @@ public partial class MainWindow
         double elapsed = double.IsNaN(_lastTickSec) ? 0 : now - _lastTickSec;
         _lastTickSec = now;
         int? target = SuppressSedentary?.Invoke() == true ? null : SedentaryMinutes;
+        // Sleep hours reach the stage only inside SuppressSedentary, so a suppressed target stands for them.
         var sample = new IdleSample(elapsed, Win32Signals.IdleSeconds(), !_sessionLocked && !_suspended,
-            Win32Signals.IsFullscreenOrPresenting(), target, Win32Signals.IsQuietTime());
+            Win32Signals.IsFullscreenOrPresenting(), target, target == null);
         foreach (var ev in Tracker.Tick(sample))
         {
             ProbeLog.Write($"idle event {ev} sedentary={Tracker.SedentarySeconds / 60:0}m");
@@ -390,6 +375,10 @@ public partial class MainWindow
     void StartWalk(ClipInfo? walkOut, ClipInfo? runInfo, string defaultWalkId, string runClipId, double targetX,
         Action? done, bool sitAtEnd, bool? endFacingRight, double? targetY)
     {
+        // RetargetWalk may have replaced the target and callback while she stood up.
+        if (_pendingStandWalkTarget is { } pendingX) { targetX = pendingX; done = _pendingStandWalkDone; }
+        _pendingStandWalkTarget = null;
+        _pendingStandWalkDone = null;
         double distance = Math.Abs(targetX - FootX);
         bool right = distance > 0.5 ? targetX > FootX : FacingRight;
         void Arrive()
@@ -400,14 +389,8 @@ public partial class MainWindow
         }
         // Same tier as RetargetWalk: a run from 2.5 bodies away.
         var clip = runInfo != null && distance >= PetSizeDip * 2.5 ? runInfo : walkOut ?? Clips[defaultWalkId];
-        if (clip == null || distance <= 0.5)
-        {
-            if (targetY is { } y) MoveFoot(targetX, y);
-            Arrive();
-            return;
-        }
         double rate = 1.0;
-        if (clip.Walk is { } walk)
+        if (clip?.Walk is { } walk)
         {
             var (cycleMult, gain) = TypingSpot.ResolveWalkGait(clip.Id);
             int cycleFrames = walk.CycleFrames(clip.Frames);
@@ -423,8 +406,8 @@ public partial class MainWindow
         _walkLastDxFrame = -1;
         _walkDone = Arrive;
         _walkTarget = targetX;
-        ProbeLog.Write($"walk {clip.Id} {FootX:F0}->{targetX:F0} rate={rate:0.00}{(sitAtEnd ? " sit" : "")}");
-        Play(clip.Id, null, rate, right);
+        ProbeLog.Write($"walk {clip?.Id ?? defaultWalkId} {FootX:F0}->{targetX:F0} rate={rate:0.00}{(sitAtEnd ? " sit" : "")}");
+        Play(clip?.Id ?? defaultWalkId, null, rate, right);
         EnsureRendering();
     }
 
@@ -631,7 +614,6 @@ public partial class MainWindow
             UpdatePetShadow();
             ProbeLog.Write($"dropped at ({FootX:F0},{FootY:F0})");
             if (PetDropped != null) PetDropped();
-            else FallTo(Screens.At(FootX, Screens.Scale(this)).Bottom);
             return;
         }
         if (!pressed) return;
@@ -650,7 +632,7 @@ public partial class MainWindow
             return i >= 0 && i + 1 < args.Length && !args[i + 1].StartsWith("--", StringComparison.Ordinal) ? args[i + 1] : null;
         }
         _useDwm = args.Contains("--dwm");
-        var work = Screens.Primary(1.0);
+        var work = Screens.Primary(Screens.Scale(this));
         Left = work.Left + work.Width * 0.25;
         Top = work.Top + work.Height * 0.25;
         if (args.Contains("--bar"))
