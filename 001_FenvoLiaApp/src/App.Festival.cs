@@ -6,8 +6,7 @@ namespace FenvoLia.App;
 
 /// <summary>
 /// The seasonal overlay: started at launch and re-checked hourly, it runs while the library's
-/// festival policy puts today (raised by this season's event progress) at ambient decor or later;
-/// a window shake that yanks her off her perch sprays snow from her foot.
+/// festival policy puts today (raised by this season's event progress) at ambient decor or later.
 /// </summary>
 public partial class App
 {
@@ -20,16 +19,13 @@ public partial class App
         _festivalTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
         _festivalTimer.Tick += (_, _) => ConfigureFestivalOverlay();
         _festivalTimer.Start();
-        _playground!.WindowShaken += ShakeFestivalOverlay;
+        // A shake that yanks her off her perch sprays from her foot, in the overlay's coordinates.
+        _playground!.WindowShaken += (x, y) =>
+        {
+            var area = Screens.Primary(Screens.Scale(_stage));
+            _festival?.TriggerWindowShake(x - area.Left, y - area.Top);
+        };
         ConfigureFestivalOverlay();
-    }
-
-    /// <summary>The window shake's snow sprays, from her foot, in the overlay's work-area coordinates.</summary>
-    private void ShakeFestivalOverlay(double footX, double footY)
-    {
-        if (_festival is null || _stage is null) return;
-        var area = Screens.Primary(Screens.Scale(_stage));
-        _festival.TriggerWindowShake(footX - area.Left, footY - area.Top);
     }
 
     private void ConfigureFestivalOverlay()

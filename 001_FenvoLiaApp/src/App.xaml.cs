@@ -218,7 +218,7 @@ public partial class App : Application
         _toasts.OpenDenRequested += () => OpenDen(DesktopDenCategory.Trees);
 
         _updater = new FenvoLia.App.Platform.AppUpdater(_relay, null);
-        // A restart into an update tears down like Quit before the updater applies it.
+        // A restart into an update tears down like Quit.
         _updater.ExitForRestart += Quit;
         _updater.StatusChanged += status => Dispatcher.InvokeAsync(() =>
         {

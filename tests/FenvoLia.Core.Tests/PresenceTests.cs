@@ -145,8 +145,7 @@ public class PresenceTests
         var ctx = await listener.GetContextAsync();
         Assert.Equal("/v1/me/live", ctx.Request.Url!.AbsolutePath);
         var ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
-        var frame = JsonSerializer.SerializeToUtf8Bytes(new { state = State(3) }, PetState.Json);
-        await ws.SendAsync(frame, WebSocketMessageType.Text, true, default);
+        await ws.SendAsync(JsonSerializer.SerializeToUtf8Bytes(new { state = State(3) }, PetState.Json), WebSocketMessageType.Text, true, default);
         Assert.Equal(3, (await got.Task.WaitAsync(TimeSpan.FromSeconds(10))).Version);
 
         var closing = ws.ReceiveAsync(new byte[64], default);

@@ -117,12 +117,10 @@ internal sealed class AppUpdater
         }
     }
 
-    /// <summary>Raised (on the UI thread) once Velopack's updater waits for this process to exit.</summary>
+    /// <summary>Raised once Velopack's updater waits for this process to exit.</summary>
     public event Action? ExitForRestart;
 
-    /// <summary>
-    /// Exits through the App's own shutdown, then Velopack applies the downloaded release and starts it.
-    /// </summary>
+    /// <summary>Exits through the App's own shutdown, then applies the downloaded release and starts it.</summary>
     public void ApplyAndRestart()
     {
         if (_manager.UpdatePendingRestart is not { } pending) return;
