@@ -70,6 +70,18 @@ public class PlaygroundLogicTests
         Assert.False(WebPlaySessionGuard.IsTargetStillValid(WebPlayKind.Push, target, target, win, null, 100));
     }
 
+    [Fact]
+    public void SessionGuardEndsAWordShotWhenItsWholeLineIsProbedInsteadOfTheWord()
+    {
+        var win = new WebElementRect(0, 0, 1000, 800, WebElementKind.Window);
+        var line = Line(100, 500, 520, 520);
+        var snap = new WebPageSnapshot(0, 0, 1000, 800, [line], new WebGeoPoint(540, 530), 100);
+        var word = WebElementTargetPicker.Plan(WebPlayKind.Push, snap, WebPlayConfig.Default, new WebPlayVariantPicker(), new Random(3))!.TargetRect;
+        Assert.Equal((472.0, 520.0), (word.Left, word.Right));
+        // The whole line's box is far from the word's though nothing moved, so the probe reports the word.
+        Assert.False(WebPlaySessionGuard.IsTargetStillValid(WebPlayKind.Push, word, line, win, win, 100));
+    }
+
     [Theory]
     [InlineData(WebPlayInterruptReason.ScruffOrDrop, true, true, false, InterruptLevel.Physical)]
     [InlineData(WebPlayInterruptReason.UserWandOrCall, false, true, false, InterruptLevel.User)]

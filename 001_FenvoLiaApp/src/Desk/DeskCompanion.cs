@@ -1558,8 +1558,8 @@ internal sealed class DeskCompanion : IPetStageHost
 
     /// <summary>
     /// Wander where she stands: on the floor a few strolls within 2.5 bodies either side (or a look
-    /// around and groom), then <paramref name="stopped"/> and <paramref name="done"/>; a nap instead
-    /// calls <paramref name="done"/> when she wakes.
+    /// around and groom), then <paramref name="stopped"/> and <paramref name="done"/>; cut short,
+    /// <paramref name="stopped"/> alone; a nap instead calls <paramref name="done"/> when she wakes.
     /// </summary>
     public void Wander(Action done, Action? stopped = null)
     {
@@ -1568,8 +1568,12 @@ internal sealed class DeskCompanion : IPetStageHost
         (double Left, double Right)? span = _stage.FootY >= FloorY(_stage.FootX) - 2
             ? (Math.Max(area.Left, _stage.FootX - reach), Math.Min(area.Right, _stage.FootX + reach))
             : null;
-        SettleAt(span, () => { stopped?.Invoke(); done(); }, woke: done);
+        if (!SettleAt(span, () => { _wanderStopped = null; stopped?.Invoke(); done(); }, woke: done).SleepDirectly)
+            _wanderStopped = stopped;
     }
+
+    // The running wander's stopped, for the epoch bump that cuts it short.
+    private Action? _wanderStopped;
 
     public Action? Playground { get; set; }
     public Action<Surfaces.Spot>? Landed { get; set; }
@@ -1987,6 +1991,7 @@ internal sealed class DeskCompanion : IPetStageHost
         // Same epoch bump as Reset, but transit, nudge and sleep state are left alone. It stops
         // autonomous motion without aborting a leave or arrival.
         Epoch++;
+        if (_wanderStopped is { } cut) { _wanderStopped = null; cut(); }
         CancelSimulatedPick();
         CancelDesktopPlay?.Invoke();
         _sequence = false;
@@ -2007,6 +2012,7 @@ internal sealed class DeskCompanion : IPetStageHost
     private void Reset(string why = "reset")
     {
         Epoch++;
+        if (_wanderStopped is { } cut) { _wanderStopped = null; cut(); }
         CancelSimulatedPick();
         CancelDesktopPlay?.Invoke();
         InterruptTyping?.Invoke(why);

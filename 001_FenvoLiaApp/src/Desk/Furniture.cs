@@ -136,6 +136,12 @@ internal sealed class Furniture
 
     public Point? MidPerch => _shown && HasMidTier ? At(_tree.PerchMidU!.Value, _tree.PerchMidV!.Value) : null;
 
+    /// <summary>The middle tier: the tree's width from the mid perch down to the floor, in physical pixels; null without a mid tier.</summary>
+    public Rect? MidTreeRectPhysical
+    {
+        get { if (MidPerch is not { } m) return null; var r = TreeRect; var s = _scale(); return new Rect(r.Left * s, m.Y * s, r.Width * s, (r.Bottom - m.Y) * s); }
+    }
+
     /// <summary>Where she sits on the mat: its centre on the floor.</summary>
     public Point DenSpot => new(_pieces.FirstOrDefault(p => p.Kind == ItemKind.Den)?.Cx ?? BaseX(), Floor);
 

@@ -284,6 +284,7 @@ internal sealed partial class Playground
         FlushPerchDragDiag("clear");
         _perch = null;
         _perchFollowActive = false;
+        _wandDraggingPerch = false;
         _perchHook.Detach();
         _perchWatch.Stop();
         _stage.EvictWholeClip("wh");

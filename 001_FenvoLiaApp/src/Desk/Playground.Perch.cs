@@ -61,7 +61,7 @@ internal sealed partial class Playground
         var now = _clock.Elapsed.TotalSeconds;
         if (_perchHang == PerchHangState.Hanging) { TickPerchHang(now); return; }
         if (_perchHang == PerchHangState.Climbing || _typing.HoldsStage || _wandOn) return;
-        if (_stage.Busy || _desk.InSequence || _desk.Sleeping || _perchSlept) return;
+        if (_stage.Busy || _desk.InSequence || _desk.Sleeping || _perchSlept || _lineHopper.IsBusy) return;
         if (DateTime.Now - _perchSince > _perchMax)
         {
             LeavePerch();

@@ -111,7 +111,8 @@ internal sealed partial class Playground
         bool input = tick != _followLastInputTick;
         _followLastInputTick = tick;
         // A perch or a text row is no bar: following leaves it for the window she is drawn to.
-        bool eligible = FreeForCompanion && !_typing.HoldsStage && !_typing.IsInTypingQuietWindow(now) && !_wandOn;
+        bool eligible = FreeForCompanion && !_typing.HoldsStage && !_typing.IsInTypingQuietWindow(now) && !_wandOn
+            && !_lineHopper.IsBusy;
         long? onWindow = _perch is { Kind: Surfaces.Kind.Window } p ? p.Window : null;
         if (_followWindowPlanner.Observe(now, bounds is null ? 0 : fg, bounds?.Width ?? 0, MainWindow.PetSizeDip, onWindow,
                 input, eligible, MotionParams.FollowWindowDwellSeconds, MotionParams.FollowWindowCooldownSeconds)

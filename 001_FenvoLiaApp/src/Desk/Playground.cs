@@ -270,7 +270,7 @@ internal sealed partial class Playground
             GetLineHopScale,
             OnLanded)
         {
-            OwnTreeRectProvider = () => _f.TreeRect,
+            OwnTreeRectProvider = () => _f.MidTreeRectPhysical,
             OnRowPerchLost = reason => ClearPerch(),
         };
         _iconPusher = new DesktopIconPusher(_stage, _desk, _rng,

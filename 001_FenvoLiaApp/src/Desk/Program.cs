@@ -495,6 +495,9 @@ internal sealed partial class Playground
         var gen = _webPlayGen;
         var hwnd = scan.WindowHandle;
         var targetEl = _webActiveTargetElement;
+        // The element's own box at scan time: a text fragment is filed under its own box before
+        // its merged line's.
+        var scanBox = scan.ElementsByRect.FirstOrDefault(kv => ReferenceEquals(kv.Value, targetEl)).Key;
         var checkSelection = plan.Kind == WebPlayKind.Pounce;
         var scale = scan.Scale;
         var initialWin = new FenvoLia.Core.Motion.WebElementRect(
@@ -507,7 +510,7 @@ internal sealed partial class Playground
             false);
         var petSz = MainWindow.PetSizeDip;
         System.Threading.Tasks.Task.Run(
-                () => _webScanner.ProbeActiveSession(hwnd, targetEl, checkSelection, scale))
+                () => _webScanner.ProbeActiveSession(hwnd, targetEl, checkSelection, scale, scanBox, plan.TargetRect))
             .ContinueWith(t => _stage.Dispatcher.BeginInvoke(() =>
             {
                 _webSessionProbeInFlight = false;
@@ -533,8 +536,8 @@ internal sealed partial class Playground
                     return;
                 }
                 // Pounce is judged by the live selection bounds; kinds with a tracked element use
-                // that element's current bounds; kinds with no element keep the planned rect, so
-                // only window movement can invalidate them.
+                // the planned rect moved as far as that element moved; kinds with no element keep
+                // the planned rect, so only window movement can invalidate them.
                 var targetOk = plan.Kind == WebPlayKind.Pounce
                     ? probe.SelectionBoundsDip
                     : (targetEl is not null

@@ -40,11 +40,13 @@ internal sealed class TextLineHopper : IDisposable
 
     [DllImport("user32.dll")] private static extern nint GetForegroundWindow();
 
-    /// <summary>The pet's own tree (DIPs), kept out of the surfaces it lands on.</summary>
+    /// <summary>The pet's own tree (physical pixels), kept out of the surfaces it lands on.</summary>
     public Func<Rect?>? OwnTreeRectProvider { get; set; }
     /// <summary>Told when the row the pet sits on goes away (scrolled off, window closed).</summary>
     public Action<string>? OnRowPerchLost { get; set; }
     public bool IsRowPerched => _row is not null;
+    /// <summary>True while a scan or a hop sequence runs.</summary>
+    public bool IsBusy => _scanning || _hopping;
     /// <summary>True while a hop sequence runs, so the render loop keeps stepping the sprite.</summary>
     public bool WantsCyclingSpriteTick => _hopping;
 
@@ -169,26 +171,29 @@ internal sealed class TextLineHopper : IDisposable
                 foot.X, foot.Y, Body, _rng, excl, Own(scale), stopChance: MotionParams.UiHopStopChance);
             if (steps is null) { onNoTarget?.Invoke(); return; }
             _rows.RecordWindowHop(near.Handle, Now, MotionParams.UiHopNearbyCooldownSeconds);
-            RunSteps(steps, near.Handle, gen, null);
+            // The caller's continuation (the icon bridge's) also runs when the hops end.
+            RunSteps(steps, near.Handle, gen, onNoTarget);
         });
         return true;
     }
 
-    /// <summary>Bridges from the current spot onto the nearest rows; <paramref name="onNoTarget"/> when none is in reach.</summary>
+    /// <summary>Bridges from the current spot onto the nearest rows; <paramref name="onNoTarget"/> runs when none is in reach or when the hops end.</summary>
     public bool TryBridgeFromCurrentSpot(Action onNoTarget) => TryNearbyUiHop(manual: true, onNoTarget: onNoTarget);
 
     /// <summary>
-    /// Stops the hopper. With <paramref name="landOnTop"/> a pet left on a row or in mid-hop drops
-    /// onto the top below her; without it the motion stops at once for the caller's next move.
+    /// Stops the hopper. With <paramref name="landOnTop"/> a pet mid-hop or mid-scan drops onto the
+    /// top below her and a settled row-sitter keeps her row; without it the row ends and the motion
+    /// stops at once for the caller's next move.
     /// </summary>
     public void Cancel(bool landOnTop)
     {
         _gen++;
-        bool wasHopping = _hopping, wasOnRow = _row is not null;
+        bool wasHopping = _hopping, wasScanning = _scanning, wasOnRow = _row is not null;
         _hopping = _scanning = false;
+        if (landOnTop && !wasHopping && !wasScanning) return;
         EndRow();
         if (wasHopping) _desk.InSequence = false;
-        if (!wasHopping && !wasOnRow) return;
+        if (!wasHopping && !wasScanning && !wasOnRow) return;
         if (landOnTop) Fall("cancelled");
         else _stage.StopMotion();
     }
@@ -426,6 +431,6 @@ internal sealed class TextLineHopper : IDisposable
 
     private List<UiExclusionRect>? Own(double scale) =>
         OwnTreeRectProvider?.Invoke() is { IsEmpty: false } r
-            ? new List<UiExclusionRect> { new(r.Left, r.Top, r.Right, r.Bottom) }
+            ? new List<UiExclusionRect> { new(r.Left / scale, r.Top / scale, r.Right / scale, r.Bottom / scale) }
             : null;
 }

@@ -219,8 +219,13 @@ internal sealed class WebElementScanner
         };
     }
 
-    /// <summary>During a play: is the page still there, where is the target, is there a selection.</summary>
-    public Probe ProbeActiveSession(nint hwnd, AutomationElement? target, bool checkSelection, double scale)
+    /// <summary>
+    /// During a play: is the page still there, where is the target, is there a selection. The
+    /// target is reported as the plan names it: <paramref name="planned"/> moved by however far its
+    /// element has moved from <paramref name="scanBox"/>, its box at scan time.
+    /// </summary>
+    public Probe ProbeActiveSession(nint hwnd, AutomationElement? target, bool checkSelection, double scale,
+        WebElementRect scanBox, WebElementRect planned)
     {
         var window = WindowGeometry.BoundsOf(hwnd, scale) is { } b
             ? new WebElementRect(b.Left, b.Top, b.Right, b.Bottom, WebElementKind.Window)
@@ -228,8 +233,12 @@ internal sealed class WebElementScanner
         WebElementRect? targetBounds = null, selection = null;
         try
         {
-            if (target is not null && !target.Current.IsOffscreen)
-                targetBounds = ToDip(target.Current.BoundingRectangle, scale, WebElementKind.TextLine);
+            if (target is not null && !target.Current.IsOffscreen
+                && ToDip(target.Current.BoundingRectangle, scale, WebElementKind.TextLine) is { IsValid: true } now)
+            {
+                double dx = now.Left - scanBox.Left, dy = now.Top - scanBox.Top;
+                targetBounds = planned with { Left = planned.Left + dx, Top = planned.Top + dy, Right = planned.Right + dx, Bottom = planned.Bottom + dy };
+            }
             if (checkSelection && window is not null && FindDocument(AutomationElement.FromHandle(hwnd)) is { } doc)
                 selection = SelectionOf(doc, scale);
         }
