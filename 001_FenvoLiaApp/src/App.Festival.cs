@@ -19,7 +19,7 @@ public partial class App
         _festivalTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
         _festivalTimer.Tick += (_, _) => ConfigureFestivalOverlay();
         _festivalTimer.Start();
-        // A shake that yanks her off her perch sprays from her foot, in the overlay's coordinates.
+        // A shake off her perch sprays from her foot, in the overlay's coordinates.
         _playground!.WindowShaken += (x, y) =>
         {
             var area = Screens.Primary(Screens.Scale(_stage));

@@ -131,13 +131,11 @@ public class PresenceTests
     {
         var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
         free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        var url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/";
         free.Stop();
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        var listener = new HttpListener { Prefixes = { url } };
         listener.Start();
-        using var relay = new PresenceRelayClient(new Uri($"http://127.0.0.1:{port}"), DeviceKey.Generate());
-        var live = new LiveConnection(relay);
+        var live = new LiveConnection(new PresenceRelayClient(new Uri(url), DeviceKey.Generate()));
         var got = new TaskCompletionSource<PetState>();
         live.StateReceived += s => got.TrySetResult(s);
         live.Start();
@@ -146,11 +144,9 @@ public class PresenceTests
         Assert.Equal("/v1/me/live", ctx.Request.Url!.AbsolutePath);
         var ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
         await ws.SendAsync(JsonSerializer.SerializeToUtf8Bytes(new { state = State(3) }, PetState.Json), WebSocketMessageType.Text, true, default);
-        Assert.Equal(3, (await got.Task.WaitAsync(TimeSpan.FromSeconds(10))).Version);
-
+        Assert.Equal(3, (await got.Task.WaitAsync(TimeSpan.FromSeconds(9))).Version);
         var closing = ws.ReceiveAsync(new byte[64], default);
         await live.DisposeAsync();
-        Assert.Equal(WebSocketCloseStatus.NormalClosure, (await closing.WaitAsync(TimeSpan.FromSeconds(10))).CloseStatus);
-        listener.Stop();
+        Assert.Equal(WebSocketCloseStatus.NormalClosure, (await closing.WaitAsync(TimeSpan.FromSeconds(9))).CloseStatus);
     }
 }

@@ -566,7 +566,6 @@ internal sealed partial class Playground
     }
 
     public event Action? ManualWandStateChanged;
-    /// <summary>A sustained window shake yanked her off her perch, at her foot (DIPs).</summary>
     public event Action<double, double>? WindowShaken;
     public bool ManualWandActive => _manualWand.IsActive;
 

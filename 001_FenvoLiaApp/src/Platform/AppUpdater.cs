@@ -117,7 +117,6 @@ internal sealed class AppUpdater
         }
     }
 
-    /// <summary>Raised once Velopack's updater waits for this process to exit.</summary>
     public event Action? ExitForRestart;
 
     /// <summary>Exits through the App's own shutdown, then applies the downloaded release and starts it.</summary>

@@ -10,7 +10,7 @@ namespace FenvoLia.App.Platform;
 /// </summary>
 internal static class ProbeLog
 {
-    private static readonly BlockingCollection<string> Pending = new(new ConcurrentQueue<string>());
+    private static readonly BlockingCollection<string> Pending = new();
     private static int _unwritten;
     private static readonly Thread Writer = StartWriter();
 

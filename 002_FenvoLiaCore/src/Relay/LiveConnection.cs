@@ -158,7 +158,7 @@ public sealed class LiveConnection : IAsyncDisposable
     /// <summary>Stops the loop, closes the socket and waits for the loop to end.</summary>
     public async ValueTask DisposeAsync()
     {
-        // Closed before the cancel: a cancel while the receive waits aborts the socket.
+        // Close first: a cancel during the receive aborts the socket.
         if (_ws is { } ws) await CloseQuietlyAsync(ws).ConfigureAwait(false);
         if (!_cts.IsCancellationRequested) _cts.Cancel();
         if (_loop != null)
