@@ -279,8 +279,7 @@ public partial class MainWindow
         if (turn) Face(x > FootX);
     }
 
-    /// <summary>Called by the tb1 on-hit; that play has a done callback, so it steps through the decoder and needs no resident track.</summary>
-    public void StartCompositeTrack(string id) { }
+    public void StartCompositeTrack(string id) => WarmWholeClip(id);
 
     // ---- ticks: sitting, away, heartbeat ----
 
@@ -375,8 +374,9 @@ public partial class MainWindow
     void StartWalk(ClipInfo? walkOut, ClipInfo? runInfo, string defaultWalkId, string runClipId, double targetX,
         Action? done, bool sitAtEnd, bool? endFacingRight, double? targetY)
     {
-        // RetargetWalk may have replaced the target and callback while she stood up.
-        if (_pendingStandWalkTarget is { } pendingX) { targetX = pendingX; done = _pendingStandWalkDone; }
+        // A RetargetWalk while she stood up replaces the whole arrival, as it does mid-walk.
+        if (_pendingStandWalkTarget is { } pendingX && (pendingX != targetX || _pendingStandWalkDone != done))
+            (targetX, done, sitAtEnd, endFacingRight) = (pendingX, _pendingStandWalkDone, false, null);
         _pendingStandWalkTarget = null;
         _pendingStandWalkDone = null;
         double distance = Math.Abs(targetX - FootX);
@@ -401,8 +401,8 @@ public partial class MainWindow
         }
         _walkStartY = FootY;
         _walkTargetY = targetY ?? FootY;
-        // A change of height is ramped over the last body length of the walk.
-        _walkRampDist = Math.Abs(_walkTargetY - FootY) > 0.5 ? Math.Min(distance, PetSizeDip) : 0;
+        // A change of height is ramped over the last body length of the walk, however short.
+        _walkRampDist = Math.Abs(_walkTargetY - FootY) > 0.5 ? Math.Clamp(distance, 0.5, PetSizeDip) : 0;
         _walkLastDxFrame = -1;
         _walkDone = Arrive;
         _walkTarget = targetX;

@@ -316,7 +316,7 @@ internal sealed class TextLineHopper : IDisposable
     {
         ProbeLog.Write($"linehop: off the row ({reason})");
         OnRowPerchLost?.Invoke(reason);
-        var below = Surfaces.Below(_stage.FootX, _stage.FootY + 2, null, Scale, _stage);
+        var below = Surfaces.Below(_stage.FootX, _stage.FootY + 2, _desk.Furniture, Scale, _stage);
         _stage.FallTo(below.At.Y, () => _onLanded(below));
     }
 
