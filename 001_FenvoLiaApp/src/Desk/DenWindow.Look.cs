@@ -1,8 +1,6 @@
 using System;
 using System.Windows;
-using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using FenvoLia.App.Platform;
@@ -43,27 +41,8 @@ internal sealed partial class DenWindow
     private static TextBlock Text(string t, double size, FontWeight weight, Brush? fg = null) =>
         new() { Text = t, FontSize = size, FontWeight = weight, Foreground = fg ?? Ink, FontFamily = Font };
 
-    /// <summary>A button with no chrome of its own: it draws only its content.</summary>
-    private static Button BareButton(UIElement content, string name, Action click)
-    {
-        var template = new ControlTemplate(typeof(Button));
-        var factory = new FrameworkElementFactory(typeof(ContentPresenter));
-        factory.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Stretch);
-        factory.SetValue(VerticalAlignmentProperty, VerticalAlignment.Stretch);
-        template.VisualTree = factory;
-        var b = new Button
-        {
-            Content = content,
-            Background = Brushes.Transparent,
-            BorderThickness = new Thickness(0),
-            Padding = new Thickness(0),
-            Cursor = Cursors.Hand,
-            Template = template,
-        };
-        AutomationProperties.SetName(b, name);
-        b.Click += (_, _) => click();
-        return b;
-    }
+    /// <summary>The store's chromeless button, which the den's tiles share.</summary>
+    private static Button BareButton(UIElement content, string name, Action click) => ProStoreWindow.BareButton(content, name, click);
 
     /// <summary>A rounded pill with centred text; the label is returned too so callers can relabel it.</summary>
     private static (Button Button, TextBlock Label) PillButton(string label, Brush bg, Brush fg, Action click, double height = 36)

@@ -1316,7 +1316,7 @@ internal sealed class ProStoreWindow : Window
   }
 
   /// <summary>Button with no chrome: content presenter only (custom press feedback lives in content).</summary>
-  private static Button BareButton(UIElement content, string name, Action click)
+  internal static Button BareButton(UIElement content, string name, Action click)
   {
     // The template holds only a ContentPresenter, so the button draws nothing of its own. Its look
     // comes entirely from the content passed in.
