@@ -41,6 +41,7 @@ internal sealed class ProgressBarWatcher : IDisposable
     private bool _pawPlaying;
     private bool _finishing;
     private bool _disposed;
+    private bool _holdsSequence;
     private int _runGen;
     private int _consecutiveNullSamples;
     private nint _targetHwnd;
@@ -116,7 +117,8 @@ internal sealed class ProgressBarWatcher : IDisposable
 
     public void Cancel()
     {
-        bool wasActive = _active;
+        bool wasActive = _active || _holdsSequence;
+        _holdsSequence = false;
         _runGen++;
         _active = false;
         _scanInFlight = false;
@@ -394,6 +396,7 @@ internal sealed class ProgressBarWatcher : IDisposable
         _usingDemoWindow = usingDemo;
         _targetHwnd = new nint(initial.WindowHandle);
         _desk.InSequence = true;
+        _holdsSequence = true;
         ProbeLog.Write($"progresswatch start demo={usingDemo} val={initial.NormalizedValue:0.00} x={initial.Left:F0}");
 
         // Go to the floor first, then start tracking.
@@ -609,6 +612,7 @@ internal sealed class ProgressBarWatcher : IDisposable
             // InSequence is released only if this watcher had set it, so a flag held by another
             // sequence is not cleared.
             if (wasActive) _desk.InSequence = false;
+            _holdsSequence = false;
             return;
         }
 
@@ -618,6 +622,7 @@ internal sealed class ProgressBarWatcher : IDisposable
             // InSequence is released only after the pet is home, so no other sequence can start
             // during the walk back.
             _desk.InSequence = false;
+            _holdsSequence = false;
             _onFinished();
         });
     }
@@ -641,6 +646,7 @@ internal sealed class ProgressBarWatcher : IDisposable
     private void AbortQuietly()
     {
         bool wasActive = _active;
+        _holdsSequence = false;
         _active = false;
         _pawPlaying = false;
         _finishing = false;
