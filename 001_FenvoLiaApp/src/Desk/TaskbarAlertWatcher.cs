@@ -518,10 +518,10 @@ namespace FenvoLia.App.Desk
             if (_disposed || _runGen != runGen || _desk.Epoch != epoch)
                 return;
             var wasActive = _active;
-            _active = false;
 
             if (!IsRunAlive(runGen, epoch))
             {
+                _active = false;
                 if (wasActive)
                     _desk.InSequence = false;
                 return;
@@ -532,6 +532,7 @@ namespace FenvoLia.App.Desk
             {
                 if (_disposed || _runGen != runGen || _desk.Epoch != epoch)
                     return;
+                _active = false;
                 _desk.InSequence = false;
                 _onFinished();
             });
