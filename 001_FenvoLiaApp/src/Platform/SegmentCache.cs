@@ -75,9 +75,11 @@ internal static class SegmentCache
     /// </summary>
     public static void WarmAsync(string clipId, ClipInfo clip, string path)
     {
-        // Clips already cached are skipped, but a clip that holds only the whole-clip entry also
-        // counts as cached, so its segments are then never warmed.
-        if (clip.Segments is null || _cache.ContainsKey(clipId)) return;
+        // Clips already cached are skipped; a clip that holds only the whole-clip entry does not
+        // count as cached, so its segments are still warmed.
+        if (clip.Segments is null
+            || (_cache.TryGetValue(clipId, out var existing)
+                && !(existing.Count == 1 && existing.ContainsKey(WholeClipSegmentKey)))) return;
         // Every body segment that fits its cap: "loop" has a larger cap than the others.
         var targets = clip.Segments
             .Where(kv => (kv.Value.To - kv.Value.From + 1) <= (kv.Key == "loop" ? MaxCachedLoopFrames : MaxCachedSegmentFrames))
@@ -112,9 +114,13 @@ internal static class SegmentCache
                     // is left out, so Get keeps returning null for it.
                     if (frames.Count > 0) cache[name] = new Segment(frames.ToArray(), decoded.Width, decoded.Height, seg.Reverse);
                 }
-                // This replaces the clip's whole entry, so a whole-clip frame set installed before
-                // this line is dropped.
-                if (Volatile.Read(ref _generation) == gen) _cache[clipId] = cache;
+                // This replaces the clip's entry but carries over a whole-clip frame set installed
+                // before this line.
+                if (Volatile.Read(ref _generation) == gen)
+                    _cache.AddOrUpdate(clipId, cache, (_, prev) =>
+                        prev.TryGetValue(WholeClipSegmentKey, out var whole)
+                            ? new Dictionary<string, Segment>(cache) { [WholeClipSegmentKey] = whole }
+                            : cache);
                 ProbeLog.Write($"segment cache {clipId}: {cache.Count} segments, {decoded.Frames.Count} frozen sprites ({decoded.Width}x{decoded.Height})");
             }
             catch (Exception ex) { ProbeLog.Write($"segment cache {clipId} failed: {ex.Message}"); }
