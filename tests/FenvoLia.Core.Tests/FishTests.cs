@@ -61,6 +61,9 @@ public class FishTests
         Assert.Single(reloaded.PendingBatch(limit: 0, nowMs: Ten));
         reloaded.Remove(["a"], Ten);
         Assert.Equal(["b"], new FishOutbox(path).Load(Ten).Select(f => f.Id));
+        using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))  // a file another process holds is not read as empty
+            Assert.Throws<IOException>(() => reloaded.Enqueue(Stand("c", Ten), Ten));
+        Assert.Equal(["b"], reloaded.Load(Ten).Select(f => f.Id));
         Assert.Empty(reloaded.Load(Ten + 8 * 24 * Hour)); // expired facts are pruned on read
 
         File.WriteAllText(path, "{ not json");

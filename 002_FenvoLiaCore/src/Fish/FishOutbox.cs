@@ -126,11 +126,11 @@ public sealed class FishOutbox
         try
         {
             var text = File.ReadAllText(_filePath);
-            // An unreadable or corrupt file counts as empty; the next write replaces it and its
+            // A corrupt file counts as empty; the next write replaces it and its
             // old contents are lost.
             return JsonSerializer.Deserialize<List<FishFact>>(text, Json) ?? new List<FishFact>();
         }
-        catch
+        catch (JsonException)
         {
             return new List<FishFact>();
         }
