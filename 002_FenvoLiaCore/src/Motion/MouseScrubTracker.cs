@@ -333,8 +333,8 @@ public sealed class MouseScrubTracker
         var cap = Math.Clamp(maxDurationSeconds, DefaultHalfLifeSeconds, 0.2);
         _returnStartU = _pos;
         _returnElapsed = 0;
-        // Scale with distance (full trip takes the cap), minimum ~40ms so tiny offsets still animate.
-        _returnDuration = Math.Clamp(cap * Math.Min(1.0, distanceU / 0.5), 0.04, cap);
+        // Scale with distance (full trip takes the cap), minimum ~40ms (or the cap if lower) so tiny offsets still animate.
+        _returnDuration = Math.Clamp(cap * Math.Min(1.0, distanceU / 0.5), Math.Min(0.04, cap), cap);
         _vel = 0;
         Returning = true;
         return true;
