@@ -23,7 +23,7 @@ public sealed class PureKeyboardTickTracker
             }
 
             // Any new press is a potential shortcut start.
-            if (isDown && !wasDown || (isToggle && !wasDown))
+            if (isDown && !wasDown)
             {
                 changed = true;
             }
