@@ -375,6 +375,7 @@ public sealed class TypingLayerClocks
     {
         var hl = _headSpec.HalfLid;
         if (hl is null) { HeadMode = _rejoinRequested ? TypingHeadMode.Rejoining : TypingHeadMode.NeutralDrift; return; }
+        if (HeadMode == TypingHeadMode.HalfLidBlink) HeadCursor = hl.HoldTo ?? hl.HoldFrom ?? hl.PeakFrame;
         // A wake from the hold band skips forward to HoldTo so the exit never replays hold frames.
         if (hl.HoldTo is { } ht && HeadCursor < ht && HeadMode == TypingHeadMode.HalfLidHold)
             HeadCursor = ht;
@@ -568,7 +569,7 @@ public sealed class TypingLayerClocks
                 {
                     HeadCursor = target;
                     HeadMode = TypingHeadMode.NeutralDrift;
-                    if (!_rejoinEmitted) { _rejoinEmitted = true; events.Add(new("rejoin", $"frame={_headSpec.NeutralFrom}", now)); }
+                    if (_rejoinRequested && !_rejoinEmitted) { _rejoinEmitted = true; events.Add(new("rejoin", $"frame={_headSpec.NeutralFrom}", now)); }
                 }
                 else HeadCursor += (diff > 0 ? 1 : -1) * step;
                 break;
