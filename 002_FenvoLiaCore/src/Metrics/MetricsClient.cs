@@ -369,7 +369,7 @@ public sealed class MetricsClient
             // A corrupt queue reads as empty and is overwritten on the next write.
             return JsonSerializer.Deserialize<List<MetricsEvent>>(File.ReadAllText(_queuePath), JsonOpts) ?? new List<MetricsEvent>();
         }
-        catch (Exception)
+        catch (JsonException)
         {
             return new List<MetricsEvent>();
         }
