@@ -1810,8 +1810,8 @@ public partial class App : Application
     {
         try
         {
-            var err = await fish.MergeStandaloneAsync(solo, ownerId);
-            if (err.HasValue)
+            var merged = await fish.MergeStandaloneAsync(solo, ownerId);
+            if (merged.HasValue)
             {
                 store.DeleteStandaloneIdentity();
                 Dispatcher.InvokeAsync(RefreshAllUi);

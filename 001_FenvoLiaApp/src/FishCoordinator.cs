@@ -143,9 +143,9 @@ internal sealed class FishCoordinator : IDisposable
             // Local time is used so the offset reflects the user's time zone.
             var now = DateTimeOffset.Now;
             var ts = now.ToUnixTimeMilliseconds();
-            var tzOffsetMin = (int)now.Offset.TotalSeconds;
+            var tzOffsetSeconds = (int)now.Offset.TotalSeconds;
             var pending = _outbox.Load(ts);
-            return _cache.EstimateDisplay(pending, ts, tzOffsetMin, ResolveProOverride());
+            return _cache.EstimateDisplay(pending, ts, tzOffsetSeconds, ResolveProOverride());
         }
     }
 
@@ -415,7 +415,7 @@ internal sealed class FishCoordinator : IDisposable
     {
         var endedAt = DateTimeOffset.Now;
         var ts = endedAt.ToUnixTimeMilliseconds();
-        var tzOffsetMin = (int)endedAt.Offset.TotalSeconds;
+        var tzOffsetSeconds = (int)endedAt.Offset.TotalSeconds;
         // Pending facts are loaded before the enqueue, so the estimate adds the new fact on top of
         // the earlier queue.
         var pending = _outbox.Load(ts);
@@ -423,7 +423,7 @@ internal sealed class FishCoordinator : IDisposable
         // A rejected enqueue returns 0 and raises no change event.
         if (!_outbox.Enqueue(fact, ts, sleepStartHour: 22, sleepEndHour: 8)) return 0;
         ProbeLog.Write("fish enqueue idleBreak id=" + fact.Id);
-        var preview = _cache.EstimateFactAward(pending, fact, ts, tzOffsetMin, ResolveProOverride());
+        var preview = _cache.EstimateFactAward(pending, fact, ts, tzOffsetSeconds, ResolveProOverride());
         Changed?.Invoke();
         // Only push eagerly once the report throttle has elapsed.
         if (_client != null && ts - _cache.Current.LastReportAtMs >= ReportThrottleMs)

@@ -14,7 +14,7 @@ internal sealed partial class Playground
 {
     /// <summary>Persona gate: a borrowed character is entitled to the typing
     /// module, so everything but typing is held off while it shows.</summary>
-    private bool afc(string cmd)
+    private bool TryRunDevPlayCommand(string cmd)
     {
         bool allowedDuringPersona = cmd is
             "typing" or "typing-o" or "typing-a" or "typing-b" or "typing-c"
@@ -426,7 +426,7 @@ internal sealed partial class Playground
     /// The work-area range includes its left edge and excludes its right edge, so a foot exactly on
     /// a shared border counts for just one monitor.
     /// </summary>
-    private bool agb(ScreenMonitor m) =>
+    private bool IsFootOnMonitor(ScreenMonitor m) =>
         _stage.FootX >= m.WorkLeft && _stage.FootX < m.WorkRight;
 
     /// <summary>One walkable surface under the cat right now.</summary>

@@ -23,13 +23,13 @@ namespace FenvoLia.App.Desk;
 internal sealed partial class Playground
 {
     // ── requested web play: scan off the UI thread, apply on the stage ──────
-    private sealed partial class mk
+    private sealed partial class RequestedPlayScan
     {
         internal async Task<WebElementScanner.ScanResult?> ScanForRequestedPlayAsync()
         {
-            WebElementScanner.ScanResult? scan = cbx._webScanner.ScanFrontmostWebWindowGeometry(
+            WebElementScanner.ScanResult? scan = owner._webScanner.ScanFrontmostWebWindowGeometry(
                 ownHwnd, scale, petFoot, petSize, cursorDip, lastClick, sinceClick, sinceInput, sinceTyping,
-                scrollRead, scrollDelta, cbx._webPerchedLine, false, false, selStable);
+                scrollRead, scrollDelta, owner._webPerchedLine, false, false, selStable);
             // A secure-input scan is passed back unchanged so the apply step can refuse play;
             // enriching it would only waste work.
             if (scan is null || scan.Snapshot.IsSecureInputFocused)
@@ -37,7 +37,7 @@ internal sealed partial class Playground
 
             // An image nap needs at least two pictures big enough to lie on.
             bool wantImages = kind == WebPlayKind.ImageNap
-                && scan.Snapshot.Elements.Count(cby ??= e =>
+                && scan.Snapshot.Elements.Count(largeImageFilter ??= e =>
                     e.Kind == WebElementKind.Image && e.Width >= petSize * 1.5 && e.Height >= petSize * 1.0) >= 2;
             bool wantVideo = kind == WebPlayKind.Watch
                 && (scan.Snapshot.Elements.Any(e => e.Kind == WebElementKind.Video) || scan.VideoCandidates.Count > 0);
@@ -46,7 +46,7 @@ internal sealed partial class Playground
 
             // ConfigureAwait(false) keeps enrichment off the UI thread; the result is marshalled
             // back through the dispatcher in ApplyRequestedScan.
-            return await cbx._webScanner.EnrichMediaVisualHintsAsync(scan, wantImages, wantVideo, true, petSize, CancellationToken.None)
+            return await owner._webScanner.EnrichMediaVisualHintsAsync(scan, wantImages, wantVideo, true, petSize, CancellationToken.None)
                 .ConfigureAwait(false);
         }
 
@@ -55,18 +55,18 @@ internal sealed partial class Playground
             var apply = new RequestedPlayApply { request = this, scanTask = scanTask };
             // The scan task is handed over whole so Apply can read its outcome on the dispatcher,
             // whether it succeeded or failed.
-            return cbx._stage.Dispatcher.BeginInvoke(new Action(apply.Apply));
+            return owner._stage.Dispatcher.BeginInvoke(new Action(apply.Apply));
         }
     }
 
     private sealed class RequestedPlayApply
     {
         public Task<WebElementScanner.ScanResult?> scanTask = null!;
-        public mk request = null!;
+        public RequestedPlayScan request = null!;
 
         internal void Apply()
         {
-            Playground owner = request.cbx;
+            Playground owner = request.owner;
             // A newer play generation means this request was superseded; applying it would run a
             // stale plan over the current one.
             if (owner._webPlayGen != request.gen)

@@ -103,9 +103,9 @@ internal sealed partial class Playground
     // ---- web play follow-ups -----------------------------------------------
 
     /// <summary>The requested web play's inputs, snapshotted on the UI thread before the scan runs off it.</summary>
-    private sealed partial class mk
+    private sealed partial class RequestedPlayScan
     {
-        public Playground cbx = null!;
+        public Playground owner = null!;
         public nint ownHwnd;
         public double scale;
         public WebGeoPoint petFoot;
@@ -120,7 +120,7 @@ internal sealed partial class Playground
         public double selStable;
         public WebPlayKind kind;
         public int gen;
-        public Func<WebElementRect, bool>? cby;
+        public Func<WebElementRect, bool>? largeImageFilter;
     }
 
     private WebPlayRun WebRun(WebPlayPlan plan, WebElementScanner.ScanResult scan, int gen) => new()

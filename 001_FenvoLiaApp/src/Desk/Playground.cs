@@ -347,7 +347,7 @@ internal sealed partial class Playground
         _wandPoll.Start();
         _typingPoll.Start();
         _ambientPoll.Start();
-        _desk.DevPlay = afc;
+        _desk.DevPlay = TryRunDevPlayCommand;
     }
 
     // ----- the stage everything's measured against -----

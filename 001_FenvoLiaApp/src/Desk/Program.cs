@@ -589,9 +589,9 @@ internal sealed partial class Playground
             ? Math.Max(0, now - _webSelectionStableSince)
             : 0.0;
 
-        var request = new mk
+        var request = new RequestedPlayScan
         {
-            cbx = this, ownHwnd = ownHwnd, scale = scale, petFoot = petFoot, petSize = petSize, cursorDip = cursorDip,
+            owner = this, ownHwnd = ownHwnd, scale = scale, petFoot = petFoot, petSize = petSize, cursorDip = cursorDip,
             lastClick = lastClick, sinceClick = sinceClick, sinceInput = sinceInput, sinceTyping = sinceTyping,
             scrollRead = scrollRead, scrollDelta = scrollDelta, selStable = selStable, kind = kind, gen = gen,
         };

@@ -193,8 +193,8 @@ public sealed class ClipIndex
             // present; otherwise "walk" is used, then "wl".
             if (MotionLibrarySwitch.IsV5 && V5MotionCatalog.IsClipEnabled("loco.walkR", V5AvailableIds))
             {
-                if (this["loco.walkR"] is { } v15)
-                    return v15;
+                if (this["loco.walkR"] is { } v5Walk)
+                    return v5Walk;
             }
 
             return this["walk"] ?? this["wl"];
