@@ -1017,7 +1017,7 @@ public partial class App : Application
             ? FenvoLia.Core.L10n.WinL10n.Get((_controller?.OfflineLocalOverride ?? false) ? "place.onThisPcOffline" : "place.onThisPc")
             : FenvoLia.Core.L10n.WinL10n.Format("place.awayAt", awayPlace);
         // With no fish coordinator, zero counts with a daily cap of 8 are shown.
-        var fish = _fish?.Display ?? new FishDisplayState(0, 0, 8, false);
+        var fish = _fish?.Display ?? new FishDisplayState(0, 0, FishRules.DailyFreeCap, false);
         var nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var tally = _desk?.Tally.Today(nowMs) ?? (0, 0, 0);
         var waterMl = _desk?.Tally.TodayWaterMl(nowMs) ?? 0;
@@ -1493,7 +1493,7 @@ public partial class App : Application
         var status = isPetOnPc
             ? FenvoLia.Core.L10n.WinL10n.Get((_controller?.OfflineLocalOverride ?? false) ? "place.onThisPcOffline" : "place.onThisPc")
             : FenvoLia.Core.L10n.WinL10n.Format("place.awayAt", AwayPlaceLabel());
-        var fish = _fish?.Display ?? new FishDisplayState(0, 0, 8, false);
+        var fish = _fish?.Display ?? new FishDisplayState(0, 0, FishRules.DailyFreeCap, false);
         var followOn = _controller != null && _controller.HasPhone && _controller.FollowYouEnabled;
         var sedMinutes = (int)Math.Floor(_stage.Tracker.SedentarySeconds / 60d);
         var nowMsPanel = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();

@@ -421,7 +421,7 @@ internal sealed class FishCoordinator : IDisposable
         var pending = _outbox.Load(ts);
         var fact = FishFact.CreateWindowsIdleBreak(endedAt);
         // A rejected enqueue returns 0 and raises no change event.
-        if (!_outbox.Enqueue(fact, ts, sleepStartHour: 22, sleepEndHour: 8)) return 0;
+        if (!_outbox.Enqueue(fact, ts, sleepStartHour: FishRules.DefaultSleepStartHour, sleepEndHour: FishRules.DefaultSleepEndHour)) return 0;
         ProbeLog.Write("fish enqueue idleBreak id=" + fact.Id);
         var preview = _cache.EstimateFactAward(pending, fact, ts, tzOffsetSeconds, ResolveProOverride());
         Changed?.Invoke();
@@ -554,7 +554,7 @@ internal sealed class FishCoordinator : IDisposable
         if (client == null) return;
         var nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         // At most 64 facts go per report; any remainder waits for a later flush.
-        var batch = _outbox.PendingBatch(64, nowMs);
+        var batch = _outbox.PendingBatch(FishOutbox.MaxBatchSize, nowMs);
         if (batch.Count == 0) return;
         try
         {

@@ -224,7 +224,7 @@ internal sealed partial class DenWindow : Window
             // The shortfall is clamped at 0, so a balance above the price reads as affordable,
             // never as a negative shortfall.
             var shortfall = Math.Max(0, price - balance);
-            var earn = _snap.IsPro ? 16 : 8;
+            var earn = _snap.IsPro ? FishRules.DailyProCap : FishRules.DailyFreeCap;
             // This is the ceiling of shortfall / earn per day, at least 1. Example: price 100,
             // balance 30, shortfall 70, earn 8 gives (70 + 7) / 8 = 9 days. Pro earns 16, which
             // gives 5 days.

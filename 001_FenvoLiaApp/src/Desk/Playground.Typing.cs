@@ -160,7 +160,7 @@ internal sealed partial class Playground {
     private void ReturnScrubToCenterThen(Action next) {
         // When a return animation starts, next is deferred until StepMouseScrub finishes it;
         // otherwise next runs right away.
-        if (_typingScrubbing && _mouseScrub != null && _mouseScrub.BeginReturnToCenter(0.18)) {
+        if (_typingScrubbing && _mouseScrub != null && _mouseScrub.BeginReturnToCenter(MouseScrubTracker.MaxReturnSeconds)) {
             _typingScrubReturning = true;
             _typingScrubReturnDone = next;
             // The epoch is captured so a deferred continuation is dropped if typing state moved on

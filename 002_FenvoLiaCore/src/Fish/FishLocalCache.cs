@@ -151,7 +151,7 @@ public sealed class FishLocalCache
         var tz = FishRules.NormalizeTimezoneOffset(localTzSeconds);
         var (today, _) = FishRules.LocalDayAndHour(nowMs, tz);
         var isPro = proOverride ?? snap.Pro;
-        var cap = isPro ? 16 : 8;
+        var cap = isPro ? FishRules.DailyProCap : FishRules.DailyFreeCap;
         // A stored award from another day is ignored so a new local day starts from zero.
         var baseAwarded = snap.TodayDay == today ? snap.TodayAwarded : 0;
         var simulated = FishRules.EvaluateDay(pendingFacts, isPro, today);
@@ -184,8 +184,8 @@ public sealed class FishLocalCache
         var (factDay, hour) = FishRules.LocalDayAndHour(newFact.At, newFact.Tz);
         if (factDay != today) return 0;
         var isPro = proOverride ?? snap.Pro;
-        var cap = isPro ? 16 : 8;
-        var unit = isPro ? 2 : 1;
+        var cap = isPro ? FishRules.DailyProCap : FishRules.DailyFreeCap;
+        var unit = isPro ? FishRules.ProMultiplier : 1;
         var baseAwarded = snap.TodayDay == today ? snap.TodayAwarded : 0;
         var baseStandMask = (snap.TodayDay == today ? snap.ServerStandMask : 0)
             | (snap.LocalStandMaskDay == today ? snap.LocalStandMask : 0);
