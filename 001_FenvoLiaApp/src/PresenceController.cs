@@ -547,7 +547,7 @@ internal sealed class PresenceController
             // Only RETRYABLE failures (transport / 5xx) push us offline; a 4xx means
             // the relay processed the request and said no — that's progress, not a
             // blip, and must not strand us offline.
-            bool retryable = ex is not RelayException || ((int)((RelayException)ex).Status) >= 500;
+            bool retryable = ex is not RelayException rex || (int)rex.Status >= 500;
             if (retryable && !_isOffline) { _isOffline = true; StateChanged?.Invoke(); }
         }
         finally { _gate.Release(); }
