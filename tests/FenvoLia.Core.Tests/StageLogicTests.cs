@@ -72,7 +72,7 @@ public class StageLogicTests
     [Fact]
     public void ThePlaceholderClipSetIdlesAndWalks()
     {
-        string dir = Path.Combine(RepoRoot(), "001_FenvoLiaApp", "Clips");
+        string dir = Path.Combine(RepoRoot(), "FenvoLia.App", "Clips");
         var clips = ClipIndex.Parse(File.ReadAllText(Path.Combine(dir, "clips.json")));
         Assert.True(clips.SitPx > 0);
         Assert.NotNull(clips.ResolveV5("idle.sit.a", "sitidle"));
