@@ -41,7 +41,6 @@ internal sealed class ProgressBarWatcher : IDisposable
     private bool _pawPlaying;
     private bool _finishing;
     private bool _disposed;
-    private bool _holdsSequence;
     private int _runGen;
     private int _consecutiveNullSamples;
     private nint _targetHwnd;
@@ -117,8 +116,7 @@ internal sealed class ProgressBarWatcher : IDisposable
 
     public void Cancel()
     {
-        bool wasActive = _active || _holdsSequence;
-        _holdsSequence = false;
+        bool wasActive = _active;
         _runGen++;
         _active = false;
         _scanInFlight = false;
@@ -396,7 +394,6 @@ internal sealed class ProgressBarWatcher : IDisposable
         _usingDemoWindow = usingDemo;
         _targetHwnd = new nint(initial.WindowHandle);
         _desk.InSequence = true;
-        _holdsSequence = true;
         ProbeLog.Write($"progresswatch start demo={usingDemo} val={initial.NormalizedValue:0.00} x={initial.Left:F0}");
 
         // Go to the floor first, then start tracking.
@@ -596,7 +593,6 @@ internal sealed class ProgressBarWatcher : IDisposable
         // _finishing is set before the liveness checks so that any in-flight sample or timer tick
         // ignores this run from now on.
         _finishing = true;
-        _active = false;
         _pawPlaying = false;
         _consecutiveNullSamples = 0;
         _watchTimer?.Stop();
@@ -611,8 +607,8 @@ internal sealed class ProgressBarWatcher : IDisposable
         {
             // InSequence is released only if this watcher had set it, so a flag held by another
             // sequence is not cleared.
+            _active = false;
             if (wasActive) _desk.InSequence = false;
-            _holdsSequence = false;
             return;
         }
 
@@ -621,8 +617,8 @@ internal sealed class ProgressBarWatcher : IDisposable
             if (_disposed || _runGen != runGen || _desk.Epoch != epoch) return;
             // InSequence is released only after the pet is home, so no other sequence can start
             // during the walk back.
+            _active = false;
             _desk.InSequence = false;
-            _holdsSequence = false;
             _onFinished();
         });
     }
@@ -646,7 +642,6 @@ internal sealed class ProgressBarWatcher : IDisposable
     private void AbortQuietly()
     {
         bool wasActive = _active;
-        _holdsSequence = false;
         _active = false;
         _pawPlaying = false;
         _finishing = false;
